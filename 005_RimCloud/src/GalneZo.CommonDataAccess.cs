@@ -230,6 +230,11 @@ namespace GalneZo.Common.DataAccess
             return DataStore.GetColumnData(DataRow, columnName, valueIfDbNull);
         }
 
+        protected T GetColumnData<T>(string columnName)
+        {
+            return GetColumnData(columnName, default(T));
+        }
+
         protected void SetColumnData(string columnName, object data)
         {
             if (data == null)
@@ -628,6 +633,7 @@ namespace GalneZo.Common.DataAccess
         Custom = 19,
         BitewingTwoCenter = 20,
         BitewingTwoLeft = 21,
-        BitewingTwoRight = 22
+        BitewingTwoRight = 22,
+        CustomTemplate = Custom
     }
 }

@@ -23,7 +23,7 @@ namespace GalneZo.Common.Models
             ExamCategory[] availableExamCategories = { ExamCategory.IntraoralXray, ExamCategory.IntraoralColor, ExamCategory.ThreeDeeVolume };
             ToothNumbers = availableExamCategories.Contains(exam.ExamCategory) ? ExamImage.GetToothNumbersForExamImages(ExamId) : new int[0];
 
-            CustomTemplate = exam.Template == Template.Custom ? new CustomTemplateData(exam.CustomTemplateId.Value, useExternalIds) : null;
+            CustomTemplate = exam.Template == DataAccess.Template.Custom ? new CustomTemplateData(exam.CustomTemplateId.Value, useExternalIds) : null;
         }
 
         public ViewOnlineUserData OnlineUserData { get; set; }
