@@ -443,7 +443,7 @@ namespace GalneZo.Common.DataAccess
             {
                 command.Parameters.AddWithValue("@" + nameof(organizationId), organizationId);
                 conn.Open();
-                var result = (int)command.ExecuteScalar();
+                var result = Convert.ToInt32(command.ExecuteScalar());
                 conn.Close();
                 return result;
             }

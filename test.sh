@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test on a clean checkout: installs what is missing,
+# starts PostgreSQL and creates the test role and database first.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+if ! command -v pg_ctlcluster >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+fi
+cluster=$(pg_lsclusters -h | head -n 1)
+if [ "$(echo "$cluster" | awk '{print $4}')" != online ]; then
+    pg_ctlcluster $(echo "$cluster" | awk '{print $1, $2}') start
+fi
+su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
+SELECT 'CREATE ROLE galnezo LOGIN PASSWORD ''galnezo''' WHERE NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = 'galnezo') \gexec
+DROP DATABASE IF EXISTS galnezo_test;
+CREATE DATABASE galnezo_test OWNER galnezo;
+SQL
+
+export GALNEZO_TEST_CONNECTION="${GALNEZO_TEST_CONNECTION:-Host=127.0.0.1;Username=galnezo;Password=galnezo;Database=galnezo_test}"
+dotnet build GalneZo.sln
+dotnet test GalneZo.sln --no-build
