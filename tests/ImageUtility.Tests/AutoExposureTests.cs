@@ -17,46 +17,60 @@ namespace ImageUtility.Tests
         [InlineData(false, 1234)]
         public void Apply_StretchesActivePixelsAndHandlesMask(bool fillInactiveArea, int expectedInactive)
         {
-            var pixels = Enumerable.Range(0, Width * Height).Select(p => (ushort)(1000 + p * 5)).ToArray();
+            var pixels = Ramp();
             pixels[0] = 1234;
+            var input = Ramp();
 
-            Assert.True(Run(pixels, 0, fillInactiveArea));
+            Assert.True(Run(pixels, 1, fillInactiveArea));
 
-            var active = pixels.Skip(1).ToArray();
+            // Uniform ramp 1050..10950: the EQ point is the top 0.5 % (10950), stretched linearly to 65535;
+            // the anatomy centre lies above mid-grey, so no tone curve is added.
             Assert.Equal(expectedInactive, pixels[0]);
-            Assert.True(active.Min() < 20000);
-            Assert.True(active.Max() > 60000);
-            Assert.Equal(active.OrderBy(v => v), active);
+            Assert.Equal(input.Skip(1).Select(v => (ushort)Math.Round(v * 65535.0 / 10950)), pixels.Skip(1));
         }
 
         [Theory]
-        [InlineData(255, 1000)]
+        [InlineData(Width * Height, 1000)]
         [InlineData(0, 0)]
-        public void Apply_RefusesWithoutActiveOrNonZeroPixels(byte maskValue, ushort value)
+        public void Apply_RefusesWithoutActiveOrNonBlackPixels(int inactivePixels, ushort value)
         {
             var pixels = Enumerable.Repeat(value, Width * Height).ToArray();
 
-            Assert.False(Run(pixels, maskValue, true));
+            Assert.False(Run(pixels, inactivePixels, true));
             Assert.All(pixels, v => Assert.Equal(value, v));
         }
 
         [Fact]
         public void Apply_KeepsSaturatedPixelsWhite()
         {
-            var pixels = Enumerable.Range(0, Width * Height).Select(p => (ushort)(1000 + p * 5)).ToArray();
+            var pixels = Ramp();
             pixels[7] = ushort.MaxValue;
 
-            Assert.True(Run(pixels, 255, true, 7));
+            Assert.True(Run(pixels, 0, true));
 
             Assert.Equal(ushort.MaxValue, pixels[7]);
-            Assert.True(pixels.Max() == ushort.MaxValue && pixels.Min() < 20000);
         }
 
-        private static bool Run(ushort[] pixels, byte maskValue, bool fillInactiveArea, int activePixel = -1)
+        private static ushort[] Ramp()
         {
-            using (var mask = new Image<L8>(Width, Height, new L8(maskValue == 0 ? (byte)0 : maskValue)))
+            return Enumerable.Range(0, Width * Height).Select(p => (ushort)(1000 + p * 50)).ToArray();
+        }
+
+        private static bool Run(ushort[] pixels, int inactivePixels, bool fillInactiveArea)
+        {
+            var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+            try
             {
-                ...
+                using (var mask = new Image<L8>(Width, Height))
+                {
+                    for (int p = 0; p < inactivePixels; p++)
+                        mask[p % Width, p / Width] = new L8(255);
+                    return AutoExposure.Apply(handle.AddrOfPinnedObject(), mask, Width, Height, fillInactiveArea);
+                }
+            }
+            finally
+            {
+                handle.Free();
             }
         }
     }

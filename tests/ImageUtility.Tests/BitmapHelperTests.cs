@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using BitMiracle.LibTiff.Classic;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
@@ -15,7 +14,7 @@ namespace ImageUtility.Tests
         [Theory]
         [InlineData(true, false, 160, 60, "PNG", 8, 0, 320, 120)]
         [InlineData(true, true, 160, 60, "JPEG", 8, 50, 320, 120)]
-        [InlineData(false, true, 60, 120, "JPEG", 24, 75, 120, 240)]
+        [InlineData(false, false, 60, 120, "JPEG", 24, 75, 120, 240)]
         public void SanitizeBitmap_EncodesByTypeAndFitsThumbnail(bool createGrayscale, bool forceJpeg, int width, int height,
             string format, int bitsPerPixel, int quality, int thumbnailWidth, int thumbnailHeight)
         {
@@ -129,7 +128,7 @@ namespace ImageUtility.Tests
                     var rows = new[] { new[] { value, maximum }, new[] { 0, 0 } };
                     for (int y = 0; y < 2; y++)
                     {
-                        var line = new byte[bits / 4];
+                        var line = new byte[2 * bits / 8];
                         for (int x = 0; x < 2; x++)
                         {
                             if (bits == 8)

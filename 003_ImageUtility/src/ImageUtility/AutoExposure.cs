@@ -116,6 +116,7 @@ namespace ImageUtility
             var end = new Point(MaxPixelIntensity, MaxPixelIntensity);
             PlotLookupLine(t, start, middle);      //Keep it linear for higher than EQ for consistency on noisy images
             PlotLookupLine(t, middle, end);
+            t[MaxPixelIntensity] = MaxPixelIntensity;      //EQ == max gives a zero-width line (NaN slope), so pin the end point
             return t;
         }
 

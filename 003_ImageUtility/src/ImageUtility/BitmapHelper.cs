@@ -301,6 +301,7 @@ namespace ImageUtility
             {
                 image.SaveAsPng(memoryStream, new PngEncoder()
                 {
+                    BitDepth = PngBitDepth.Bit8,  // else the source PNG's bit depth (1/2/4/16) is inherited
                     ColorType = createGrayscale ? PngColorType.Grayscale : PngColorType.Rgb
                 });
                 return memoryStream.ToArray();
@@ -332,6 +333,7 @@ namespace ImageUtility
             image.Metadata.IccProfile = null;
             image.Metadata.IptcProfile = null;
             image.Metadata.XmpProfile = null;
+            image.Metadata.GetPngMetadata().TextData.Clear();  // PNG tEXt/zTXt/iTXt chunks (may hold patient data)
             // Default to 96 resolution and DPI units.
             image.Metadata.HorizontalResolution = (double)96.0;
             image.Metadata.VerticalResolution = (double)96.0;
