@@ -18,7 +18,6 @@ using Agent.Common.Behaviors;
 using WebSocketSharp.Server;
 using WebSocketSharp;
 using IniParser.Model;
-using Agent.Common.ImageEncoders;
 using IniParser;
 using System.Text;
 

@@ -12,6 +12,8 @@ namespace Agent.Common.Behaviors
 
         public string BehaviorName { get; set; }
 
+        protected WebSocketState ConnectionState => State;
+
         protected override void OnOpen()
         {
             MessageBroker.Logger.LogInfo(BehaviorName + " Opened.");
@@ -62,6 +64,11 @@ namespace Agent.Common.Behaviors
             {
                 MessageBroker.Logger.LogWarning("Error message was not sent to browser because WebSocket was closed.");
             }
+        }
+
+        protected void Error(string message)
+        {
+            Error(message, null);
         }
 
         protected override void OnMessage(MessageEventArgs e)
@@ -137,7 +144,7 @@ namespace Agent.Common.Behaviors
             }
         }
 
-        private void Send(byte[] data)
+        protected void Send(byte[] data)
         {
             MessageBroker.Logger.LogInfo(string.Format("{0} Sending: {1} bytes.", BehaviorName, data.Length));
 

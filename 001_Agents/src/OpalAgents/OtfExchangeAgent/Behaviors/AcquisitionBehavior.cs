@@ -1,6 +1,5 @@
 using Agent.Common;
 using Agent.Common.Models;
-using Agent.Common.Streams;
 using ImageUtility;
 using SixLabors.ImageSharp;
 

@@ -7,6 +7,15 @@ namespace Agent.Common
 {
     public static class MessageBroker
     {
+        public const string ListDevices = "ListDevices";
+        public const string ImageShared = "ImageShared";
+        public const string OpenImage = "OpenImage";
+        public const string ImageOpened = "ImageOpened";
+        public const string Initialized = "Initialized";
+        public const string Armed = "Armed";
+        public const string Triggered = "Triggered";
+        public const string ImageReady = "ImageReady";
+
         public static CompositeLogger Logger { get; set; }
 
         public static string Serialize(object obj)
