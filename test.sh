@@ -4,9 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v pg_ctlcluster >/dev/null 2>&1; then
+if ! command -v pg_ctlcluster >/dev/null 2>&1 || ! command -v dcmodify >/dev/null 2>&1 || ! command -v openssl >/dev/null 2>&1; then
     apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql dcmtk openssl >/dev/null
 fi
 cluster=$(pg_lsclusters -h | head -n 1)
 if [ "$(echo "$cluster" | awk '{print $4}')" != online ]; then

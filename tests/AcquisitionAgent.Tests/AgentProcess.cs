@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -111,13 +110,15 @@ namespace AcquisitionAgent.Tests
         {
             try
             {
-                using (var client = new TcpClient())
+                using (var socket = new ClientWebSocket())
                 {
-                    client.Connect("127.0.0.1", 8844);
+                    socket.Options.RemoteCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                    socket.ConnectAsync(new Uri("wss://127.0.0.1:8844/Utility"), CancellationToken.None).Wait();
+                    socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait();
                     return true;
                 }
             }
-            catch (SocketException)
+            catch (AggregateException)
             {
                 return false;
             }

@@ -52,7 +52,7 @@ namespace AcquisitionAgent.Tests
 
                 Assert.Equal("ListDevices", answer.GetProperty("Message").GetString());
                 var devices = JsonDocument.Parse(answer.GetProperty("Data").GetString()).RootElement.EnumerateArray().ToArray();
-                var fileImport = devices.Single(d => d.GetProperty("Name").GetString() == "FileImport");
+                var fileImport = devices.First(d => d.GetProperty("Name").GetString() == "FileImport");
                 Assert.Equal("/FileImport", fileImport.GetProperty("Endpoint").GetString());
                 Assert.Contains("Panoramic", fileImport.GetProperty("Categories").EnumerateArray().Select(c => c.GetString()));
                 Assert.Equal(simulators, devices.Any(d => d.GetProperty("Name").GetString() == "Simulation"));

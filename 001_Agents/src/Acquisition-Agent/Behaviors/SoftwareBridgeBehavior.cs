@@ -1,5 +1,5 @@
 using Acquisition_Agent.Wrappers.OppWebAPI;
-using Acquisition_Agent.Wrappers.OppWebAPI.OPPWebAPIContracts;
+using static Acquisition_Agent.Wrappers.OppWebAPI.OPPWebAPIContracts;
 using Acquisition_Agent.Wrappers.Planmeca;
 using Acquisition_Agent.Wrappers.Shadewave;
 using Agent.Common;

@@ -261,12 +261,12 @@ namespace Acquisition_Agent.Behaviors
 
             var fusion = new FusionWrapper();
             uint retCode = fusion.Initialize();
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_Initialize), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_Initialize", retCode);
 
             SendAgentMessage("Initialized");
 
             retCode = fusion.Enumerate();
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_Enumerate), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_Enumerate", retCode);
 
             if (fusion.DeviceCount == 0)
             {
@@ -283,10 +283,10 @@ namespace Acquisition_Agent.Behaviors
                 throw new Exception("Correction files are not available.");
             }
 
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_SetCorrectionPath), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_SetCorrectionPath", retCode);
 
             retCode = fusion.Arm();
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_Arm), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_Arm", retCode);
 
             // Check for a hardware error condition.
             if (FusionWrapper.HardwareError)
@@ -329,11 +329,11 @@ namespace Acquisition_Agent.Behaviors
 
             // Download the image.
             retCode = fusion.GetImage();
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_GetImage), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_GetImage", retCode);
 
             // Release the sensor.
             retCode = fusion.Disarm();
-            FusionWrapper.CheckFuseReturn(nameof(FusionWrapper.fuseMac_Disarm), retCode);
+            FusionWrapper.CheckFuseReturn("fuseMac_Disarm", retCode);
 
             // Create a normal image for display and diagnostics.
             var image = Image.LoadPixelData<L8>(fusion.Image, (int)fusion.Width, (int)fusion.Height);

@@ -12,6 +12,15 @@ namespace Acquisition_Agent.Wrappers.Planmeca
     public static class PmBridge
     {
         /// <summary>
+        /// Indices into the image parameters that DxInquireImage fills.
+        /// </summary>
+        public enum DxInfo
+        {
+            lPara_imageID = 0,
+            lPara_iExposureType = 1
+        }
+
+        /// <summary>
         /// Structure to store image counts per category
         /// </summary>
         public struct ImageCount

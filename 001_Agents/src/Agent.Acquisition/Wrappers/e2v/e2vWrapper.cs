@@ -13,6 +13,44 @@ namespace Acquisition_Agent.Wrappers.e2v
 {
     public class e2vWrapper
     {
+        public enum tRetCode
+        {
+            eBad = -1
+        }
+
+        public enum tErrorCode
+        {
+            eMore_than_one_device = NativeConstants.XRAY_WARNING_MORE_DEVICE_FOUND,
+            eTimeout = NativeConstants.XRAY_ERR_TIMED_OUT
+        }
+
+        public enum tOnOff
+        {
+            eOff = 0
+        }
+
+        public enum tON_OFF
+        {
+            eOFF = 0,
+            eON = 1
+        }
+
+        public enum tOffset
+        {
+            eLOW = 0,
+            eTriggering_level = 1
+        }
+
+        public enum tTriggerMode
+        {
+            eAuto = 0
+        }
+
+        public enum tExposureMode
+        {
+            eSoft_trigger = 0
+        }
+
         public class NativeConstants
         {
             public const int XRAY_ERR_NONE = 0;

@@ -43,7 +43,7 @@ namespace Acquisition_Agent.Behaviors
             switch (parameters.Name)
             {
                 case "GalneZoHD1":
-                    _cameraButton = new GalneZo();
+                    _cameraButton = new CameraButtons.GalneZo();
                     break;
             }
 
