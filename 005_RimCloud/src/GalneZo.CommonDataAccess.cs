@@ -377,7 +377,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetVolumeWorkupsByExamImageId(long examImageId)
+        public static long[] GetVolumeWorkupsByExamImageId(long examImageId)
         {
             using (var connection = GetConnection())
             using (var dataAdapter = GetDataAdapter("SELECT VolumeWorkupID from VolumeWorkup WHERE ExamImageID = @ExamImageId", connection))
@@ -544,7 +544,25 @@ namespace GalneZo.Common.DataAccess
         ExamExported = 22,
         ExamPrinted = 23,
         ExamImageExported = 24,
-        ExamImagePrinted = 25
+        ExamImagePrinted = 25,
+        EXAM_ACCESSED = 26,
+        EXAM_IMAGE_HIDDEN_MODIFIED = 27,
+        EXAM_DATE_MODIFIED = 28,
+        EXAM_ADDED = ExamAdded,
+        EXAM_DELETED_MODIFIED = ExamDeleted,
+        EXAM_IMAGE_ADDED = ExamImageAdded,
+        EXAM_IMAGE_MODIFIED = ExamImageModified,
+        EXAM_IMAGE_DELETED_MODIFIED = ExamImageDeleted,
+        EXAM_REASSIGNED = ExamReassigned,
+        EXAM_IMAGE_REASSIGNED = ExamImageReassigned,
+        PATIENT_ADDED = PatientAdded,
+        PATIENT_MODIFIED = PatientModified,
+        EXAM_IMAGE_GRADE_ADDED = ExamImageGradeAdded,
+        EXAM_IMAGE_GRADE_MODIFIED = ExamImageGradeModified,
+        EXAM_IMAGE_GRADE_DELETED = ExamImageGradeDeleted,
+        EXAM_IMAGE_JUSTIFICATION_ADDED = ExamImageJustificationAdded,
+        EXAM_IMAGE_JUSTIFICATION_MODIFIED = ExamImageJustificationModified,
+        EXAM_IMAGE_JUSTIFICATION_DELETED = ExamImageJustificationDeleted
     }
 
     public enum DataProvider
@@ -581,7 +599,10 @@ namespace GalneZo.Common.DataAccess
         Ply = 3,
         Stl = 4,
         Dcm = 5,
-        Zip = 6
+        Zip = 6,
+        // Stored gzip-compressed and served with Content-Encoding: gzip.
+        PNG = 7,
+        Raw = 8
     }
 
     public enum Grade : short
@@ -634,6 +655,7 @@ namespace GalneZo.Common.DataAccess
         BitewingTwoCenter = 20,
         BitewingTwoLeft = 21,
         BitewingTwoRight = 22,
-        CustomTemplate = Custom
+        CustomTemplate = Custom,
+        CUSTOM_FULL = Custom
     }
 }

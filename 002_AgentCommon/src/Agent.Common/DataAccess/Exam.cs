@@ -112,7 +112,7 @@ namespace GalneZo.Common.DataAccess
         /// <summary>
         /// Retrieves all exam IDs associated with the specified patient
         /// </summary>
-        public static IEnumerable<long> GetExamsByPatientId(long patientId)
+        public static long[] GetExamsByPatientId(long patientId)
         {
             const string query =
                 "SELECT ExamID " +
@@ -211,7 +211,7 @@ namespace GalneZo.Common.DataAccess
         /// <summary>
         /// Retrieves all non-hidden exam IDs associated with the specified patient.
         /// </summary>
-        public static IEnumerable<long> GetNonHiddenExamsByPatientId(long patientId)
+        public static long[] GetNonHiddenExamsByPatientId(long patientId)
         {
             const string query =
                 "SELECT ExamID " +
@@ -245,7 +245,7 @@ namespace GalneZo.Common.DataAccess
         /// Retrieves non-hidden exam IDs associated with the specified patient that are
         /// not of exam category Photo.
         /// </summary>
-        public static IEnumerable<long> GetAttachableExamsByPatientId(long patientId)
+        public static long[] GetAttachableExamsByPatientId(long patientId)
         {
             const string query =
                 "SELECT DISTINCT Exam.ExamID, ExamDate " +
@@ -353,7 +353,7 @@ namespace GalneZo.Common.DataAccess
         /// <summary>
         /// Retrieves all non-hidden exam IDs associated with the specified patient and of the specified exam category.
         /// </summary>
-        public static IEnumerable<long> GetExamsByPatientId(long patientId, ExamCategory examCategory)
+        public static long[] GetExamsByPatientId(long patientId, ExamCategory examCategory)
         {
             const string query =
                 "SELECT ExamID " +

@@ -98,7 +98,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetExamImagesByExamId(long examId)
+        public static long[] GetExamImagesByExamId(long examId)
         {
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +
@@ -148,7 +148,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetDeletedExamImagesByExamId(long examId)
+        public static long[] GetDeletedExamImagesByExamId(long examId)
         {
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +
@@ -224,7 +224,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetPeekExamImagesForPatient(int[] toothNumbers, long patientId)
+        public static long[] GetPeekExamImagesForPatient(int[] toothNumbers, long patientId)
         {
             var toothNumberParameters = "";
 
@@ -261,7 +261,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
         
-        public static IEnumerable<long> GetNonDeletedExamImagesByPatientId(long patientId)
+        public static long[] GetNonDeletedExamImagesByPatientId(long patientId)
         {
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +
@@ -289,7 +289,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetImagesByPatientId(long patientId)
+        public static long[] GetImagesByPatientId(long patientId)
         {
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +
@@ -330,7 +330,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetDashboardAllImagesForPatient(long patientId)
+        public static long[] GetDashboardAllImagesForPatient(long patientId)
         {
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +

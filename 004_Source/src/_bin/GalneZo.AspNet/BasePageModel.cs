@@ -1037,7 +1037,7 @@ namespace GalneZo.AspNet
 
             long internalPatientId = GetInternalPatientId(patientId);
 
-            if (!CheckPatientPermission(internalPatientId))
+            if (Patient.DoesPatientExist(internalPatientId) && !CheckPatientPermission(internalPatientId))
                 return Forbid();
 
             PatientData patientData;
@@ -1401,7 +1401,7 @@ namespace GalneZo.AspNet
 
             Exam.SetExamName(methodParams.ExamId, methodParams.Name);
 
-            Audit.AddAudit(SessionVariables.OrganizationId.Value, SessionVariables.LocationId.Value, SessionVariables.OnlineUserId.Value, GetInternalPatientId(methodParams.PatientId), AuditAction.EXAM_DATE_MODIFIED, SessionVariables.Timezone, $"Exam name is modified to ExamID: {methodParams.ExamId} New Name {methodParams.Name}");
+            Audit.AddAudit(SessionVariables.OrganizationId.Value, SessionVariables.LocationId.Value, SessionVariables.OnlineUserId.Value, GetInternalPatientId(methodParams.PatientId), AuditAction.ExamModified, SessionVariables.Timezone, $"Exam name is modified to ExamID: {methodParams.ExamId} New Name {methodParams.Name}");
 
             return Ok();
         }
@@ -2256,12 +2256,12 @@ namespace GalneZo.AspNet
                 if (Patient.DoesPatientExist(patientId))
                 {
                     Patient.UpdatePatient(patientId, organizationId, patientData.FirstName, patientData.MiddleName, patientData.LastName, patientData.PreferredName, patientData.Title, patientData.NameSuffix, patientData.Gender, patientData.DateOfBirth.ToDateTimeFromEpochMilliseconds());
-                    Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_MODIFIED, SessionVariables.Timezone, $"Patient Modified");
+                    Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_MODIFIED, location.Timezone, $"Patient Modified");
                 }
                 else
                 {
                     Patient.AddPatient(patientId, organizationId, patientData.FirstName, patientData.MiddleName, patientData.LastName, patientData.PreferredName, patientData.Title, patientData.NameSuffix, patientData.Gender, patientData.DateOfBirth.ToDateTimeFromEpochMilliseconds());
-                    Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_ADDED, SessionVariables.Timezone, $"Patient Added");
+                    Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_ADDED, location.Timezone, $"Patient Added");
                 }
             }
 

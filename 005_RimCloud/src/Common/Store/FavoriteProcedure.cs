@@ -151,7 +151,7 @@ namespace GalneZo.Common.DataAccess
 		/// </summary>
 		/// <param name="locationId">The unique identifier of the location.</param>
 		/// <returns>A collection of favorite procedure unique identifiers for the location.</returns>
-		public static IEnumerable<long> GetFavoriteProceduresByLocationId(long locationId)
+		public static long[] GetFavoriteProceduresByLocationId(long locationId)
 		{
 			using (DataStore.LockedConnection conn = GetConnection())
 			{
@@ -211,7 +211,7 @@ namespace GalneZo.Common.DataAccess
 		/// </summary>
 		/// <param name="customTemplateId">The unique identifier of the custom template.</param>
 		/// <returns>A collection of favorite procedure unique identifiers for the custom template.</returns>
-		public static IEnumerable<long> GetFavoriteProceduresByCustomTemplateId(long customTemplateId)
+		public static long[] GetFavoriteProceduresByCustomTemplateId(long customTemplateId)
 		{
 			using (DataStore.LockedConnection conn = GetConnection())
 			{

@@ -12,6 +12,11 @@ namespace GalneZo.Common
             return Math.Abs(double1 - double2) <= precision;
         }
 
+        public static bool AlmostEquals(this double double1, double double2)
+        {
+            return AlmostEquals(double1, double2, 0.0001);
+        }
+
         public static long ToEpochMilliseconds(this DateTime dateTime)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -160,7 +160,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetCustomTemplatesByOrganizationId(int organizationId)
+        public static long[] GetCustomTemplatesByOrganizationId(int organizationId)
         {
             using (var conn = GetConnection())
             using (var adapter = GetDataAdapter("SELECT CustomTemplateID FROM CustomTemplate WHERE OrganizationID = @OrganizationId AND IsHidden = 'false'", conn))

@@ -27,7 +27,7 @@ namespace GalneZo.Common.DataAccess
 
         protected override string PrimaryKeyName => "CustomTemplateOrderID";
 
-        public static IEnumerable<long> GetCustomTemplateOrdersByLocationId(
+        public static long[] GetCustomTemplateOrdersByLocationId(
             long locationId, Template template)
         {
             using (var conn = GetConnection())
@@ -50,7 +50,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetCustomTemplateOrdersByLocationId(
+        public static long[] GetCustomTemplateOrdersByLocationId(
             long locationId, long customTemplateId)
         {
             using (var conn = GetConnection())
@@ -73,7 +73,7 @@ namespace GalneZo.Common.DataAccess
             }
         }
 
-        public static IEnumerable<long> GetCustomTemplateOrdersByOrganizationId(int organizationId)
+        public static long[] GetCustomTemplateOrdersByOrganizationId(int organizationId)
         {
             using (var conn = GetConnection())
             using (var adapter = GetDataAdapter(
