@@ -16,8 +16,12 @@ su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 SELECT 'CREATE ROLE galnezo LOGIN PASSWORD ''galnezo''' WHERE NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = 'galnezo') \gexec
 DROP DATABASE IF EXISTS galnezo_test;
 CREATE DATABASE galnezo_test OWNER galnezo;
+DROP DATABASE IF EXISTS galnezo_web_test;
+CREATE DATABASE galnezo_web_test OWNER galnezo;
+SELECT 'CREATE DATABASE galnezo OWNER galnezo' WHERE NOT EXISTS (SELECT 1 FROM pg_database WHERE datname = 'galnezo') \gexec
 SQL
 
 export GALNEZO_TEST_CONNECTION="${GALNEZO_TEST_CONNECTION:-Host=127.0.0.1;Username=galnezo;Password=galnezo;Database=galnezo_test}"
+export GALNEZO_WEB_TEST_CONNECTION="${GALNEZO_WEB_TEST_CONNECTION:-Host=127.0.0.1;Username=galnezo;Password=galnezo;Database=galnezo_web_test}"
 dotnet build GalneZo.sln
 dotnet test GalneZo.sln --no-build
