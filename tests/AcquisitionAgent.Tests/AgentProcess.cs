@@ -70,6 +70,20 @@ namespace AcquisitionAgent.Tests
             get { lock (_output) return _output.ToString(); }
         }
 
+        public void WaitForOutput(string text, int timeoutSeconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (!Output.Contains(text))
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException("The agent did not print \"" + text + "\":\n" + Output);
+                }
+
+                Thread.Sleep(100);
+            }
+        }
+
         public void Type(string line)
         {
             _process.StandardInput.WriteLine(line);
@@ -161,6 +175,34 @@ namespace AcquisitionAgent.Tests
 
                 return result.MessageType == WebSocketMessageType.Text ? (Encoding.UTF8.GetString(frame.ToArray()), null) : (null, frame.ToArray());
             }
+        }
+
+        // The message names and binary frame sizes that arrive until the one named last.
+        public async Task<(string[] Names, JsonElement[] Messages, byte[][] Frames)> ReceiveUntilAsync(string last, int timeoutSeconds = 30)
+        {
+            var names = new System.Collections.Generic.List<string>();
+            var messages = new System.Collections.Generic.List<JsonElement>();
+            var frames = new System.Collections.Generic.List<byte[]>();
+            while (names.Count == 0 || names[names.Count - 1] != last)
+            {
+                var frame = await ReceiveAsync(timeoutSeconds);
+                if (frame.Bytes != null)
+                {
+                    names.Add("binary");
+                    frames.Add(frame.Bytes);
+                    continue;
+                }
+
+                var message = JsonDocument.Parse(frame.Text).RootElement;
+                names.Add(message.GetProperty("Message").GetString());
+                messages.Add(message);
+                if (names[names.Count - 1] == "Errored" && last != "Errored")
+                {
+                    throw new Exception("The agent answered an error: " + frame.Text);
+                }
+            }
+
+            return (names.ToArray(), messages.ToArray(), frames.ToArray());
         }
 
         public async Task<JsonElement> ReceiveMessageAsync(int timeoutSeconds = 30)

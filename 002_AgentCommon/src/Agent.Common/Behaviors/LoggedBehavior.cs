@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Agent.Common.Models;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -17,6 +19,38 @@ namespace Agent.Common.Behaviors
         protected override void OnOpen()
         {
             MessageBroker.Logger.LogInfo(BehaviorName + " Opened.");
+            HandleMessagesReceivedWhileOpening();
+        }
+
+        // websocket-sharp passes the messages that arrive while a session opens to Delegate.BeginInvoke, which .NET
+        // does not support (the session would be dropped): they are handled here, before the session finishes opening.
+        private void HandleMessagesReceivedWhileOpening()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var locker = typeof(WebSocket).GetField("_forMessageEventQueue", flags).GetValue(Context.WebSocket);
+            var queue = (Queue<MessageEventArgs>)typeof(WebSocket).GetField("_messageEventQueue", flags).GetValue(Context.WebSocket);
+            while (true)
+            {
+                MessageEventArgs e;
+                lock (locker)
+                {
+                    if (queue.Count == 0)
+                    {
+                        return;
+                    }
+
+                    e = queue.Dequeue();
+                }
+
+                try
+                {
+                    OnMessage(e);
+                }
+                catch (Exception ex)
+                {
+                    Error("An error has occurred during an OnMessage event.", ex);
+                }
+            }
         }
 
         protected override void OnClose(CloseEventArgs e)

@@ -1089,7 +1089,7 @@ namespace GalneZo.AspNet
             var externalIds = new string[patientIds.Length];
             for (var i = 0; i < patientIds.Length; i++)
             {
-                if (!CheckPatientPermission(patientIds[i]))
+                if (!CheckPatientPermission(long.Parse(patientIds[i])))
                     return Forbid();
 
                 externalIds[i] = ExternalPatient.GetExternalId(long.Parse(patientIds[i]));
@@ -1415,7 +1415,7 @@ namespace GalneZo.AspNet
             if (!CheckExamPermission(methodParams.ExamId))
                 return Forbid();
 
-            if (!CheckPatientPermission(methodParams.PatientData.PatientId))
+            if (Patient.DoesPatientExist(GetInternalPatientId(methodParams.PatientData.PatientId)) && !CheckPatientPermission(methodParams.PatientData.PatientId))
                 return Forbid();
 
             long examId = methodParams.ExamId;
@@ -1449,7 +1449,7 @@ namespace GalneZo.AspNet
                 patientId = long.Parse(patientData.PatientId);
                 int organizationId = int.Parse(patientData.OrganizationId);
 
-                if (!CheckPatientPermission(patientId))
+                if (Patient.DoesPatientExist(patientId) && !CheckPatientPermission(patientId))
                     return Forbid();
 
                 if (Patient.DoesPatientExist(patientId))
@@ -1910,7 +1910,7 @@ namespace GalneZo.AspNet
             {
                 long patientId = long.Parse(patientData.PatientId);
 
-                if (!CheckPatientPermission(patientId))
+                if (Patient.DoesPatientExist(patientId) && !CheckPatientPermission(patientId))
                     return Forbid();
 
                 int organizationId = int.Parse(patientData.OrganizationId);
