@@ -8,6 +8,8 @@ if ! command -v pg_ctlcluster >/dev/null 2>&1 || ! command -v dcmodify >/dev/nul
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql dcmtk openssl >/dev/null
 fi
+stubs/macOS/install.sh
+
 cluster=$(pg_lsclusters -h | head -n 1)
 if [ "$(echo "$cluster" | awk '{print $4}')" != online ]; then
     pg_ctlcluster $(echo "$cluster" | awk '{print $1, $2}') start

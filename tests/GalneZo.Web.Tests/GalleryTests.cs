@@ -148,7 +148,7 @@ namespace GalneZo.Web.Tests
         }
 
         // The page data of a tenant whose organization, location and user all carry the id org.
-        private static object[] Page(string org, string patient = null) => new object[]
+        internal static object[] Page(string org, string patient = null) => new object[]
         {
             new { OrganizationId = org, Alias = "o" + org, Name = "Org " + org },
             new { LocationId = org, OrganizationId = org, Alias = "l" + org, Name = "Location", Timezone = "America/New_York" },
@@ -156,7 +156,7 @@ namespace GalneZo.Web.Tests
             patient == null ? null : new { PatientId = patient, OrganizationId = org, FirstName = "Pat", LastName = "Smith", DateOfBirth = Y2020 },
         };
 
-        private static async Task<GalleryClient> Login(WebApplicationFactory<Program> factory, string org, string patient = null)
+        internal static async Task<GalleryClient> Login(WebApplicationFactory<Program> factory, string org, string patient = null)
         {
             var client = await GalleryClient.Open(factory);
             await client.Json("SetPageData", Page(org, patient));
@@ -164,7 +164,7 @@ namespace GalneZo.Web.Tests
         }
 
         // Adds the org's provider (its id is the org's) and an intraoral exam for the patient.
-        private static async Task<long> AddExam(GalleryClient client, string org, string patient, string name, long date)
+        internal static async Task<long> AddExam(GalleryClient client, string org, string patient, string name, long date)
         {
             await client.Json("UpdateProvider", null, "ProviderId", org, "OrganizationId", org, "LastName", "Doc");
             return (await client.Json("AddExamToDatabase", new object[] { org, "IntraoralXray", "D0210", null, "FmxEighteen", name, date, patient })).GetInt64();

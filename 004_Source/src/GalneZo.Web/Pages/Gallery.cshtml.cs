@@ -55,6 +55,7 @@ namespace GalneZo.Web.Pages
         public new IActionResult OnPostGetExtractExams(string patientId) => base.OnPostGetExtractExams(patientId);
         public new IActionResult OnPostGetFavoriteProcedures() => base.OnPostGetFavoriteProcedures();
         public new IActionResult OnPostGetFavoriteProceduresExtract() => base.OnPostGetFavoriteProceduresExtract();
+        public new IActionResult OnPostGetFileUploadParameters([FromBody] GetFileUploadParametersParams methodParams) => base.OnPostGetFileUploadParameters(methodParams);
         public new IActionResult OnPostGetFirstExam([FromBody] GetFirstExamParams methodParams) => base.OnPostGetFirstExam(methodParams);
         public new IActionResult OnPostGetImagesByImagesId(long[] imageIds) => base.OnPostGetImagesByImagesId(imageIds);
         public new IActionResult OnPostGetImagesByPatientId(string patientId) => base.OnPostGetImagesByPatientId(patientId);
@@ -76,6 +77,7 @@ namespace GalneZo.Web.Pages
         public new IActionResult OnPostGetPatientsNonHiddenExamIds(string[] patientIds) => base.OnPostGetPatientsNonHiddenExamIds(patientIds);
         public new IActionResult OnPostGetPreviousExam([FromBody] GetExamParams methodParams) => base.OnPostGetPreviousExam(methodParams);
         public new IActionResult OnPostGetVolumeWorkups(long examImageId) => base.OnPostGetVolumeWorkups(examImageId);
+        public new IActionResult OnPostSetAICredentials([FromBody] SetAICredentialsParams methodParams) => base.OnPostSetAICredentials(methodParams);
         public new IActionResult OnPostSetCustomTemplateIsHidden([FromBody] SetCustomTemplateIsHiddenParams methodParams) => base.OnPostSetCustomTemplateIsHidden(methodParams);
         public new IActionResult OnPostSetExamDate([FromBody] SetExamDateParams methodParams) => base.OnPostSetExamDate(methodParams);
         public new IActionResult OnPostSetExamImageAnalysisId([FromBody] SetExamImageAnalysisIdParams methodParams) => base.OnPostSetExamImageAnalysisId(methodParams);
