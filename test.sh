@@ -4,9 +4,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v pg_ctlcluster >/dev/null 2>&1 || ! command -v dcmodify >/dev/null 2>&1 || ! command -v openssl >/dev/null 2>&1; then
+for tool in pg_ctlcluster dcmodify openssl curl socat gcc; do
+    command -v "$tool" >/dev/null 2>&1 || missing=yes
+done
+if [ -n "${missing:-}" ]; then
     apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql dcmtk openssl >/dev/null
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql dcmtk openssl curl socat gcc >/dev/null
 fi
 stubs/macOS/install.sh
 
