@@ -319,7 +319,7 @@ namespace GalneZo.Common.DataAccess
 
         public string Workup
         {
-            get { return (string)DataRow["Workup"]; }
+            get { return GetColumnData<string>("Workup"); }
         }
 
         protected override string TableName => "VolumeWorkup";

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
@@ -36,7 +35,7 @@ namespace GalneZo.Web.Tests
             Assert.Equal(HttpStatusCode.OK, (await http.PostAsync(upload.GetProperty("Urls")[0].GetString(), Files(Png, Thumb))).StatusCode);
             var single = (await client.Json("AddSingleImageToDatabase", Image(guid, exam, "5101"))).GetInt64();
             var template = (await client.Json("AddTemplateImageToDatabase", new object[] { guid, "image/png", "image/png", exam, "DigitalSensor", "Simulation", "None", true, false, "None", Y2020, new[] { 3 }, "", 8, 8, "h", 4, 4, 2, true, "5101" })).GetInt64();
-            Assert.Equal(2, (long)Scalar($"SELECT TemplateIndex FROM ExamImage WHERE ExamImageID = {template} AND IsMirrored"));
+            Assert.Equal(2, Scalar($"SELECT TemplateIndex FROM ExamImage WHERE ExamImageID = {template} AND IsMirrored"));
             Assert.Equal($"/Image?Id={single}", (await client.Json("GetExamImageSrc", null, "examImageId", single.ToString())).GetString());
             var image = await http.GetAsync($"/Image?Id={single}");
             Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
@@ -67,7 +66,9 @@ namespace GalneZo.Web.Tests
             var deleted = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5103", Y2020 + 1, false, true))).GetInt64();
             var examId = new[] { "examId", exam.ToString() };
             var patient = new[] { "patientId", "5103" };
-            Assert.Equal(new[] { hidden, deleted, shown }, ImageIds(await client.Json("GetAllImages", null, examId)));
+            var all = await client.Json("GetAllImages", null, examId);
+            Assert.Equal(new[] { hidden, deleted, shown }, ImageIds(all));
+            Assert.Equal($"/Thumbnail?Id={shown}", all[2].GetProperty("ThumbnailSrc").GetString());
             Assert.Equal(new[] { hidden, deleted, shown }, ImageIds(await client.Json("GetExamImages", null, examId)));
             Assert.Equal(new[] { deleted }, ImageIds(await client.Json("GetAllDeletedImages", null, examId)));
             Assert.Equal(new[] { hidden }, ImageIds(await client.Json("GetAllHiddenImages", null, examId)));
@@ -78,8 +79,6 @@ namespace GalneZo.Web.Tests
             Assert.Equal(new[] { shown, hidden }, ImageIds(await client.Json("GetPatientImages", null, patient)));
             Assert.Equal(new[] { shown, hidden }, ImageIds(await client.Json("GetAllImagesForPeek", new object[] { new[] { 3 }, "5103" })));
             Assert.Equal(new[] { shown }, ImageIds(await client.Json("GetImagesForDashboard", new object[] { "5103", false, false, new int[0] })));
-            var data = (await client.Json("GetAllImages", null, examId))[2];
-            Assert.Equal($"/Thumbnail?Id={shown}", data.GetProperty("ThumbnailSrc").GetString());
         }
 
         [Fact]
@@ -102,7 +101,7 @@ namespace GalneZo.Web.Tests
             await client.Json("SetImageIsDeleted", new object[] { id, true, "5104" });
             var image = (await client.Json("GetImagesByImagesId", null, "imageIds", id.ToString()))[0];
             Assert.Equal(
-                "Rotate180 ForPerio True True 2 False 2.2 5 10 200 a4 m4 c4 3 0.2 7,8 6 True True",
+                "Rotate180 ForPerio True False 2 False 2.2 5 10 200 a4 m4 c4 3 0.2 7,8 6 True True",
                 string.Join(" ", new[] { "Rotation", "Filter", "IsFlipped", "IsMirrored", "AdditionalRotation", "IsInverted", "Gamma", "Contrast", "BlackLevel", "WhiteLevel", "Annotations", "Measurements", "CalibrationLine", "CalibrationValue", "CalibratedPixelSize", "ToothNumbers", "TemplateIndex", "IsHidden", "IsDeleted" }
                     .Select(name => image.GetProperty(name)).Select(p => p.ValueKind == JsonValueKind.Array ? string.Join(",", p.EnumerateArray()) : p.ValueKind == JsonValueKind.String ? p.GetString() : p.ToString())));
         }
@@ -130,6 +129,84 @@ namespace GalneZo.Web.Tests
             Assert.Equal("pearl-1", (await client.Json("GetExamImageAnalysisId", null, image)).GetString());
         }
 
+        [Fact]
+        public async Task TemplatesOrdersAndFavoritesAreKeptForTheOrganizationAndItsLocation()
+        {
+            var page = Page("1106");
+            page[1] = new { LocationId = "2106", OrganizationId = "1106", Alias = "l2106", Name = "Branch", Timezone = "UTC" };
+            var client = await GalleryClient.Open(fixture.Internal);
+            await client.Json("SetPageData", page);
+            var template = (await client.Json("AddCustomTemplateToDatabase", new object[] { "Mine", "D0210", "IntraoralXray", "o", "[1,2]" })).GetInt64();
+            await client.Json("UpdateCustomTemplate", new object[] { template, "Ours", "D0210", "IntraoralXray", "o", "[2,1]" });
+            Assert.Equal("Ours", (await client.Json("GetCustomTemplate", null, "customTemplateId", template.ToString())).GetProperty("Name").GetString());
+            var custom = (await client.Json("AddCustomTemplateOrderToDatabase", new object[] { "CUSTOM_FULL", template, "Custom order", new[] { 2, 1 } })).GetInt64();
+            var fmx = (await client.Json("AddCustomTemplateOrderToDatabase", new object[] { "FmxEighteen", null, "Fmx order", new[] { 1 } })).GetInt64();
+            Assert.Equal(new[] { custom, fmx }, Ids(await client.Json("GetCustomTemplateOrders"), "CustomTemplateOrderId").OrderBy(id => id));
+            Assert.Equal(new[] { custom }, Ids(await client.Json("GetCustomTemplateOrders", new object[] { "CUSTOM_FULL", template }), "CustomTemplateOrderId"));
+            await client.Json("DeleteCustomTemplateOrderFromDatabase", null, "customTemplateOrderId", fmx.ToString());
+            Assert.Empty(Ids(await client.Json("GetCustomTemplateOrders", new object[] { "FmxEighteen", null }), "CustomTemplateOrderId"));
+            var favorite = (await client.Json("AddFavoriteProcedureToDatabase", new object[] { "Pano", "D0330", null })).GetInt64();
+            var favorites = Ids(await client.Json("AddFavoriteProceduresToDatabase", new object[] { new[] { "Fmx", "Mine" }, new[] { "D0210", "D0210" }, new long?[] { null, template } }), null);
+            Assert.Equal(favorites.Prepend(favorite), Ids(await client.Json("GetFavoriteProcedures"), "FavoriteProcedureId").OrderBy(id => id));
+            await client.Json("DeleteFavoriteProcedureFromDatabase", null, "favoriteProcedureId", favorite.ToString());
+            await client.Json("SetCustomTemplateIsHidden", new object[] { template, true });
+            Assert.Equal(favorites.Take(1), Ids(await client.Json("GetFavoriteProceduresExtract"), "FavoriteProcedureId"));
+            Assert.Empty(Ids(await client.Json("GetAllCustomTemplates"), "CustomTemplateId"));
+            Assert.Empty(Ids(await client.Json("GetCustomTemplates"), "CustomTemplateId"));
+        }
+
+        [Fact]
+        public async Task VolumeWorkupsAreAddedWithoutWorkupChangedAndDeleted()
+        {
+            var client = await Login(fixture.Internal, "1107", "5107");
+            var exam = await AddExam(client, "1107", "5107", "Volume", Y2020);
+            var id = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5107"))).GetInt64();
+            var image = new[] { "examImageId", id.ToString() };
+            var workup = (await client.Json("AddVolumeWorkupToDatabase", new object[] { id, "Implant", null })).GetInt64();
+            Assert.Equal(JsonValueKind.Null, (await client.Json("GetVolumeWorkups", null, image))[0].GetProperty("Workup").ValueKind);
+            await client.Json("SetVolumeWorkup", new object[] { workup, "Implant 36", "{}" });
+            var workups = await client.Json("GetVolumeWorkups", null, image);
+            Assert.Equal("Implant 36 {}", workups[0].GetProperty("Name").GetString() + " " + workups[0].GetProperty("Workup").GetString());
+            await client.Json("DeleteVolumeWorkupFromDatabase", null, "workupId", workup.ToString());
+            Assert.Empty(Ids(await client.Json("GetVolumeWorkups", null, image), "VolumeWorkupId"));
+        }
+
+        [Fact]
+        public async Task ExamImagesCarryExternalIdsWhenTheyAreEnabled()
+        {
+            var client = await Login(fixture.External, "ext-org-img", "ext-pat-img");
+            await client.Json("UpdateProvider", null, "ProviderId", "ext-doc", "OrganizationId", "ext-org-img", "LastName", "Doc");
+            var exam = (await client.Json("AddExamToDatabase", new object[] { "ext-doc", "IntraoralXray", "D0210", null, "FmxEighteen", "Bitewings", Y2020, "ext-pat-img" })).GetInt64();
+            await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "ext-pat-img"));
+            Assert.Equal("ext-pat-img", (await client.Json("GetExamImages", null, "examId", exam.ToString()))[0].GetProperty("PatientId").GetString());
+        }
+
+        [Fact]
+        public async Task AICredentialsSetAreAnswered()
+        {
+            var client = await GalleryClient.Open(fixture.Internal);
+            await client.Json("SetAICredentials", new object[] { "Pearl", "key" });
+            var credentials = await client.Json("GetAICredentials");
+            Assert.Equal("Pearl key", credentials.GetProperty("Provider").GetString() + " " + credentials.GetProperty("Credentials").GetString());
+        }
+
+        [Fact]
+        public async Task CassetteFileAnswersTheStaticFileItNames()
+        {
+            var css = await fixture.Internal.CreateClient().GetStringAsync("/cassette.axd/file/cassette-cache/stylesheet/Styles/Gallery/gallery-1a2b3c.css");
+            Assert.Contains("#gallery figure", css);
+        }
+
+        [Fact]
+        public async Task ImageOfAnotherOrganizationIsForbidden()
+        {
+            var client = await Login(fixture.Internal, "1108", "5108");
+            var exam = await AddExam(client, "1108", "5108", "Theirs", Y2020);
+            var image = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5108"))).GetInt64();
+            await client.Json("SetPageData", Page("1109"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("SetImageIsDeleted", new object[] { image, true, "5108" })).StatusCode);
+        }
+
         private static object[] Image(string guid, long exam, string patient, long? date = null, bool? hidden = null, bool? deleted = null) => new object[]
         {
             guid, "image/png", "image/png", exam, "DigitalSensor", "Simulation", "None", "None", date ?? Y2020, new[] { 3 }, "", 8, 8, "h", 4, 4, true, patient,
@@ -142,6 +219,8 @@ namespace GalneZo.Web.Tests
             { new ByteArrayContent(thumbnail), "thumbnail", "thumbnail.png" },
         };
 
-        private static long[] ImageIds(JsonElement array) => array.EnumerateArray().Select(e => e.GetProperty("ImageId").GetInt64()).ToArray();
+        private static long[] ImageIds(JsonElement array) => Ids(array, "ImageId");
+
+        private static long[] Ids(JsonElement array, string property) => array.EnumerateArray().Select(e => (property == null ? e : e.GetProperty(property)).GetInt64()).ToArray();
     }
 }

@@ -734,7 +734,7 @@ namespace GalneZo.AspNet
 
             for (int i = 0; i < imageIds.Length; i++)
             {
-                imageData[i] = new ImageData(imageIds[i], false);
+                imageData[i] = new ImageData(imageIds[i], IsUsingExternalIDs());
             }
 
             return new JsonResult(imageData);
@@ -815,7 +815,7 @@ namespace GalneZo.AspNet
             if (SessionVariables.OrganizationId == null)
                 throw new NullReferenceException();
 
-            long[] favoriteProcedureIds = FavoriteProcedure.GetFavoriteProceduresByLocationId(SessionVariables.OrganizationId.Value);
+            var favoriteProcedureIds = FavoriteProcedure.GetFavoriteProceduresByOrganizationId(SessionVariables.OrganizationId.Value);
 
             FavoriteProcedureData[] favoriteProcedureDatas = favoriteProcedureIds.Select(id => new FavoriteProcedureData(id)).ToArray();
 
@@ -2072,7 +2072,7 @@ namespace GalneZo.AspNet
             if (SessionVariables.OrganizationId == null || SessionVariables.OnlineUserId == null)
                 throw new NullReferenceException();
 
-            bool hasFavoriteProceduresPermission = FavoriteProcedure.GetOrganizationIdForFavoriteProcedure(customTemplateOrderId) == SessionVariables.OrganizationId;
+            bool hasFavoriteProceduresPermission = CustomTemplateOrder.GetOrganizationIdForCustomTemplateOrder(customTemplateOrderId) == SessionVariables.OrganizationId;
 
             if (hasFavoriteProceduresPermission)
                 Logger.LogDebug("View custom template order permission is valid.");
