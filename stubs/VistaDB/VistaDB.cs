@@ -1,11 +1,16 @@
 // Stand-in for the VistaDB embedded database engine (VistaDB.Provider), which no package registry serves.
-// It holds only the types and members GalneZo.Common calls. This first form compiles the data library;
-// it opens no database file yet.
+// It holds only the types and members GalneZo.Common calls and hands them on to SQLite (Microsoft.Data.Sqlite):
+// the database file (GalneZo.vdb6) is an SQLite file, "CREATE DATABASE '<path>', …" creates it, and each statement
+// is translated only as far as GalneZo.Common's VistaDB statements need (VistaDBCommand.Translate). Values come back
+// as the .NET types of the declared column types (BIT, INT, BIGINT/INTEGER, SMALLINT, DATETIME, FLOAT), as from VistaDB.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
 
 namespace VistaDB.DDA
 {
@@ -26,52 +31,25 @@ namespace VistaDB.Provider
 		}
 	}
 
-	public class VistaDBConnection : DbConnection
+	public class VistaDBConnection : SqliteConnection
 	{
-		private ConnectionState _state = ConnectionState.Closed;
-
 		public VistaDBConnection()
 		{
+			// The database is created CASE SENSITIVE FALSE; SQLite's own LIKE ignores the case of ASCII letters only.
+			CreateFunction("like", (string pattern, string value) => pattern == null || value == null ? (bool?)null :
+				Regex.IsMatch(value, "^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant));
 		}
 
-		public VistaDBConnection(string connectionString)
+		public VistaDBConnection(string connectionString) : this()
 		{
 			ConnectionString = connectionString;
 		}
 
-		public static void ClearAllPools()
+		// "Data Source=<file>;Pooling=true;Open Mode=SingleProcessReadWrite": the file must exist (CREATE DATABASE makes it).
+		public override string ConnectionString
 		{
-		}
-
-		public override string ConnectionString { get; set; }
-		public override string Database => string.Empty;
-		public override string DataSource => new VistaDBConnectionStringBuilder { ConnectionString = ConnectionString }.DataSource;
-		public override string ServerVersion => string.Empty;
-		public override ConnectionState State => _state;
-
-		public override void Open()
-		{
-			throw new NotSupportedException("The VistaDB stand-in opens no database.");
-		}
-
-		public override void Close()
-		{
-			_state = ConnectionState.Closed;
-		}
-
-		public override void ChangeDatabase(string databaseName)
-		{
-			throw new NotSupportedException();
-		}
-
-		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
-		{
-			throw new NotSupportedException();
-		}
-
-		protected override DbCommand CreateDbCommand()
-		{
-			return new VistaDBCommand(null, this);
+			get { return base.ConnectionString; }
+			set { base.ConnectionString = string.IsNullOrEmpty(value) ? value : new SqliteConnectionStringBuilder { DataSource = new VistaDBConnectionStringBuilder { ConnectionString = value }.DataSource, Mode = SqliteOpenMode.ReadWrite }.ToString(); }
 		}
 	}
 
@@ -115,53 +93,148 @@ namespace VistaDB.Provider
 
 		protected override DbParameter CreateDbParameter()
 		{
-			throw new NotSupportedException("The VistaDB stand-in runs no command.");
+			return new SqliteParameter();
 		}
 
 		public override int ExecuteNonQuery()
 		{
-			throw new NotSupportedException("The VistaDB stand-in runs no command.");
+			var createDatabase = Regex.Match(CommandText, "^CREATE DATABASE '((?:[^']|'')*)'");
+			if (createDatabase.Success)
+			{
+				using (var file = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = createDatabase.Groups[1].Value.Replace("''", "'"), Pooling = false }.ToString()))
+				{
+					file.Open();
+				}
+
+				return 0;
+			}
+
+			using (var command = ToSqlite())
+			{
+				return command.ExecuteNonQuery();
+			}
 		}
 
 		public override object ExecuteScalar()
 		{
-			throw new NotSupportedException("The VistaDB stand-in runs no command.");
+			using (var reader = ExecuteDbDataReader(CommandBehavior.Default))
+			{
+				return reader.Read() ? reader.GetValue(0) : null;
+			}
 		}
 
 		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 		{
-			throw new NotSupportedException("The VistaDB stand-in runs no command.");
+			var command = ToSqlite();
+			return new VistaDBDataReader(command, command.ExecuteReader(behavior));
+		}
+
+		private SqliteCommand ToSqlite()
+		{
+			// VistaDB matches parameter names regardless of case, SQLite does not.
+			var sql = Regex.Replace(Translate(CommandText), @"@\w+", m => _parameters.Cast<SqliteParameter>()
+				.FirstOrDefault(p => string.Equals(p.ParameterName, m.Value, StringComparison.OrdinalIgnoreCase))?.ParameterName ?? m.Value);
+			var command = new SqliteCommand(sql, Connection);
+			foreach (SqliteParameter parameter in _parameters)
+			{
+				command.Parameters.Add(parameter);
+			}
+
+			return command;
+		}
+
+		// The VistaDB (T-SQL) forms GalneZo.Common writes, in SQLite's words.
+		private static string Translate(string sql)
+		{
+			sql = sql.Replace("@@IDENTITY", "last_insert_rowid()")
+				.Replace("GETUTCDATE()", "strftime('%Y-%m-%d %H:%M:%f', 'now')")
+				.Replace("GETDATE()", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')");
+			sql = Regex.Replace(sql, @"\b(YEAR|MONTH|DAY)\(", m => "strftime('%" + (m.Value[0] == 'Y' ? "Y" : m.Value[0] == 'M' ? "m" : "d") + "', ");
+			sql = Regex.Replace(sql, @"'%' \+ (@\w+) \+ '%'", "'%' || $1 || '%'");
+			sql = Regex.Replace(sql, "= '(true|false)'", m => m.Groups[1].Value == "true" ? "= 1" : "= 0");
+			sql = Regex.Replace(sql, @"OFFSET (\S+)\s+ROWS FETCH NEXT (\S+) ROWS ONLY", "LIMIT $2 OFFSET $1");
+			var top = Regex.Match(sql, @"^SELECT TOP (\d+) (.*)$", RegexOptions.Singleline);
+			return top.Success ? "SELECT " + top.Groups[2].Value + " LIMIT " + top.Groups[1].Value : sql;
 		}
 	}
 
-	public class VistaDBParameterCollection : DbParameterCollection
+	public class VistaDBParameterCollection : SqliteParameterCollection
 	{
-		private readonly List<DbParameter> _items = new List<DbParameter>();
+	}
 
-		public DbParameter AddWithValue(string parameterName, object value)
+	public class VistaDBDataReader : DbDataReader
+	{
+		private readonly SqliteCommand _command;
+		private readonly SqliteDataReader _reader;
+
+		internal VistaDBDataReader(SqliteCommand command, SqliteDataReader reader)
 		{
-			throw new NotSupportedException("The VistaDB stand-in takes no parameter.");
+			_command = command;
+			_reader = reader;
 		}
 
-		public override int Count => _items.Count;
-		public override object SyncRoot => _items;
-		public override int Add(object value) { _items.Add((DbParameter)value); return _items.Count - 1; }
-		public override void AddRange(Array values) { foreach (var value in values) Add(value); }
-		public override void Clear() => _items.Clear();
-		public override bool Contains(object value) => _items.Contains((DbParameter)value);
-		public override bool Contains(string value) => IndexOf(value) >= 0;
-		public override void CopyTo(Array array, int index) => ((ICollection)_items).CopyTo(array, index);
-		public override IEnumerator GetEnumerator() => _items.GetEnumerator();
-		public override int IndexOf(object value) => _items.IndexOf((DbParameter)value);
-		public override int IndexOf(string parameterName) => _items.FindIndex(p => p.ParameterName == parameterName);
-		public override void Insert(int index, object value) => _items.Insert(index, (DbParameter)value);
-		public override void Remove(object value) => _items.Remove((DbParameter)value);
-		public override void RemoveAt(int index) => _items.RemoveAt(index);
-		public override void RemoveAt(string parameterName) => _items.RemoveAt(IndexOf(parameterName));
-		protected override DbParameter GetParameter(int index) => _items[index];
-		protected override DbParameter GetParameter(string parameterName) => _items[IndexOf(parameterName)];
-		protected override void SetParameter(int index, DbParameter value) => _items[index] = value;
-		protected override void SetParameter(string parameterName, DbParameter value) => _items[IndexOf(parameterName)] = value;
+		public override Type GetFieldType(int ordinal)
+		{
+			switch (_reader.GetDataTypeName(ordinal).ToUpperInvariant())
+			{
+				case "BIT": return typeof(bool);
+				case "INT": return typeof(int);
+				case "BIGINT":
+				case "INTEGER": return typeof(long);
+				case "SMALLINT": return typeof(short);
+				case "DATETIME": return typeof(DateTime);
+				case "FLOAT": return typeof(double);
+				default: return _reader.GetFieldType(ordinal);
+			}
+		}
+
+		public override object GetValue(int ordinal)
+		{
+			var value = _reader.GetValue(ordinal);
+			return value is DBNull ? value : Convert.ChangeType(value, GetFieldType(ordinal), CultureInfo.InvariantCulture);
+		}
+
+		public override int GetValues(object[] values)
+		{
+			var count = Math.Min(values.Length, FieldCount);
+			for (var i = 0; i < count; i++) values[i] = GetValue(i);
+			return count;
+		}
+
+		public override void Close()
+		{
+			_reader.Close();
+			_command.Dispose();
+		}
+
+		public override object this[int ordinal] => GetValue(ordinal);
+		public override object this[string name] => GetValue(GetOrdinal(name));
+		public override int Depth => _reader.Depth;
+		public override int FieldCount => _reader.FieldCount;
+		public override bool HasRows => _reader.HasRows;
+		public override bool IsClosed => _reader.IsClosed;
+		public override int RecordsAffected => _reader.RecordsAffected;
+		public override bool GetBoolean(int ordinal) => _reader.GetBoolean(ordinal);
+		public override byte GetByte(int ordinal) => _reader.GetByte(ordinal);
+		public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => _reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+		public override char GetChar(int ordinal) => _reader.GetChar(ordinal);
+		public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => _reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+		public override string GetDataTypeName(int ordinal) => _reader.GetDataTypeName(ordinal);
+		public override DateTime GetDateTime(int ordinal) => _reader.GetDateTime(ordinal);
+		public override decimal GetDecimal(int ordinal) => _reader.GetDecimal(ordinal);
+		public override double GetDouble(int ordinal) => _reader.GetDouble(ordinal);
+		public override IEnumerator GetEnumerator() => new DbEnumerator(this);
+		public override float GetFloat(int ordinal) => _reader.GetFloat(ordinal);
+		public override Guid GetGuid(int ordinal) => _reader.GetGuid(ordinal);
+		public override short GetInt16(int ordinal) => _reader.GetInt16(ordinal);
+		public override int GetInt32(int ordinal) => _reader.GetInt32(ordinal);
+		public override long GetInt64(int ordinal) => _reader.GetInt64(ordinal);
+		public override string GetName(int ordinal) => _reader.GetName(ordinal);
+		public override int GetOrdinal(string name) => _reader.GetOrdinal(name);
+		public override string GetString(int ordinal) => _reader.GetString(ordinal);
+		public override bool IsDBNull(int ordinal) => _reader.IsDBNull(ordinal);
+		public override bool NextResult() => _reader.NextResult();
+		public override bool Read() => _reader.Read();
 	}
 
 	public class VistaDBDataAdapter : DbDataAdapter

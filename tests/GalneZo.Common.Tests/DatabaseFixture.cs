@@ -10,9 +10,7 @@ namespace GalneZo.Common.Tests
     {
         public DatabaseFixture()
         {
-            var connectionString = Environment.GetEnvironmentVariable("GALNEZO_TEST_CONNECTION")
-                ?? "Host=127.0.0.1;Username=galnezo;Password=galnezo;Database=galnezo_test";
-            DataStore.SetConnectionString(connectionString, DataProvider.Postgresql);
+            UsePostgresql();
             using (var connection = DataStore.GetConnection())
             {
                 connection.Open();
@@ -23,6 +21,14 @@ namespace GalneZo.Common.Tests
             }
 
             Assert.Empty(DataStore.RunSqlScript(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
+        }
+
+        // The VistaDB tests point DataStore back here after each test.
+        public static void UsePostgresql()
+        {
+            var connectionString = Environment.GetEnvironmentVariable("GALNEZO_TEST_CONNECTION")
+                ?? "Host=127.0.0.1;Username=galnezo;Password=galnezo;Database=galnezo_test";
+            DataStore.SetConnectionString(connectionString, DataProvider.Postgresql);
         }
     }
 

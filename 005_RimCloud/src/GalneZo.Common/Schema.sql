@@ -1,33 +1,51 @@
 -- GalneZo.Common schema for PostgreSQL (run by DataStore.RunSqlScript). Identifiers are unquoted on purpose
+-- On VistaDB, RunSqlScript also runs the /* VistaDB: ... */ lines and skips the batches with EXECUTE (the sequences):
+-- each table is made by its VistaDB lines, with identity keys, and the PostgreSQL CREATE TABLE IF NOT EXISTS then finds it.
 DO $$ BEGIN EXECUTE format('ALTER DATABASE %I SET timezone TO %L', current_database(), 'UTC'); END $$;
 
-CREATE SEQUENCE IF NOT EXISTS seq_Organization AS integer;
-CREATE SEQUENCE IF NOT EXISTS seq_Location;
-CREATE SEQUENCE IF NOT EXISTS seq_OnlineUser;
-CREATE SEQUENCE IF NOT EXISTS seq_Provider;
-CREATE SEQUENCE IF NOT EXISTS seq_Patient;
-CREATE SEQUENCE IF NOT EXISTS seq_Exam;
-CREATE SEQUENCE IF NOT EXISTS seq_ExamImage;
-CREATE SEQUENCE IF NOT EXISTS seq_ExamImageCustomFilterLevel;
-CREATE SEQUENCE IF NOT EXISTS seq_ExamImageGrade;
-CREATE SEQUENCE IF NOT EXISTS seq_ExamImageJustification;
-CREATE SEQUENCE IF NOT EXISTS seq_VolumeWorkup;
-CREATE SEQUENCE IF NOT EXISTS seq_Audit;
-CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplate;
-CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplateOrder;
-CREATE SEQUENCE IF NOT EXISTS seq_FavoriteProcedure;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Organization AS integer'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Location'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_OnlineUser'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Provider'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Patient'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Exam'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_ExamImage'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_ExamImageCustomFilterLevel'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_ExamImageGrade'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_ExamImageJustification'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_VolumeWorkup'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_Audit'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplate'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplateOrder'; END $$;
+DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_FavoriteProcedure'; END $$;
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Organization ( */
+/* VistaDB:     OrganizationID INT NOT NULL PRIMARY KEY, */
+/* VistaDB:     Alias NTEXT NOT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Organization (
     OrganizationID integer NOT NULL PRIMARY KEY,
     Alias text NOT NULL,
     Name text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalOrganization ( */
+/* VistaDB:     ExternalID NTEXT NOT NULL, */
+/* VistaDB:     OrganizationID INT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExternalOrganization (
     ExternalID text NOT NULL,
     OrganizationID integer NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Location ( */
+/* VistaDB:     LocationID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     Alias NTEXT NOT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     Timezone NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Location (
     LocationID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -36,11 +54,23 @@ CREATE TABLE IF NOT EXISTS Location (
     Timezone text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalLocation ( */
+/* VistaDB:     ExternalID NTEXT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExternalLocation (
     ExternalID text NOT NULL,
     LocationID bigint NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS OnlineUser ( */
+/* VistaDB:     OnlineUserID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     Email NTEXT NOT NULL, */
+/* VistaDB:     FirstName NTEXT NULL, */
+/* VistaDB:     LastName NTEXT NULL, */
+/* VistaDB:     Username NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS OnlineUser (
     OnlineUserID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -50,11 +80,25 @@ CREATE TABLE IF NOT EXISTS OnlineUser (
     Username text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalOnlineUser ( */
+/* VistaDB:     ExternalID NTEXT NOT NULL, */
+/* VistaDB:     OnlineUserID BIGINT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExternalOnlineUser (
     ExternalID text NOT NULL,
     OnlineUserID bigint NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Provider ( */
+/* VistaDB:     ProviderID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     FirstName NTEXT NULL, */
+/* VistaDB:     MiddleName NTEXT NULL, */
+/* VistaDB:     LastName NTEXT NULL, */
+/* VistaDB:     Title NTEXT NULL, */
+/* VistaDB:     ShortName NTEXT NULL, */
+/* VistaDB:     IsHidden BIT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Provider (
     ProviderID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -66,11 +110,27 @@ CREATE TABLE IF NOT EXISTS Provider (
     IsHidden boolean NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalProvider ( */
+/* VistaDB:     ExternalID NTEXT NOT NULL, */
+/* VistaDB:     ProviderID BIGINT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExternalProvider (
     ExternalID text NOT NULL,
     ProviderID bigint NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Patient ( */
+/* VistaDB:     PatientID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     FirstName NTEXT NOT NULL, */
+/* VistaDB:     MiddleName NTEXT NULL, */
+/* VistaDB:     LastName NTEXT NOT NULL, */
+/* VistaDB:     PreferredName NTEXT NULL, */
+/* VistaDB:     Title NTEXT NULL, */
+/* VistaDB:     NameSuffix NTEXT NULL, */
+/* VistaDB:     Gender NTEXT NULL, */
+/* VistaDB:     DateOfBirth DATETIME NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Patient (
     PatientID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -84,11 +144,27 @@ CREATE TABLE IF NOT EXISTS Patient (
     DateOfBirth timestamptz NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalPatient ( */
+/* VistaDB:     ExternalID NTEXT NOT NULL, */
+/* VistaDB:     PatientID BIGINT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExternalPatient (
     ExternalID text NOT NULL,
     PatientID bigint NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS CustomTemplate ( */
+/* VistaDB:     CustomTemplateID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     OnlineUserID BIGINT NULL, */
+/* VistaDB:     ExamCategoryID SMALLINT NOT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     ProcedureCode NTEXT NULL, */
+/* VistaDB:     ProcedureOptions NTEXT NOT NULL, */
+/* VistaDB:     Template NTEXT NOT NULL, */
+/* VistaDB:     IsHidden BIT NOT NULL DEFAULT 0 */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS CustomTemplate (
     CustomTemplateID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -102,6 +178,15 @@ CREATE TABLE IF NOT EXISTS CustomTemplate (
     IsHidden boolean NOT NULL DEFAULT false
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS CustomTemplateOrder ( */
+/* VistaDB:     CustomTemplateOrderID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     TemplateID SMALLINT NOT NULL, */
+/* VistaDB:     CustomTemplateID BIGINT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     CustomOrder NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS CustomTemplateOrder (
     CustomTemplateOrderID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -112,6 +197,15 @@ CREATE TABLE IF NOT EXISTS CustomTemplateOrder (
     CustomOrder text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS FavoriteProcedure ( */
+/* VistaDB:     FavoriteProcedureID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     ProcedureCode NTEXT NULL, */
+/* VistaDB:     CustomTemplateID BIGINT NULL, */
+/* VistaDB:     Code NTEXT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS FavoriteProcedure (
     FavoriteProcedureID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -122,6 +216,23 @@ CREATE TABLE IF NOT EXISTS FavoriteProcedure (
     Code text NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Exam ( */
+/* VistaDB:     ExamID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     OnlineUserID BIGINT NOT NULL, */
+/* VistaDB:     ProviderID BIGINT NOT NULL, */
+/* VistaDB:     PatientID BIGINT NOT NULL, */
+/* VistaDB:     ExamCategoryID SMALLINT NOT NULL, */
+/* VistaDB:     TemplateID SMALLINT NOT NULL, */
+/* VistaDB:     CustomTemplateID BIGINT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     ProcedureCode NTEXT NULL, */
+/* VistaDB:     ExamDate DATETIME NOT NULL, */
+/* VistaDB:     Timezone NTEXT NOT NULL, */
+/* VistaDB:     IsDeleted BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     IsHidden BIT NOT NULL DEFAULT 0 */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Exam (
     ExamID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -140,6 +251,49 @@ CREATE TABLE IF NOT EXISTS Exam (
     IsHidden boolean NOT NULL DEFAULT false
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImage ( */
+/* VistaDB:     ExamImageID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     OnlineUserID BIGINT NOT NULL, */
+/* VistaDB:     PatientID BIGINT NOT NULL, */
+/* VistaDB:     ExamID BIGINT NOT NULL, */
+/* VistaDB:     ImageCategoryID SMALLINT NOT NULL, */
+/* VistaDB:     AcquisitionDeviceID SMALLINT NOT NULL, */
+/* VistaDB:     RotationID SMALLINT NOT NULL, */
+/* VistaDB:     Image_FormatID SMALLINT NOT NULL, */
+/* VistaDB:     Thumbnail_FormatID SMALLINT NOT NULL, */
+/* VistaDB:     FilterID SMALLINT NOT NULL, */
+/* VistaDB:     AcquisitionDate DATETIME NOT NULL, */
+/* VistaDB:     Timezone NTEXT NOT NULL, */
+/* VistaDB:     ToothNumbers NTEXT NOT NULL, */
+/* VistaDB:     AcquisitionDeviceAttributes NTEXT NOT NULL, */
+/* VistaDB:     ImagePath NTEXT NOT NULL, */
+/* VistaDB:     ImageWidth INT NOT NULL, */
+/* VistaDB:     ImageHeight INT NOT NULL, */
+/* VistaDB:     ImageHash NTEXT NOT NULL, */
+/* VistaDB:     ThumbnailPath NTEXT NOT NULL, */
+/* VistaDB:     ThumbnailWidth INT NOT NULL, */
+/* VistaDB:     ThumbnailHeight INT NOT NULL, */
+/* VistaDB:     TemplateIndex INT NULL, */
+/* VistaDB:     IsGrayscale BIT NOT NULL, */
+/* VistaDB:     IsFlipped BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     IsMirrored BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     AdditionalRotation SMALLINT NOT NULL DEFAULT 0, */
+/* VistaDB:     IsInverted BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     Gamma FLOAT NOT NULL DEFAULT 1, */
+/* VistaDB:     Contrast INT NOT NULL DEFAULT 0, */
+/* VistaDB:     BlackLevel SMALLINT NOT NULL DEFAULT 0, */
+/* VistaDB:     WhiteLevel SMALLINT NOT NULL DEFAULT 255, */
+/* VistaDB:     Annotations NTEXT NULL, */
+/* VistaDB:     CalibrationLine NTEXT NULL, */
+/* VistaDB:     CalibrationValue FLOAT NULL, */
+/* VistaDB:     CalibratedPixelSize FLOAT NULL, */
+/* VistaDB:     Measurements NTEXT NULL, */
+/* VistaDB:     IsHidden BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     IsDeleted BIT NOT NULL DEFAULT 0, */
+/* VistaDB:     AnalysisID NTEXT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExamImage (
     ExamImageID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -184,6 +338,13 @@ CREATE TABLE IF NOT EXISTS ExamImage (
     AnalysisID text NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageCustomFilterLevel ( */
+/* VistaDB:     ExamImageCustomFilterLevelID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     ExamImageID BIGINT NOT NULL, */
+/* VistaDB:     FilterLevel INT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExamImageCustomFilterLevel (
     ExamImageCustomFilterLevelID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -192,6 +353,14 @@ CREATE TABLE IF NOT EXISTS ExamImageCustomFilterLevel (
     FilterLevel integer NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageGrade ( */
+/* VistaDB:     ExamImageGradeID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     ExamImageID BIGINT NOT NULL, */
+/* VistaDB:     GradeID SMALLINT NOT NULL, */
+/* VistaDB:     Comment NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExamImageGrade (
     ExamImageGradeID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -201,6 +370,13 @@ CREATE TABLE IF NOT EXISTS ExamImageGrade (
     Comment text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageJustification ( */
+/* VistaDB:     ExamImageJustificationID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     ExamImageID BIGINT NOT NULL, */
+/* VistaDB:     Justification NTEXT NOT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS ExamImageJustification (
     ExamImageJustificationID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -209,6 +385,14 @@ CREATE TABLE IF NOT EXISTS ExamImageJustification (
     Justification text NOT NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS VolumeWorkup ( */
+/* VistaDB:     VolumeWorkupID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     ExamImageID BIGINT NOT NULL, */
+/* VistaDB:     Name NTEXT NOT NULL, */
+/* VistaDB:     Workup NTEXT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS VolumeWorkup (
     VolumeWorkupID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
@@ -218,6 +402,17 @@ CREATE TABLE IF NOT EXISTS VolumeWorkup (
     Workup text NULL
 );
 
+/* VistaDB: CREATE TABLE IF NOT EXISTS Audit ( */
+/* VistaDB:     AuditID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB:     OrganizationID INT NOT NULL, */
+/* VistaDB:     LocationID BIGINT NOT NULL, */
+/* VistaDB:     OnlineUserID BIGINT NOT NULL, */
+/* VistaDB:     PatientID BIGINT NOT NULL, */
+/* VistaDB:     AuditActionID SMALLINT NOT NULL, */
+/* VistaDB:     AuditDate DATETIME NOT NULL, */
+/* VistaDB:     Timezone NTEXT NOT NULL, */
+/* VistaDB:     AdditionalInfo NTEXT NULL */
+/* VistaDB: ); */
 CREATE TABLE IF NOT EXISTS Audit (
     AuditID bigint NOT NULL PRIMARY KEY,
     OrganizationID integer NOT NULL,
