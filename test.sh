@@ -12,6 +12,7 @@ if [ -n "${missing:-}" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql dcmtk openssl curl socat gcc >/dev/null
 fi
 stubs/macOS/install.sh
+stubs/devices/install.sh
 
 cluster=$(pg_lsclusters -h | head -n 1)
 if [ "$(echo "$cluster" | awk '{print $4}')" != online ]; then

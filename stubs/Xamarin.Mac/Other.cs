@@ -1,8 +1,11 @@
 // Stand-in for macOS CoreGraphics, AVFoundation and ObjCRuntime (Xamarin.Mac): CGRect, camera
 // authorization (always Authorized) and Runtime.GetNSObject for the handles of this stand-in's own
-// managed objects (native Objective-C objects are not available here).
+// managed objects and of the native stand-ins' objects (JSON text).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading;
 using Foundation;
 
@@ -76,7 +79,25 @@ namespace ObjCRuntime
 				if (objects.TryGetValue(ptr, out var reference) && reference.TryGetTarget(out var obj))
 					return obj;
 			}
-			throw new NotSupportedException($"Handle 0x{ptr.ToInt64():x} is not an object of this stand-in; native Objective-C objects are not available here.");
+			// A handle no managed object has comes from a native stand-in (QuartzCore's window list): it points at
+			// the object written as JSON text, read here into the matching Foundation objects.
+			return FromJson(JsonDocument.Parse(Marshal.PtrToStringUTF8(ptr)).RootElement);
+		}
+
+		static NSObject FromJson(JsonElement element)
+		{
+			switch (element.ValueKind)
+			{
+				case JsonValueKind.Array:
+					return NSArray.FromNSObjects(element.EnumerateArray().Select(FromJson).ToArray());
+				case JsonValueKind.Object:
+					var properties = element.EnumerateObject().ToArray();
+					return NSDictionary.FromObjectsAndKeys(properties.Select(p => FromJson(p.Value)).ToArray(), properties.Select(p => (NSObject)new NSString(p.Name)).ToArray());
+				case JsonValueKind.Number:
+					return new NSNumber(element.GetInt64());
+				default:
+					return new NSString(element.GetString());
+			}
 		}
 
 		public static T GetNSObject<T>(IntPtr ptr) where T : NSObject => (T)GetNSObject(ptr);

@@ -17,7 +17,7 @@ namespace AcquisitionAgent.Tests
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
-        public AgentProcess(string ini = null)
+        public AgentProcess(string ini = null, System.Collections.Generic.IDictionary<string, string> environment = null)
         {
             Home = Directory.CreateTempSubdirectory("agent-home").FullName;
             Directory.CreateDirectory(AppDataPath);
@@ -43,6 +43,11 @@ namespace AcquisitionAgent.Tests
                 RedirectStandardError = true
             };
             startInfo.Environment["HOME"] = Home;
+            foreach (var variable in environment ?? new System.Collections.Generic.Dictionary<string, string>())
+            {
+                startInfo.Environment[variable.Key] = variable.Value;
+            }
+
             _process = Process.Start(startInfo);
             _process.OutputDataReceived += (sender, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (sender, e) => { lock (_output) _output.AppendLine(e.Data); };

@@ -26,6 +26,12 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
 });
 
 DataStore.SetConnectionString(builder.Configuration.GetConnectionString("GalneZo"), builder.Configuration.GetValue<DataProvider>("DataProvider"));
+if (DataStore.DataProvider == DataProvider.VistaDB && !File.Exists(DataStore.GetVistaDbDatabasePath()))
+{
+    Directory.CreateDirectory(Path.GetDirectoryName(DataStore.GetVistaDbDatabasePath())!);
+    DataStore.CreateVistaDbDatabase(DataStore.GetVistaDbDatabasePath());
+}
+
 try
 {
     Organization.DoesOrganizationExist(0);
@@ -51,6 +57,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.MapHealthChecks("/health", new HealthCheckOptions { ResponseWriter = HealthCheckResponseWriter.WriteResponse });
 app.MapRazorPages();
+app.MapGet("/", () => Results.Redirect("/Gallery"));
 
 app.Run();
 

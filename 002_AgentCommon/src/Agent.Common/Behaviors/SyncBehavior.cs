@@ -119,7 +119,7 @@ namespace Agent.Common.Behaviors
                     LastName = (string)syncPatients[patientCount]["LastName"],
                 };
                 var dateOfBirth = syncPatients[patientCount].GetColumnData<DateTime?>("DateOfBirth", null);
-                patients[patientCount].DateOfBirth = DateTime.SpecifyKind(dateOfBirth.Value, DateTimeKind.Utc).ToEpochMilliseconds();
+                patients[patientCount].DateOfBirth = dateOfBirth.ToEpochMilliseconds();
             }
 
             foreach (var patient in patients)
