@@ -218,8 +218,14 @@ namespace Acquisition_Agent.Behaviors
                 Directory.CreateDirectory(outputPath);
             }
 
-            var process = Process.Start(Path.Combine(NSBundle.MainBundle.ResourcePath, $"SOPIX2.APP"));
+            var process = Process.Start("open", $"\"{Path.Combine(NSBundle.MainBundle.ResourcePath, $"SOPIX2.APP")}\"");
             if (process == null)
+            {
+                throw new Exception("No sensors are connected.");
+            }
+
+            process.WaitForExit();
+            if (process.ExitCode != 0)
             {
                 throw new Exception("No sensors are connected.");
             }

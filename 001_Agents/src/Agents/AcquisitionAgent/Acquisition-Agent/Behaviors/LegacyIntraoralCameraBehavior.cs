@@ -43,10 +43,16 @@ namespace Acquisition_Agent.Behaviors
             if (Directory.Exists(soProApp))
             {
                 var avamArguments = $"/dent /output_format_png /image_path \"{path}\"";
-                var process = Process.Start(new ProcessStartInfo("open", $"-a '{soProApp}' -n --args {avamArguments}")
+                var process = Process.Start(new ProcessStartInfo("open", $"-a \"{soProApp}\" -n --args {avamArguments}")
                     {UseShellExecute = false});
 
                 if (process == null)
+                {
+                    throw new Exception("No sensors are connected.");
+                }
+
+                process.WaitForExit();
+                if (process.ExitCode != 0)
                 {
                     throw new Exception("No sensors are connected.");
                 }
@@ -65,14 +71,20 @@ namespace Acquisition_Agent.Behaviors
                     var workingArea = new CGRect(0, 0, 1024, 768);
                     AppDelegate.MainDelegate.InvokeOnMainThread(() => workingArea = AppKit.NSScreen.MainScreen.Frame);
                     var soProArguments =
-                        $"{workingArea.Width - 640} {(workingArea.Height - 480) / 2f} 640 480 0 '{path}'";
+                        $"{workingArea.Width - 640} {(workingArea.Height - 480) / 2f} 640 480 0 \"{path}\"";
                     var process = Process.Start(
-                        new ProcessStartInfo("open", $"-a '{soProApp}' -n --args {soProArguments}")
+                        new ProcessStartInfo("open", $"-a \"{soProApp}\" -n --args {soProArguments}")
                         {
                             UseShellExecute = false
                         });
 
                     if (process == null)
+                    {
+                        throw new Exception("No sensors are connected.");
+                    }
+
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
                     {
                         throw new Exception("No sensors are connected.");
                     }
@@ -145,14 +157,20 @@ namespace Acquisition_Agent.Behaviors
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Documents");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents");
             var process = Process.Start(
-                new ProcessStartInfo("open", "-a '/Applications/VideoGlide/VideoGlide Capture.app'")
+                new ProcessStartInfo("open", "-a \"/Applications/VideoGlide/VideoGlide Capture.app\"")
                 {
                     UseShellExecute = false
                 });
 
             if (process == null)
+            {
+                throw new Exception("No sensors are connected.");
+            }
+
+            process.WaitForExit();
+            if (process.ExitCode != 0)
             {
                 throw new Exception("No sensors are connected.");
             }

@@ -40,12 +40,18 @@ namespace Acquisition_Agent.Behaviors
                 .Replace("\"", string.Empty)
                 .Replace("\\", string.Empty);
             var psPixPatientInfo = $"/patient \"{patientName}\"";
-            var process = Process.Start(new ProcessStartInfo("open", $"-a '{psPixScannerPath}' -n --args {psPixPatientInfo}")
+            var process = Process.Start(new ProcessStartInfo("open", $"-a \"{psPixScannerPath}\" -n --args {psPixPatientInfo}")
             {
                 UseShellExecute = false
             });
 
             if (process == null)
+            {
+                throw new Exception("No sensors are connected.");
+            }
+
+            process.WaitForExit();
+            if (process.ExitCode != 0)
             {
                 throw new Exception("No sensors are connected.");
             }
