@@ -19,7 +19,7 @@ namespace Acquisition_Agent
         {
             get
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                return Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify);
             }
         }
 
@@ -98,7 +98,7 @@ namespace Acquisition_Agent
 
             try
             {
-                Process.Start(InstallerPath);
+                Process.Start("open", new[] { InstallerPath });
                 NSApplication.SharedApplication.Terminate(NSApplication.SharedApplication);
             }
             catch (Exception ex)

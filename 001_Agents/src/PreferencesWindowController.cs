@@ -188,7 +188,7 @@ namespace Acquisition_Agent
         [Action("ShowLogFilesClicked:")]
         private void ShowLogFilesClicked(NSObject sender)
         {
-            Process.Start(MainClass.AppDataPath);
+            Process.Start("open", new[] { MainClass.AppDataPath });
         }
 
         [Action("CheckForUpdatesClicked:")]

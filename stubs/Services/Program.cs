@@ -5,6 +5,8 @@
 //         input takes an image outside any acquisition, which the bridge keeps pending for the next client.
 //   4435  the DTX Studio "OPP" Web API: the patients sent to it, and a new image for the patient after an acquire.
 //   --shadewave-port (default 4436)  the Shadewave service: a session whose page, once opened, gets a shade photo.
+//   --update-port (default 4437)  the agent's update server: the files of the folder --update-folder (Version.txt,
+//         the installer).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,9 +33,11 @@ using SixLabors.ImageSharp.PixelFormats;
 
 var builder = WebApplication.CreateBuilder(args);
 var shadewavePort = builder.Configuration.GetValue("shadewave-port", 4436);
+var updatePort = builder.Configuration.GetValue("update-port", 4437);
+var updateFolder = Path.GetFullPath(builder.Configuration.GetValue("update-folder", "."));
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
-    foreach (var port in new[] { 4433, 4435, shadewavePort })
+    foreach (var port in new[] { 4433, 4435, shadewavePort, updatePort })
     {
         kestrel.Listen(IPAddress.Loopback, port);
     }
@@ -46,6 +50,8 @@ var bridge = new DtxBridge();
 bridge.Map(app.MapGroup("/").RequireHost("*:4433"));
 new OppWebApi().Map(app.MapGroup("/").RequireHost("*:4435"));
 new Shadewave().Map(app.MapGroup("/").RequireHost("*:" + shadewavePort));
+app.MapGroup("/").RequireHost("*:" + updatePort).MapGet("/{file}", (string file) =>
+    File.Exists(Path.Combine(updateFolder, file)) ? Results.File(Path.Combine(updateFolder, file), "application/octet-stream") : Results.NotFound());
 _ = Task.Run(() =>
 {
     string line;

@@ -33,9 +33,12 @@ namespace AcquisitionAgent.Tests
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
             var port = FreePort().ToString();
             ShadewaveUrl = "http://127.0.0.1:" + port;
+            var updatePort = FreePort().ToString();
+            UpdateUrl = "http://127.0.0.1:" + updatePort;
+            UpdateFolder = Directory.CreateTempSubdirectory("update").FullName;
             _process = Process.Start(new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { services, "--shadewave-port", port },
+                ArgumentList = { services, "--shadewave-port", port, "--update-port", updatePort, "--update-folder", UpdateFolder },
                 WorkingDirectory = Path.GetDirectoryName(services),
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -49,6 +52,8 @@ namespace AcquisitionAgent.Tests
         }
 
         public string ShadewaveUrl { get; }
+        public string UpdateUrl { get; }
+        public string UpdateFolder { get; }
 
         public static int FreePort()
         {

@@ -20,7 +20,9 @@ namespace Agent.Common.Behaviors
             { "PlanmecaProMax", "Planmeca ProMax" },
             { "SoProPsPix", "Sopro PSPIX" },
             { "Simulation", "Simulation" },
-            { "PhosphorPlateSimulation", "Phosphor Plate Simulation" }
+            { "PhosphorPlateSimulation", "Phosphor Plate Simulation" },
+            { "RomexisSoftware", "Planmeca Romexis" },
+            { "DtxStudioSoftware", "DTX Studio" }
         };
 
         protected override void OnMessage(AgentMessage agentMessage)
