@@ -1,3 +1,5 @@
+using GalneZo.Common.Models;
+
 namespace Agent.Common.Models
 {
     public class OfflineInfo
@@ -27,37 +29,8 @@ namespace Agent.Common.Models
         public int OfflineImageCount { get; set; }
     }
 
-    public class OfflineImage
+    // The image model of the web app, as the offline database holds it.
+    public class OfflineImage : ImageData
     {
-        public long ImageId { get; set; }
-        public string Category { get; set; }
-        public string AcquisitionDevice { get; set; }
-        public string Rotation { get; set; }
-        public string ImageFormat { get; set; }
-        public string ThumbnailFormat { get; set; }
-        public string Filter { get; set; }
-        public long AcquisitionDate { get; set; }
-        public int[] ToothNumbers { get; set; }
-        public string AcquisitionDeviceAttributes { get; set; }
-        public string ImagePath { get; set; }
-        public string ThumbnailPath { get; set; }
-        public int? TemplateIndex { get; set; }
-        public bool IsGrayscale { get; set; }
-        public bool IsFlipped { get; set; }
-        public bool IsMirrored { get; set; }
-        public short AdditionalRotation { get; set; }
-        public bool IsInverted { get; set; }
-        public double Gamma { get; set; }
-        public int Contrast { get; set; }
-        public short BlackLevel { get; set; }
-        public short WhiteLevel { get; set; }
-        public string Annotations { get; set; }
-        public string CalibrationLine { get; set; }
-        public double? CalibrationValue { get; set; }
-        public double? CalibratedPixelSize { get; set; }
-        public string Measurements { get; set; }
-        public bool IsHidden { get; set; }
-        public bool IsDeleted { get; set; }
-        public int? CustomFilterLevel { get; set; }
     }
 }
