@@ -18,14 +18,9 @@ namespace Agent.Common.Models
         public int OfflineImageCount { get; set; }
     }
 
-    public class OfflineExam
+    // The exam model of the web app with the count of its images in the offline database.
+    public class OfflineExam : ExamData
     {
-        public long ExamId { get; set; }
-        public string Category { get; set; }
-        public string ProcedureCode { get; set; }
-        public string Template { get; set; }
-        public string Name { get; set; }
-        public long ExamDate { get; set; }
         public int OfflineImageCount { get; set; }
     }
 
