@@ -14,6 +14,9 @@ fi
 stubs/macOS/install.sh
 stubs/devices/install.sh
 
+if [ -z "$(pg_lsclusters -h)" ]; then
+    pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -n 1)" main >/dev/null
+fi
 cluster=$(pg_lsclusters -h | head -n 1)
 if [ "$(echo "$cluster" | awk '{print $4}')" != online ]; then
     pg_ctlcluster $(echo "$cluster" | awk '{print $1, $2}') start
