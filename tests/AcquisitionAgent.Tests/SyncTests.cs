@@ -145,11 +145,18 @@ namespace AcquisitionAgent.Tests
         }
 
         [Fact]
-        public void OfflineMode_starts_the_offline_server_and_the_browser_and_stops_the_server_when_the_browser_closes()
+        public async Task OfflineMode_starts_the_offline_server_and_the_browser_and_stops_the_server_when_the_browser_closes()
         {
             FillOfflineDatabase();
             using (var agent = new AgentProcess(environment: new System.Collections.Generic.Dictionary<string, string> { ["CHROME_OPEN_SECONDS"] = "4" }))
             {
+                using (var sync = await agent.ConnectAsync("/Sync"))
+                {
+                    await sync.SendAsync("OfflineInfo", JsonSerializer.Serialize(new { CountryCode = "SE", ToothNotation = "FDI", Timezone = "Europe/Stockholm" }));
+                    await sync.SendAsync("CheckForOfflineExams");
+                    await sync.ReceiveMessageAsync();
+                }
+
                 agent.Type("offlineMode:");
                 agent.WaitForOutput("Google Chrome opened https://localhost:8855: 200", 90);
                 agent.Type("offlineMode:");
@@ -160,9 +167,17 @@ namespace AcquisitionAgent.Tests
                     System.Threading.Thread.Sleep(200);
                 }
 
-                using (var client = new System.Net.Sockets.TcpClient())
+                // The offline server answers the page data with the country that OfflineInfo stored in offline.json.
+                using (var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => true }) { BaseAddress = new Uri("https://localhost:8855") })
                 {
-                    client.Connect("127.0.0.1", 8855);
+                    var html = await http.GetStringAsync("/Gallery");
+                    var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "/Gallery?handler=SetPageData")
+                    {
+                        Content = System.Net.Http.Json.JsonContent.Create(new { Param0 = new { OrganizationId = "1" }, Param1 = new { LocationId = "10", Timezone = "UTC" }, Param2 = new { OnlineUserId = "100" } })
+                    };
+                    request.Headers.Add("RequestVerificationToken", System.Text.RegularExpressions.Regex.Match(html, "name=\"__RequestVerificationToken\"[^>]*value=\"([^\"]+)\"").Groups[1].Value);
+                    var app = JsonDocument.Parse(await (await http.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
+                    Assert.Equal("SE", app.GetProperty("CountryCode").GetString());
                 }
 
                 deadline = DateTime.UtcNow.AddSeconds(30);

@@ -28,6 +28,7 @@ namespace GalneZo.Web.Tests
             var app = await client.Json("SetPageData", Page("1001", "5001"));
             Assert.StartsWith("(01)00864058000302(10)", app.GetProperty("Version").GetString());
             Assert.Equal("US", app.GetProperty("CountryCode").GetString());
+            Assert.NotEqual(new DateTime(2000, 1, 1).ToShortDateString(), app.GetProperty("BuildDate").GetString());
             Assert.Equal(new[] { 5001L }, Ids(await client.Json("GetPatients")));
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM Audit WHERE PatientID = 5001 AND AuditActionID = 26 AND AdditionalInfo = 'Gallery page loaded.'"));
             Assert.Equal(25, (await client.Json("GetDatabaseRevision")).GetInt32());

@@ -41,7 +41,7 @@ public class ThumbnailMiddleware
                 .Millisecond); // Chrome does not send milliseconds in If-Modified-Since header
 
         if (context.Request.Headers.TryGetValue("If-Modified-Since", out var ifModifiedSinceHeader) &&
-            DateTime.TryParse(ifModifiedSinceHeader, out var ifModifiedSince) &&
+            DateTime.TryParse(ifModifiedSinceHeader, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var ifModifiedSince) &&
             lastModified <= ifModifiedSince)
         {
             context.Response.StatusCode = 304;
