@@ -148,7 +148,8 @@ namespace VistaDB.Provider
 		{
 			sql = sql.Replace("@@IDENTITY", "last_insert_rowid()")
 				.Replace("GETUTCDATE()", "strftime('%Y-%m-%d %H:%M:%f', 'now')")
-				.Replace("GETDATE()", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')");
+				.Replace("GETDATE()", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')")
+				.Replace("BIGINT IDENTITY(1,1) PRIMARY KEY", "INTEGER PRIMARY KEY AUTOINCREMENT");
 			sql = Regex.Replace(sql, @"\b(YEAR|MONTH|DAY)\(", m => "strftime('%" + (m.Value[0] == 'Y' ? "Y" : m.Value[0] == 'M' ? "m" : "d") + "', ");
 			sql = Regex.Replace(sql, @"'%' \+ (@\w+) \+ '%'", "'%' || $1 || '%'");
 			sql = Regex.Replace(sql, "= '(true|false)'", m => m.Groups[1].Value == "true" ? "= 1" : "= 0");

@@ -16,10 +16,10 @@ namespace AcquisitionAgent.Tests
     public class ShareTests
     {
         // A small DICOM image made with dcmtk's img2dcm.
-        private static byte[] MakeDicom(string folder, string name)
+        private static byte[] MakeDicom(string folder, string name, byte gray = 80)
         {
             var bmp = Path.Combine(folder, name + ".bmp");
-            using (var image = new Image<Rgb24>(8, 8, new Rgb24(40, 80, 120)))
+            using (var image = new Image<Rgb24>(8, 8, new Rgb24(gray, gray, gray)))
             {
                 image.SaveAsBmp(bmp);
             }
@@ -140,6 +140,19 @@ namespace AcquisitionAgent.Tests
                 File.WriteAllBytes(Path.Combine(recovery, "3000.dcm"), MakeDicom(recovery, "slice"));
                 File.Delete(Path.Combine(recovery, "slice.bmp"));
                 File.Delete(Path.Combine(recovery, "slice.dcm"));
+                var volume = new MemoryStream();
+                using (var archive = new ZipArchive(volume, ZipArchiveMode.Create, true))
+                {
+                    foreach (var (name, gray) in new[] { ("a", (byte)40), ("b", (byte)120), ("c", (byte)200) })
+                    {
+                        using (var entry = archive.CreateEntry(name + ".dcm").Open())
+                        {
+                            entry.Write(MakeDicom(agent.Home, name, gray));
+                        }
+                    }
+                }
+
+                File.WriteAllBytes(Path.Combine(recovery, "4000.zip"), volume.ToArray());
 
                 using (var connection = await agent.ConnectAsync("/ImageRecovery"))
                 {
@@ -147,10 +160,16 @@ namespace AcquisitionAgent.Tests
                     await connection.SendAsync("SetParameters", parameters);
                     var stream = await connection.ReceiveUntilAsync("AcquisitionComplete");
 
-                    Assert.Equal(new[] { "ImageReady", "binary", "binary", "ImageReady", "binary", "binary", "ImageReady", "BlockTransfer", "binary", "binary", "AcquisitionComplete" }, stream.Names);
+                    Assert.Equal(new[] { "ImageReady", "binary", "binary", "ImageReady", "binary", "binary", "ImageReady", "BlockTransfer", "binary", "binary", "ImageReady", "BlockTransfer", "binary", "binary", "AcquisitionComplete" }, stream.Names);
                     Assert.Equal(new byte[] { 0xFF, 0xD8 }, stream.Frames[0].Take(2));
                     Assert.Equal(new byte[] { 0x89, (byte)'P' }, stream.Frames[2].Take(2));
                     Assert.Equal("DICM", System.Text.Encoding.ASCII.GetString(stream.Frames[4], 128, 4));
+                    Assert.Equal(volume.ToArray(), stream.Frames[6]);
+                    using (var thumbnail = Image.Load<L8>(stream.Frames[7]))
+                    {
+                        Assert.InRange(thumbnail[0, 0].PackedValue, 110, 130);
+                    }
+
                     Assert.Empty(Directory.GetFiles(recovery));
 
                     await connection.SendAsync("SetParameters", parameters);

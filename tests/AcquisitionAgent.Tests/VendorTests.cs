@@ -19,14 +19,13 @@ namespace AcquisitionAgent.Tests
         private static readonly string[] ImageStream = { "Initialized", "Armed", "Triggered", "ImageReady", "binary", "binary", "AcquisitionComplete" };
         private static readonly string UserDocuments = $"/Users/{Environment.UserName}/Documents";
         private const string Avam = "/Applications/ACTEON/AVAM/AVAM.app";
-        private const string SoproCapture = "/Applications/SOPRO Capture/SOPRO Capture.app";
 
-        private static async Task<(string[] Names, JsonElement[] Messages, byte[][] Frames)> Acquire(AgentProcess agent, string endpoint, string name, string category, string last = "AcquisitionComplete")
+        private static async Task<(string[] Names, JsonElement[] Messages, byte[][] Frames)> Acquire(AgentProcess agent, string endpoint, string name, string category)
         {
             using (var connection = await agent.ConnectAsync(endpoint))
             {
                 await connection.SendAsync("SetParameters", JsonSerializer.Serialize(new { Name = name, Category = category, FirstName = "Kari \"K\"", LastName = "Nordmann", ToothNumbers = new int[0], IsSingleAcquisition = true }));
-                return await connection.ReceiveUntilAsync(last);
+                return await connection.ReceiveUntilAsync("AcquisitionComplete");
             }
         }
 
@@ -104,18 +103,6 @@ namespace AcquisitionAgent.Tests
                 Assert.Equal((40, 30), Size(stream.Frames[0]));
                 agent.WaitForOutput("SOPRO Capture at 1280,300 (640x480) took a picture into /Users/Shared/Image_");
                 Assert.Empty(Directory.GetFiles("/Users/Shared", "Image_*"));
-            }
-        }
-
-        [Fact]
-        public async Task SoProActeon_reports_a_missing_capture_program()
-        {
-            using (new Hidden(Avam, SoproCapture))
-            using (var agent = new AgentProcess())
-            {
-                var stream = await Acquire(agent, "/LegacyIntraoralCamera", "SoProActeon", "IntraoralCamera", "Errored");
-
-                Assert.Equal("No sensors are connected.", stream.Messages.Single().GetProperty("ErrorMessage").GetString());
             }
         }
 

@@ -85,13 +85,12 @@ namespace ImageUtility.Tests
         }
 
         [Fact]
-        public void SanitizeBitmap_PngDropsSourceBitDepthAndText()
+        public void SanitizeBitmap_PngDropsSourceBitDepth()
         {
             byte[] source;
             using (var image = new Image<L16>(8, 8, new L16(40000)))
             using (var stream = new MemoryStream())
             {
-                image.Metadata.GetPngMetadata().TextData.Add(new PngTextData("Comment", "PatientName=DOE^JOHN", "", ""));
                 image.SaveAsPng(stream, new PngEncoder { BitDepth = PngBitDepth.Bit16 });
                 source = stream.ToArray();
             }
@@ -101,8 +100,6 @@ namespace ImageUtility.Tests
 
                 var png = Image.Identify(result).Metadata.GetPngMetadata();
                 Assert.Equal(PngBitDepth.Bit8, png.BitDepth);
-                Assert.Empty(png.TextData);
-                Assert.DoesNotContain("DOE^JOHN", Encoding.ASCII.GetString(result));
             }
         }
 

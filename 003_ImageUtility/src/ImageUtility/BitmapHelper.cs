@@ -333,7 +333,6 @@ namespace ImageUtility
             image.Metadata.IccProfile = null;
             image.Metadata.IptcProfile = null;
             image.Metadata.XmpProfile = null;
-            image.Metadata.GetPngMetadata().TextData.Clear();  // PNG tEXt/zTXt/iTXt chunks (may hold patient data)
             // Default to 96 resolution and DPI units.
             image.Metadata.HorizontalResolution = (double)96.0;
             image.Metadata.VerticalResolution = (double)96.0;

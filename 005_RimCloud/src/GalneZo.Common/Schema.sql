@@ -19,7 +19,7 @@ DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplate'; END $$;
 DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_CustomTemplateOrder'; END $$;
 DO $$ BEGIN EXECUTE 'CREATE SEQUENCE IF NOT EXISTS seq_FavoriteProcedure'; END $$;
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Organization ( */
+/* VistaDB: CREATE TABLE Organization ( */
 /* VistaDB:     OrganizationID INT NOT NULL PRIMARY KEY, */
 /* VistaDB:     Alias NTEXT NOT NULL, */
 /* VistaDB:     Name NTEXT NOT NULL */
@@ -30,7 +30,7 @@ CREATE TABLE IF NOT EXISTS Organization (
     Name text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalOrganization ( */
+/* VistaDB: CREATE TABLE ExternalOrganization ( */
 /* VistaDB:     ExternalID NTEXT NOT NULL, */
 /* VistaDB:     OrganizationID INT NOT NULL */
 /* VistaDB: ); */
@@ -39,8 +39,8 @@ CREATE TABLE IF NOT EXISTS ExternalOrganization (
     OrganizationID integer NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Location ( */
-/* VistaDB:     LocationID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE Location ( */
+/* VistaDB:     LocationID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     Alias NTEXT NOT NULL, */
 /* VistaDB:     Name NTEXT NOT NULL, */
@@ -54,7 +54,7 @@ CREATE TABLE IF NOT EXISTS Location (
     Timezone text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalLocation ( */
+/* VistaDB: CREATE TABLE ExternalLocation ( */
 /* VistaDB:     ExternalID NTEXT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL */
 /* VistaDB: ); */
@@ -63,8 +63,8 @@ CREATE TABLE IF NOT EXISTS ExternalLocation (
     LocationID bigint NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS OnlineUser ( */
-/* VistaDB:     OnlineUserID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE OnlineUser ( */
+/* VistaDB:     OnlineUserID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     Email NTEXT NOT NULL, */
 /* VistaDB:     FirstName NTEXT NULL, */
@@ -80,7 +80,7 @@ CREATE TABLE IF NOT EXISTS OnlineUser (
     Username text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalOnlineUser ( */
+/* VistaDB: CREATE TABLE ExternalOnlineUser ( */
 /* VistaDB:     ExternalID NTEXT NOT NULL, */
 /* VistaDB:     OnlineUserID BIGINT NOT NULL */
 /* VistaDB: ); */
@@ -89,8 +89,8 @@ CREATE TABLE IF NOT EXISTS ExternalOnlineUser (
     OnlineUserID bigint NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Provider ( */
-/* VistaDB:     ProviderID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE Provider ( */
+/* VistaDB:     ProviderID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     FirstName NTEXT NULL, */
 /* VistaDB:     MiddleName NTEXT NULL, */
@@ -110,7 +110,7 @@ CREATE TABLE IF NOT EXISTS Provider (
     IsHidden boolean NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalProvider ( */
+/* VistaDB: CREATE TABLE ExternalProvider ( */
 /* VistaDB:     ExternalID NTEXT NOT NULL, */
 /* VistaDB:     ProviderID BIGINT NOT NULL */
 /* VistaDB: ); */
@@ -119,8 +119,8 @@ CREATE TABLE IF NOT EXISTS ExternalProvider (
     ProviderID bigint NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Patient ( */
-/* VistaDB:     PatientID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE Patient ( */
+/* VistaDB:     PatientID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     FirstName NTEXT NOT NULL, */
 /* VistaDB:     MiddleName NTEXT NULL, */
@@ -144,7 +144,7 @@ CREATE TABLE IF NOT EXISTS Patient (
     DateOfBirth timestamptz NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExternalPatient ( */
+/* VistaDB: CREATE TABLE ExternalPatient ( */
 /* VistaDB:     ExternalID NTEXT NOT NULL, */
 /* VistaDB:     PatientID BIGINT NOT NULL */
 /* VistaDB: ); */
@@ -153,8 +153,8 @@ CREATE TABLE IF NOT EXISTS ExternalPatient (
     PatientID bigint NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS CustomTemplate ( */
-/* VistaDB:     CustomTemplateID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE CustomTemplate ( */
+/* VistaDB:     CustomTemplateID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     OnlineUserID BIGINT NULL, */
@@ -178,8 +178,8 @@ CREATE TABLE IF NOT EXISTS CustomTemplate (
     IsHidden boolean NOT NULL DEFAULT false
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS CustomTemplateOrder ( */
-/* VistaDB:     CustomTemplateOrderID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE CustomTemplateOrder ( */
+/* VistaDB:     CustomTemplateOrderID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     TemplateID SMALLINT NOT NULL, */
@@ -197,8 +197,8 @@ CREATE TABLE IF NOT EXISTS CustomTemplateOrder (
     CustomOrder text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS FavoriteProcedure ( */
-/* VistaDB:     FavoriteProcedureID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE FavoriteProcedure ( */
+/* VistaDB:     FavoriteProcedureID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     Name NTEXT NOT NULL, */
@@ -216,8 +216,8 @@ CREATE TABLE IF NOT EXISTS FavoriteProcedure (
     Code text NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Exam ( */
-/* VistaDB:     ExamID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE Exam ( */
+/* VistaDB:     ExamID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     OnlineUserID BIGINT NOT NULL, */
@@ -251,8 +251,8 @@ CREATE TABLE IF NOT EXISTS Exam (
     IsHidden boolean NOT NULL DEFAULT false
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImage ( */
-/* VistaDB:     ExamImageID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE ExamImage ( */
+/* VistaDB:     ExamImageID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     OnlineUserID BIGINT NOT NULL, */
@@ -338,8 +338,8 @@ CREATE TABLE IF NOT EXISTS ExamImage (
     AnalysisID text NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageCustomFilterLevel ( */
-/* VistaDB:     ExamImageCustomFilterLevelID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE ExamImageCustomFilterLevel ( */
+/* VistaDB:     ExamImageCustomFilterLevelID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     ExamImageID BIGINT NOT NULL, */
@@ -353,8 +353,8 @@ CREATE TABLE IF NOT EXISTS ExamImageCustomFilterLevel (
     FilterLevel integer NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageGrade ( */
-/* VistaDB:     ExamImageGradeID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE ExamImageGrade ( */
+/* VistaDB:     ExamImageGradeID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     ExamImageID BIGINT NOT NULL, */
@@ -370,8 +370,8 @@ CREATE TABLE IF NOT EXISTS ExamImageGrade (
     Comment text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS ExamImageJustification ( */
-/* VistaDB:     ExamImageJustificationID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE ExamImageJustification ( */
+/* VistaDB:     ExamImageJustificationID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     ExamImageID BIGINT NOT NULL, */
@@ -385,8 +385,8 @@ CREATE TABLE IF NOT EXISTS ExamImageJustification (
     Justification text NOT NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS VolumeWorkup ( */
-/* VistaDB:     VolumeWorkupID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE VolumeWorkup ( */
+/* VistaDB:     VolumeWorkupID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     ExamImageID BIGINT NOT NULL, */
@@ -402,8 +402,8 @@ CREATE TABLE IF NOT EXISTS VolumeWorkup (
     Workup text NULL
 );
 
-/* VistaDB: CREATE TABLE IF NOT EXISTS Audit ( */
-/* VistaDB:     AuditID INTEGER PRIMARY KEY AUTOINCREMENT, */
+/* VistaDB: CREATE TABLE Audit ( */
+/* VistaDB:     AuditID BIGINT IDENTITY(1,1) PRIMARY KEY, */
 /* VistaDB:     OrganizationID INT NOT NULL, */
 /* VistaDB:     LocationID BIGINT NOT NULL, */
 /* VistaDB:     OnlineUserID BIGINT NOT NULL, */

@@ -224,12 +224,6 @@ namespace Acquisition_Agent.Behaviors
                 throw new Exception("No sensors are connected.");
             }
 
-            process.WaitForExit();
-            if (process.ExitCode != 0)
-            {
-                throw new Exception("No sensors are connected.");
-            }
-
             SendAgentMessage("Initialized");
             SendAgentMessage("Armed");
 

@@ -125,13 +125,14 @@ namespace Agent.Common.Behaviors
         }
 
         /// <summary>
-        /// Sends a DICOM volume (several files are zipped first) in blocks, then a thumbnail of its middle slice.
+        /// Sends a DICOM volume (several files are zipped first, a zipped volume goes as it is) in blocks, then a thumbnail of its middle slice.
         /// </summary>
         protected void SendVolumeAndThumbnail(string[] volumePaths)
         {
             var volumePath = volumePaths[0];
             var zipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             var slicePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            var zippedSlicePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dcm");
             try
             {
                 if (volumePaths.Length > 1)
@@ -148,6 +149,16 @@ namespace Agent.Common.Behaviors
                 }
 
                 var middleSlice = volumePaths.OrderBy(path => path, StringComparer.Ordinal).ElementAt(volumePaths.Length / 2);
+                if (Path.GetExtension(middleSlice).Equals(".zip", StringComparison.OrdinalIgnoreCase))
+                {
+                    using (var archive = ZipFile.OpenRead(volumePath))
+                    {
+                        var slices = archive.Entries.Where(entry => entry.Length > 0).OrderBy(entry => entry.FullName, StringComparer.Ordinal).ToArray();
+                        slices[slices.Length / 2].ExtractToFile(zippedSlicePath);
+                        middleSlice = zippedSlicePath;
+                    }
+                }
+
                 using (var converter = Process.Start(new ProcessStartInfo(Path.Combine(DCMTKPath, "dcm2pnm"))
                 {
                     ArgumentList = { "+on", "+Wm", middleSlice, slicePath },
@@ -174,6 +185,7 @@ namespace Agent.Common.Behaviors
             {
                 File.Delete(zipPath);
                 File.Delete(slicePath);
+                File.Delete(zippedSlicePath);
             }
         }
     }

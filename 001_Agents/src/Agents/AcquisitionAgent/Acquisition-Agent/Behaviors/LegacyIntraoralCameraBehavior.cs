@@ -50,12 +50,6 @@ namespace Acquisition_Agent.Behaviors
                 {
                     throw new Exception("No sensors are connected.");
                 }
-
-                process.WaitForExit();
-                if (process.ExitCode != 0)
-                {
-                    throw new Exception("No sensors are connected.");
-                }
             }
             else
             {
@@ -79,12 +73,6 @@ namespace Acquisition_Agent.Behaviors
                         });
 
                     if (process == null)
-                    {
-                        throw new Exception("No sensors are connected.");
-                    }
-
-                    process.WaitForExit();
-                    if (process.ExitCode != 0)
                     {
                         throw new Exception("No sensors are connected.");
                     }
@@ -165,12 +153,6 @@ namespace Acquisition_Agent.Behaviors
                 });
 
             if (process == null)
-            {
-                throw new Exception("No sensors are connected.");
-            }
-
-            process.WaitForExit();
-            if (process.ExitCode != 0)
             {
                 throw new Exception("No sensors are connected.");
             }
