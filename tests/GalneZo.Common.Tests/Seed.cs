@@ -30,9 +30,9 @@ namespace GalneZo.Common.Tests
             return Exam.AddExam(OrganizationId, LocationId, OnlineUserId, ProviderId, PatientId, examCategory, "D0210", customTemplateId, template, "Exam", null, "Europe/Oslo");
         }
 
-        public long AddImage(long examId, int[] toothNumbers)
+        public long AddImage(long examId, int[] toothNumbers, ImageCategory imageCategory = ImageCategory.DigitalSensor)
         {
-            return ExamImage.AddSingleExamImage(OrganizationId, LocationId, OnlineUserId, PatientId, examId, ImageCategory.DigitalSensor,
+            return ExamImage.AddSingleExamImage(OrganizationId, LocationId, OnlineUserId, PatientId, examId, imageCategory,
                 AcquisitionDevice.Simulation, Rotation.None, Format.Png, Format.Jpeg, Filter.None, null, "Europe/Oslo", toothNumbers,
                 "{}", "images/" + Guid.NewGuid() + ".png", 640, 480, "hash", "thumbnails/t.jpg", 320, 240, true);
         }

@@ -1,25 +1,23 @@
 using System;
 using System.IO;
-using System.Linq;
 using GalneZo.Common.DataAccess;
 using GalneZo.Common.Models;
 using Xunit;
 
 namespace GalneZo.Common.Tests
 {
-    // The offline jobs on a new GalneZo.vdb6 (the VistaDB stand-in): in the "Database" collection, since DataStore is static.
+    // The offline jobs on a new GalneZo.vdb6 (the VistaDB stand-in) that the agent's /Sync and offline-mode tests do not take: in the "Database" collection, since DataStore is static.
     [Collection("Database")]
     public class VistaDbTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "vdb-" + Guid.NewGuid().ToString("N"));
-        private readonly string[] _schemaErrors;
 
         public VistaDbTests()
         {
             Directory.CreateDirectory(_folder);
             DataStore.CreateVistaDbDatabase(Path.Combine(_folder, "GalneZo.vdb6"));
             DataStore.SetConnectionString($"Data Source={_folder}/GalneZo.vdb6;Pooling=true;Open Mode=SingleProcessReadWrite", DataProvider.VistaDB);
-            _schemaErrors = DataStore.RunSqlScript(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
+            DataStore.RunSqlScript(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
         }
 
         public void Dispose()
@@ -51,13 +49,6 @@ namespace GalneZo.Common.Tests
         }
 
         [Fact]
-        public void The_schema_is_laid_on_the_created_file()
-        {
-            Assert.Empty(_schemaErrors);
-            Assert.Equal($"{_folder}/GalneZo.vdb6", DataStore.GetVistaDbDatabasePath());
-        }
-
-        [Fact]
         public void Page_data_rows_are_added_with_given_ids_updated_and_read()
         {
             Office();
@@ -77,7 +68,7 @@ namespace GalneZo.Common.Tests
         }
 
         [Fact]
-        public void Patients_are_added_found_updated_and_deleted()
+        public void Patients_are_added_found_and_updated()
         {
             Office();
             var patientId = Patient.AddPatient(7, "Øystein", null, "Ødegård", null, null, null, "M", null);
@@ -90,52 +81,6 @@ namespace GalneZo.Common.Tests
             Assert.Equal(new[] { patientId }, Patient.GetPatientsForOrganizationByQuery(7, "øDE"));
             Assert.Equal(70000, ExternalPatient.GetInternalId("pat-1"));
             Assert.Equal(new[] { patientId }, Patient.GetUnlinkedPatientsByOrganizationId(7, 1, 10));
-
-            Patient.DeletePatient(patientId);
-            Assert.False(Patient.DoesPatientExist(patientId));
-        }
-
-        [Fact]
-        public void Exams_and_images_are_listed_read_and_deleted_as_sync_does()
-        {
-            Office();
-            var examId = AddExam();
-            var imageId = AddImage(examId);
-            var templateImageId = ExamImage.AddTemplateExamImage(7, 70, 700, 70000, examId, ImageCategory.Panoramic, AcquisitionDevice.Simulation, Rotation.Rotate90,
-                true, false, Format.Jpeg, Format.Png, Filter.ForPerio, new DateTime(2021, 6, 1, 8, 0, 0, DateTimeKind.Utc), "UTC", new int[0], "{}",
-                "images/pan.jpg", 2000, 1000, "h2", "thumbnails/pan.png", 320, 160, 3, false);
-
-            Assert.True(Exam.DoExamsExist());
-            var patient = Assert.Single(Exam.GetPatientsWithExams());
-            Assert.Equal((70000L, "Kari", "Nordmann", new DateTime(1980, 5, 17)),
-                ((long)patient["PatientID"], (string)patient["FirstName"], (string)patient["LastName"], (DateTime)patient["DateOfBirth"]));
-            Assert.Equal(new[] { examId }, Exam.GetExamsByPatientId(70000));
-            Assert.Equal(70000, Exam.GetPatientIdForExam(examId));
-            var exam = new Exam(examId);
-            Assert.Equal((ExamCategory.IntraoralXray, Template.None, "D0210", "Exam", false), (exam.ExamCategory, exam.Template, exam.ProcedureCode, exam.Name, exam.IsDeleted));
-            Assert.InRange(exam.ExamDate, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
-            Assert.Equal(2, ExamImage.GetImagesCountByPatientId(70000));
-            Assert.Equal(2, ExamImage.GetNonDeletedExamImageCountForExam(examId));
-            Assert.Equal(new[] { templateImageId, imageId }, ExamImage.GetExamImagesByExamId(examId));
-
-            var image = new ExamImage(templateImageId);
-            Assert.Equal(new object[] { templateImageId, 7, 70L, 700L, 70000L, examId, ImageCategory.Panoramic, AcquisitionDevice.Simulation, Rotation.Rotate90,
-                    Format.Jpeg, Format.Png, Filter.ForPerio, new DateTime(2021, 6, 1, 8, 0, 0, DateTimeKind.Utc), "UTC", "{}", "images/pan.jpg", 2000, 1000, "h2",
-                    "thumbnails/pan.png", 320, 160, 3, false, false, true, (short)0, false, 1.0, 0, (short)0, (short)255, "", "", null, null, "", false, false, "" },
-                new object[] { image.ExamImageId, image.OrganizationId, image.LocationId, image.OnlineUserId, image.PatientId, image.ExamId, image.ImageCategory,
-                    image.AcquisitionDevice, image.Rotation, image.ImageFormat, image.ThumbnailFormat, image.Filter, image.AcquisitionDate, image.Timezone,
-                    image.AcquisitionDeviceAttributes, image.ImagePath, image.ImageWidth, image.ImageHeight, image.ImageHash, image.ThumbnailPath, image.ThumbnailWidth,
-                    image.ThumbnailHeight, image.TemplateIndex, image.IsGrayscale, image.IsFlipped, image.IsMirrored, image.AdditionalRotation, image.IsInverted,
-                    image.Gamma, image.Contrast, image.BlackLevel, image.WhiteLevel, image.Annotations, image.CalibrationLine, image.CalibrationValue,
-                    image.CalibratedPixelSize, image.Measurements, image.IsHidden, image.IsDeleted, image.AnalysisId });
-            Assert.Empty(image.ToothNumbers);
-            Assert.Equal(new[] { 11, 12 }, new ExamImage(imageId).ToothNumbers);
-
-            ExamImage.DeleteExamImage(imageId);
-            ExamImage.DeleteExamImage(templateImageId);
-            Exam.DeleteExam(examId);
-            Assert.False(Exam.DoExamsExist());
-            Assert.Equal(0, ExamImage.GetImagesCountByPatientId(70000));
         }
 
         [Fact]

@@ -130,6 +130,7 @@ namespace GalneZo.Web.Tests
         {
             var health = JsonDocument.Parse(await fixture.Internal.CreateClient().GetStringAsync("/health")).RootElement;
             Assert.Equal("Healthy", health.GetProperty("Status").GetString());
+            Assert.Equal(typeof(GalneZo.AspNet.BasePageModel).Assembly.GetName().Version.ToString(), health.GetProperty("Description").GetString());
         }
 
         [Fact]
