@@ -151,7 +151,7 @@ namespace Agent.Common.Behaviors
                 var middleSlice = volumePaths.OrderBy(path => path, StringComparer.Ordinal).ElementAt(volumePaths.Length / 2);
                 if (Path.GetExtension(middleSlice).Equals(".zip", StringComparison.OrdinalIgnoreCase))
                 {
-                    using (var archive = ZipFile.OpenRead(volumePath))
+                    using (var archive = ZipFile.OpenRead(middleSlice))
                     {
                         var slices = archive.Entries.Where(entry => entry.Length > 0).OrderBy(entry => entry.FullName, StringComparer.Ordinal).ToArray();
                         slices[slices.Length / 2].ExtractToFile(zippedSlicePath);
