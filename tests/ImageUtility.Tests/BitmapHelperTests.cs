@@ -152,6 +152,41 @@ namespace ImageUtility.Tests
         }
 
         [Fact]
+        public void LoadTiffFromFile_ReadsSixteenBitColorChannels()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                using (var tiff = Tiff.Open(path, "w"))
+                {
+                    tiff.SetField(TiffTag.IMAGEWIDTH, 2);
+                    tiff.SetField(TiffTag.IMAGELENGTH, 1);
+                    tiff.SetField(TiffTag.BITSPERSAMPLE, 16);
+                    tiff.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+                    tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
+                    tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                    var line = new byte[12];
+                    var samples = new ushort[] { 0xC800, 0x6400, 0x3200, 0x1400, 0x2800, 0xF000 };
+                    for (int i = 0; i < samples.Length; i++)
+                        BitConverter.GetBytes(samples[i]).CopyTo(line, i * 2);
+                    tiff.WriteScanline(line, 0);
+                }
+
+                using (var image = BitmapHelper.LoadTiffFromFile(path))
+                using (var color = image.CloneAs<Rgb24>())
+                {
+                    Assert.Equal(new Size(2, 1), image.Size());
+                    Assert.Equal(new Rgb24(200, 100, 50), color[0, 0]);
+                    Assert.Equal(new Rgb24(20, 40, 240), color[1, 0]);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void FileSniffers_RecognizeTheirMagic()
         {
             var binaryStl = new byte[84 + 2 * 50];
@@ -162,9 +197,11 @@ namespace ImageUtility.Tests
             binaryStl[80] = 3;
             Assert.False(BitmapHelper.IsModelFile(binaryStl));
             Assert.False(BitmapHelper.IsModelFile(Encoding.ASCII.GetBytes("plot solid")));
+            Assert.False(BitmapHelper.IsModelFile(new byte[0]));
 
             Assert.True(BitmapHelper.IsJpegFile(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }));
             Assert.False(BitmapHelper.IsJpegFile(new byte[] { 0x89, 0x50, 0x4E, 0x47 }));
+            Assert.False(BitmapHelper.IsJpegFile(new byte[] { 0xFF, 0xD8 }));
 
             var path = Path.GetTempFileName();
             try

@@ -26,7 +26,7 @@ namespace ImageUtility
         public static bool IsModelFile(byte[] model)
         {
             //Check for header of ply format (like the D of the jfif header,"ply" is the interesting part)
-            if (model[0] != (byte)'p' || model[1] != (byte)'l' || model[2] != (byte)'y')
+            if (model.Length < 3 || model[0] != (byte)'p' || model[1] != (byte)'l' || model[2] != (byte)'y')
             {
                 //Also check to see if can verify the header for ascii stl
                 // The (optional) header for ascii formatted STL.
@@ -86,7 +86,7 @@ namespace ImageUtility
         public static bool IsJpegFile(byte[] image)
         {
             //The "magic" of JFIF is stored in the first three bytes - check for it here
-            return image[0] == 0xFF && image[1] == 0xD8 && image[2] == 0xFF;
+            return image.Length >= 3 && image[0] == 0xFF && image[1] == 0xD8 && image[2] == 0xFF;
         }
 
         /// <summary>
@@ -124,7 +124,8 @@ namespace ImageUtility
                 
                 // Check the bit depth of the image
                 var depth = tiff.GetField(TiffTag.BITSPERSAMPLE)[0].ToShort();
-                if (tiff.GetFieldDefaulted(TiffTag.SAMPLEFORMAT)[0].ToShort() == (short)SampleFormat.UINT && depth == 16)
+                if (tiff.GetFieldDefaulted(TiffTag.SAMPLEFORMAT)[0].ToShort() == (short)SampleFormat.UINT && depth == 16
+                    && tiff.GetFieldDefaulted(TiffTag.SAMPLESPERPIXEL)[0].ToShort() == 1)
                 {
                     // Load in the image.
                     var scanLine = new Byte[tiff.ScanlineSize()];
