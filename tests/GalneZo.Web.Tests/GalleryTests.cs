@@ -149,6 +149,42 @@ namespace GalneZo.Web.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("GetPatient", null, "patientId", "5008")).StatusCode);
         }
 
+        [Fact]
+        public async Task SetExamPatientWithAnotherOrganizationsExamOrPatientIsForbidden()
+        {
+            var theirs = await AddExam(await Login(fixture.Internal, "1010", "5010"), "1010", "5010", "Theirs", Y2020);
+            var client = await Login(fixture.Internal, "1011", "5011");
+            var mine = await AddExam(client, "1011", "5011", "Mine", Y2020);
+            var patient = new { PatientId = "5011", OrganizationId = "1011", FirstName = "Pat", LastName = "Smith" };
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("SetExamPatient", new object[] { mine, new[] { theirs }, patient })).StatusCode);
+            Assert.Equal(5010L, Scalar($"SELECT PatientID FROM Exam WHERE ExamID = {theirs}"));
+            var elsewhere = new { PatientId = "5012", OrganizationId = "1010", FirstName = "New", LastName = "Owner" };
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("SetExamPatient", new object[] { mine, new long[0], elsewhere })).StatusCode);
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Patient WHERE PatientID = 5012"));
+        }
+
+        [Fact]
+        public async Task PatientAndProviderAreNotPutIntoAnotherOrganization()
+        {
+            var client = await Login(fixture.Internal, "1012", "5013");
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("UpdatePatient", null, "PatientId", "5013", "OrganizationId", "1013", "FirstName", "Pat", "LastName", "Moved")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("UpdateProvider", null, "ProviderId", "7012", "OrganizationId", "1013", "LastName", "Who")).StatusCode);
+            Assert.Equal(0L, Scalar("SELECT (SELECT COUNT(*) FROM Patient WHERE OrganizationID = 1013) + (SELECT COUNT(*) FROM Provider WHERE OrganizationID = 1013)"));
+        }
+
+        [Fact]
+        public async Task SetPageDataWithAnotherOrganizationsPatientFailsAndLeavesIt()
+        {
+            await Login(fixture.Internal, "1014", "5015");
+            var client = await GalleryClient.Open(fixture.Internal);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.Post("SetPageData", Page("1015", "5015"))).StatusCode);
+            Assert.Equal(1014, Scalar("SELECT OrganizationID FROM Patient WHERE PatientID = 5015"));
+            await Login(fixture.External, "ext-org-a", "ext-pat-a");
+            client = await GalleryClient.Open(fixture.External);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.Post("SetPageData", Page("ext-org-b", "ext-pat-a"))).StatusCode);
+            Assert.Equal("ext-org-a", Scalar("SELECT o.ExternalID FROM ExternalPatient p JOIN Patient USING (PatientID) JOIN ExternalOrganization o USING (OrganizationID) WHERE p.ExternalID = 'ext-pat-a'"));
+        }
+
         // The page data of a tenant whose organization, location and user all carry the id org.
         internal static object[] Page(string org, string patient = null) => new object[]
         {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 using static GalneZo.Web.Tests.GalleryTests;
 using static GalneZo.Web.Tests.WebFixture;
@@ -195,6 +196,25 @@ namespace GalneZo.Web.Tests
         {
             var css = await fixture.Internal.CreateClient().GetStringAsync("/cassette.axd/file/cassette-cache/stylesheet/Styles/Gallery/gallery-1a2b3c.css");
             Assert.Contains("#gallery figure", css);
+        }
+
+        [Fact]
+        public async Task AICredentialsSetToNothingAreCleared()
+        {
+            var client = await GalleryClient.Open(fixture.Internal);
+            await client.Json("SetAICredentials", new object[] { "Pearl", "key" });
+            await client.Json("SetAICredentials", new object[] { null, null });
+            var credentials = await client.Json("GetAICredentials");
+            Assert.Equal("None", credentials.GetProperty("Provider").GetString());
+            Assert.Equal(JsonValueKind.Null, credentials.GetProperty("Credentials").ValueKind);
+        }
+
+        [Fact]
+        public async Task CassetteFileWithADoubleSlashRedirectsOnThisSite()
+        {
+            var http = fixture.Internal.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            var response = await http.GetAsync("/cassette.axd/file//Scripts/app/main-1a2b3c.js");
+            Assert.Equal("/Scripts/app/main.js?v=1a2b3c", response.Headers.Location.OriginalString);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace GalneZo.AspNet.HealthChecks {
             using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true })) {
                 var entry = result.Entries.FirstOrDefault().Value;
                 writer.WriteStartObject();
-                writer.WriteString("Status", entry.Status.ToString());
+                writer.WriteString("Status", result.Status.ToString());
                 writer.WriteString("Description", entry.Description);
                 writer.WriteEndObject();
             }

@@ -1415,6 +1415,9 @@ namespace GalneZo.AspNet
             if (!CheckExamPermission(methodParams.ExamId))
                 return Forbid();
 
+            if (methodParams.AssociatedExamIds.Any(associatedExamId => !CheckExamPermission(associatedExamId)))
+                return Forbid();
+
             if (Patient.DoesPatientExist(GetInternalPatientId(methodParams.PatientData.PatientId)) && !CheckPatientPermission(methodParams.PatientData.PatientId))
                 return Forbid();
 
@@ -1448,6 +1451,9 @@ namespace GalneZo.AspNet
             {
                 patientId = long.Parse(patientData.PatientId);
                 int organizationId = int.Parse(patientData.OrganizationId);
+
+                if (organizationId != SessionVariables.OrganizationId)
+                    return Forbid();
 
                 if (Patient.DoesPatientExist(patientId) && !CheckPatientPermission(patientId))
                     return Forbid();
@@ -1915,6 +1921,9 @@ namespace GalneZo.AspNet
 
                 int organizationId = int.Parse(patientData.OrganizationId);
 
+                if (organizationId != SessionVariables.OrganizationId)
+                    return Forbid();
+
                 if (Patient.DoesPatientExist(patientId))
                 {
                     Patient.UpdatePatient(patientId, organizationId, patientData.FirstName, patientData.MiddleName, patientData.LastName, patientData.PreferredName, patientData.Title, patientData.NameSuffix, patientData.Gender, patientData.DateOfBirth.ToDateTimeFromEpochMilliseconds());
@@ -1956,6 +1965,9 @@ namespace GalneZo.AspNet
             {
                 long providerId = long.Parse(provider.ProviderId);
                 int organizationId = int.Parse(provider.OrganizationId);
+
+                if (organizationId != SessionVariables.OrganizationId)
+                    return Forbid();
 
                 if (Provider.DoesProviderExist(providerId))
                 {
@@ -2191,6 +2203,9 @@ namespace GalneZo.AspNet
                 long patientId;
                 if (ExternalPatient.DoesExternalPatientExist(patientData.PatientId, out patientId))
                 {
+                    if (Patient.GetOrganizationIdForPatient(patientId) != organizationId)
+                        throw new Exception("Patient does not belong to the organization.");
+
                     Patient.UpdatePatient(patientId, organizationId, patientData.FirstName, patientData.MiddleName, patientData.LastName, patientData.PreferredName, patientData.Title, patientData.NameSuffix, patientData.Gender, patientData.DateOfBirth.ToDateTimeFromEpochMilliseconds());
                     Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_MODIFIED, location.Timezone, "Patient Modified");
                 }
@@ -2255,6 +2270,9 @@ namespace GalneZo.AspNet
                 long patientId = long.Parse(patientData.PatientId);
                 if (Patient.DoesPatientExist(patientId))
                 {
+                    if (Patient.GetOrganizationIdForPatient(patientId) != organizationId)
+                        throw new Exception("Patient does not belong to the organization.");
+
                     Patient.UpdatePatient(patientId, organizationId, patientData.FirstName, patientData.MiddleName, patientData.LastName, patientData.PreferredName, patientData.Title, patientData.NameSuffix, patientData.Gender, patientData.DateOfBirth.ToDateTimeFromEpochMilliseconds());
                     Audit.AddAudit(organizationId, locationId, onlineUserId, patientId, AuditAction.PATIENT_MODIFIED, location.Timezone, $"Patient Modified");
                 }

@@ -21,6 +21,18 @@ public static class SessionExtensions
         }
     }
 
+    public static void SetString(this ISession session, string key, string? value)
+    {
+        if (value == null)
+        {
+            session.Remove(key);
+        }
+        else
+        {
+            Microsoft.AspNetCore.Http.SessionExtensions.SetString(session, key, value);
+        }
+    }
+
     public static long? GetLong(this ISession session, string key)
     {
         var data = session.Get(key);

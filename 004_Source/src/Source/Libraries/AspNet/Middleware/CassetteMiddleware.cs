@@ -14,6 +14,7 @@ public class CassetteMiddleware
         {
             string fullPath = context.Request.Path;
             fullPath = fullPath.Replace("/cassette.axd/file/", "/");
+            fullPath = "/" + fullPath.TrimStart('/');
             var lastDash = fullPath.LastIndexOf("-", StringComparison.InvariantCulture);
             var lastDot = fullPath.LastIndexOf(".", StringComparison.InvariantCulture);
             var version = fullPath.Substring(lastDash + 1, lastDot - lastDash - 1);
