@@ -110,6 +110,13 @@ namespace GalneZo.Common.DataAccess
                         command = GetCommand("INSERT INTO Provider (ProviderID, OrganizationID, FirstName, MiddleName, LastName, Title, ShortName, IsHidden) VALUES (@ProviderId, @OrganizationId, @FirstName, @MiddleName, @LastName, @Title, @ShortName, @IsHidden)", connection);
                         command.Parameters.AddWithValue("@ProviderId", providerId);
                         break;
+                    case DataProvider.VistaDB:
+                        command = GetCommand("SELECT COALESCE(MAX(ProviderID), 0) + 1 FROM Provider", connection);
+                        providerId = Convert.ToInt64(command.ExecuteScalar());
+                        command.Dispose();
+                        command = GetCommand("INSERT INTO Provider (ProviderID, OrganizationID, FirstName, MiddleName, LastName, Title, ShortName, IsHidden) VALUES (@ProviderId, @OrganizationId, @FirstName, @MiddleName, @LastName, @Title, @ShortName, @IsHidden)", connection);
+                        command.Parameters.AddWithValue("@ProviderId", providerId);
+                        break;
                     default:
                         throw new ArgumentOutOfRangeException();
                 }
@@ -188,7 +195,7 @@ namespace GalneZo.Common.DataAccess
             using (var command = GetCommand("SELECT ProviderID FROM Provider ORDER BY ProviderID OFFSET 0 ROWS FETCH NEXT 1 ROWS ONLY", connection))
             {
                 connection.Open();
-                var firstProvider = (long)command.ExecuteScalar();
+                var firstProvider = (long?)command.ExecuteScalar() ?? -1;
                 connection.Close();
                 return firstProvider;
             }
@@ -417,7 +424,7 @@ namespace GalneZo.Common.DataAccess
             {
                 command.Parameters.AddWithValue("@VolumeWorkupId", volumeWorkupId);
                 command.Parameters.AddWithValue("@Name", name);
-                command.Parameters.AddWithValue("@Workup", workup);
+                command.Parameters.AddWithValue("@Workup", workup ?? (object)DBNull.Value);
                 connection.Open();
                 command.ExecuteNonQuery();
                 connection.Close();

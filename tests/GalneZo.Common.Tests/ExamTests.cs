@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GalneZo.Common.Tests
 {
-    // The branches of the web jobs that the web tests do not take.
+    // The branches of the web jobs that the web tests do not take, and calls that no web job makes.
     [Collection("Database")]
     public class ExamTests
     {
@@ -30,6 +30,16 @@ namespace GalneZo.Common.Tests
             var exam = new ViewExamData(seed.AddExam(ExamCategory.IntraoralXray, Template.Custom, customTemplateId), false);
             Assert.Equal(("Custom", customTemplateId), (exam.Template, exam.CustomTemplate.CustomTemplateId));
             Assert.Null(new ViewExamData(seed.ExamId, false).CustomTemplate);
+        }
+
+        // PostgreSQL's COUNT is a bigint.
+        [Fact]
+        public void Custom_templates_of_an_organization_are_counted()
+        {
+            var seed = Seed.Office();
+            CustomTemplate.AddCustomTemplate(seed.OrganizationId, seed.LocationId, seed.OnlineUserId, ExamCategory.IntraoralXray, "Kids BW", null, "{}", "[[1,2]]");
+
+            Assert.Equal(1, CustomTemplate.GetCustomTemplatesTotalByOrganizationId(seed.OrganizationId, null, null, null));
         }
 
         // SetExamImageGrade with "U" and SetExamImageJustification without a justification.

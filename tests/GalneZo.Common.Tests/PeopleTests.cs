@@ -21,5 +21,15 @@ namespace GalneZo.Common.Tests
             Assert.Equal(("North Street", "UTC"), (location.Name, location.Timezone));
             Assert.Equal("ann-" + seed.OnlineUserId, new OnlineUser(seed.OnlineUserId).Username);
         }
+
+        // Without a page number and page size, every unlinked patient.
+        [Fact]
+        public void Unlinked_patients_are_listed_without_paging()
+        {
+            var seed = Seed.Office();
+            var patientId = Patient.AddPatient(seed.OrganizationId, "Ola", null, "Nordmann", "M", null);
+
+            Assert.Equal(new[] { seed.PatientId, patientId }, Patient.GetUnlinkedPatientsByOrganizationId(seed.OrganizationId, null, null));
+        }
     }
 }

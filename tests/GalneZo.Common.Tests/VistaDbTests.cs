@@ -67,6 +67,22 @@ namespace GalneZo.Common.Tests
             Assert.Equal(7, Provider.GetOrganizationIdForProvider(7001));
         }
 
+        // The rows the web app adds when the ids are the outside system's (EnableExternalIDs), on an empty file.
+        [Fact]
+        public void Rows_are_added_without_ids()
+        {
+            Assert.Equal(-1, Organization.GetFirstOrganization());
+            var organizationId = Organization.AddOrganization("smile", "Smile Dental");
+            var locationId = Location.AddLocation(organizationId, "main", "Main Street", "Europe/Oslo");
+            var onlineUserId = OnlineUser.AddOnlineUser(organizationId, "ann@example.com", "Ann", "Berg", "ann");
+            var providerId = Provider.AddProvider(organizationId, "Per", null, "Lie", "Dr.", "PL", false);
+            var patientId = Patient.AddPatient(organizationId, "Kari", null, "Nordmann", "F", null);
+
+            Assert.Equal((organizationId, locationId, onlineUserId, providerId), (Organization.GetFirstOrganization(), Location.GetFirstLocation(), OnlineUser.GetFirstOnlineUser(), Provider.GetFirstProvider()));
+            Assert.Equal(new[] { patientId }, Patient.GetPatientsByOrganizationId(organizationId));
+            Assert.NotEqual(organizationId, Organization.AddOrganization("north", "North Dental"));
+        }
+
         [Fact]
         public void Patients_are_added_found_and_updated()
         {

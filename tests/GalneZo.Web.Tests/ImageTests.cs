@@ -173,6 +173,17 @@ namespace GalneZo.Web.Tests
         }
 
         [Fact]
+        public async Task VolumeWorkupIsSetBackToNoWorkup()
+        {
+            var client = await Login(fixture.Internal, "1125", "5125");
+            var exam = await AddExam(client, "1125", "5125", "Volume", Y2020);
+            var id = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5125"))).GetInt64();
+            var workup = (await client.Json("AddVolumeWorkupToDatabase", new object[] { id, "Implant", "{}" })).GetInt64();
+            await client.Json("SetVolumeWorkup", new object[] { workup, "Implant 36", null });
+            Assert.Equal(JsonValueKind.Null, (await client.Json("GetVolumeWorkups", null, "examImageId", id.ToString()))[0].GetProperty("Workup").ValueKind);
+        }
+
+        [Fact]
         public async Task ExamImagesCarryExternalIdsWhenTheyAreEnabled()
         {
             var client = await Login(fixture.External, "ext-org-img", "ext-pat-img");

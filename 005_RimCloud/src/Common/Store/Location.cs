@@ -141,6 +141,13 @@ namespace GalneZo.Common.DataAccess
 						cmd = GetCommand("INSERT INTO Location (LocationID, OrganizationID, Alias, Name, Timezone) VALUES (@LocationId, @OrganizationId, @Alias, @Name, @Timezone)", conn);
 						cmd.Parameters.AddWithValue("@LocationId", locationId);
 						break;
+					case DataProvider.VistaDB:
+						cmd = GetCommand("SELECT COALESCE(MAX(LocationID), 0) + 1 FROM Location", conn);
+						locationId = Convert.ToInt64(cmd.ExecuteScalar());
+						cmd.Dispose();
+						cmd = GetCommand("INSERT INTO Location (LocationID, OrganizationID, Alias, Name, \"Timezone\") VALUES (@LocationId, @OrganizationId, @Alias, @Name, @Timezone)", conn);
+						cmd.Parameters.AddWithValue("@LocationId", locationId);
+						break;
 					default:
 						throw new ArgumentOutOfRangeException();
 				}
@@ -206,7 +213,7 @@ namespace GalneZo.Common.DataAccess
 		/// <summary>
 		/// Gets the first location that was created.
 		/// </summary>
-		/// <returns>The unique identifier for the first location that was created.</returns>
+		/// <returns>The unique identifier for the first location that was created, or -1 when there is none.</returns>
 		public static long GetFirstLocation()
 		{
 			using (DataStore.LockedConnection conn = GetConnection())
@@ -215,7 +222,7 @@ namespace GalneZo.Common.DataAccess
 				{
 					conn.Open();
 
-					long firstLocation = (long)cmd.ExecuteScalar();
+					long firstLocation = (long?)cmd.ExecuteScalar() ?? -1;
 
 					conn.Close();
 

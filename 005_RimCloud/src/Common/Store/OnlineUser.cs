@@ -181,6 +181,13 @@ namespace GalneZo.Common.DataAccess
 						cmd = GetCommand("INSERT INTO OnlineUser (OnlineUserID, OrganizationID, Email, FirstName, LastName, Username) VALUES (@OnlineUserId, @OrganizationId, @Email, @FirstName, @LastName, @Username)", conn);
 						cmd.Parameters.AddWithValue("@OnlineUserId", onlineUserId);
 						break;
+					case DataProvider.VistaDB:
+						cmd = GetCommand("SELECT COALESCE(MAX(OnlineUserID), 0) + 1 FROM OnlineUser", conn);
+						onlineUserId = Convert.ToInt64(cmd.ExecuteScalar());
+						cmd.Dispose();
+						cmd = GetCommand("INSERT INTO OnlineUser (OnlineUserID, OrganizationID, Email, FirstName, LastName, Username) VALUES (@OnlineUserId, @OrganizationId, @Email, @FirstName, @LastName, @Username)", conn);
+						cmd.Parameters.AddWithValue("@OnlineUserId", onlineUserId);
+						break;
 					default:
 						throw new ArgumentOutOfRangeException();
 				}
@@ -235,7 +242,7 @@ namespace GalneZo.Common.DataAccess
 		/// <summary>
 		/// Gets the first online user that was created.
 		/// </summary>
-		/// <returns>The unique identifier for the first online user that was created.</returns>
+		/// <returns>The unique identifier for the first online user that was created, or -1 when there is none.</returns>
 		public static long GetFirstOnlineUser()
 		{
 			using (DataStore.LockedConnection conn = GetConnection())
@@ -244,7 +251,7 @@ namespace GalneZo.Common.DataAccess
 				{
 					conn.Open();
 
-					long firstOnlineUser = (long)cmd.ExecuteScalar();
+					long firstOnlineUser = (long?)cmd.ExecuteScalar() ?? -1;
 
 					conn.Close();
 

@@ -76,6 +76,11 @@ namespace GalneZo.Common.DataAccess
                         organizationId = Convert.ToInt32(command.ExecuteScalar());
                         command.Dispose();
                         break;
+                    case DataProvider.VistaDB:
+                        command = GetCommand("SELECT COALESCE(MAX(" + nameof(OrganizationId) + "), 0) + 1 FROM " + nameof(Organization), conn);
+                        organizationId = Convert.ToInt32(command.ExecuteScalar());
+                        command.Dispose();
+                        break;
                     default:
                         throw new ArgumentOutOfRangeException();
                 }
@@ -138,7 +143,7 @@ namespace GalneZo.Common.DataAccess
             using (var command = GetCommand("SELECT " + nameof(OrganizationId) + " FROM " + nameof(Organization) + " ORDER BY " + nameof(OrganizationId) + " OFFSET 0 ROWS FETCH NEXT 1 ROWS ONLY", conn))
             {
                 conn.Open();
-                result = (int)command.ExecuteScalar();
+                result = (int?)command.ExecuteScalar() ?? -1;
                 conn.Close();
             }
 

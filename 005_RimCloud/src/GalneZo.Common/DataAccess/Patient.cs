@@ -328,6 +328,36 @@ namespace GalneZo.Common.DataAccess
                         }
 
                         break;
+                    case DataProvider.VistaDB:
+                        using (var command = GetCommand("INSERT INTO " + nameof(Patient) + " (" +
+                                                        nameof(OrganizationId) + ", " +
+                                                        nameof(FirstName) + ", " +
+                                                        nameof(MiddleName) + ", " +
+                                                        nameof(LastName) + ", " +
+                                                        nameof(Gender) + ", " +
+                                                        nameof(DateOfBirth) +
+                                                        ") VALUES (" +
+                                                        "@" + nameof(organizationId) + ", " +
+                                                        "@" + nameof(firstName) + ", " +
+                                                        "@" + nameof(middleName) + ", " +
+                                                        "@" + nameof(lastName) + ", " +
+                                                        "@" + nameof(gender) + ", " +
+                                                        "@" + nameof(dateOfBirth) + "); " +
+                                                        "SELECT @@IDENTITY;", conn))
+                        {
+                            command.Parameters.AddWithValue("@" + nameof(organizationId), organizationId);
+                            command.Parameters.AddWithValue("@" + nameof(firstName), firstName);
+                            command.Parameters.AddWithValue("@" + nameof(middleName), (object)middleName ?? DBNull.Value);
+                            command.Parameters.AddWithValue("@" + nameof(lastName), lastName);
+                            command.Parameters.AddWithValue("@" + nameof(gender), (object)gender ?? DBNull.Value);
+                            command.Parameters.AddWithValue("@" + nameof(dateOfBirth), dateOfBirth.HasValue ? dateOfBirth.Value : (object)DBNull.Value);
+
+                            patientId = Convert.ToInt64(command.ExecuteScalar());
+                            command.Dispose();
+                            conn.Close();
+                        }
+
+                        break;
                     default:
                         throw new ArgumentOutOfRangeException();
                 }
@@ -419,8 +449,8 @@ namespace GalneZo.Common.DataAccess
             using (var adapter = GetDataAdapter("SELECT " + nameof(PatientId) + " FROM " + nameof(Patient) + " WHERE " + nameof(OrganizationId) + " = @" + nameof(organizationId) + " AND " + nameof(PatientId) + " NOT IN (select " + nameof(PatientId) + " from " + nameof(ExternalPatient) + ") ORDER BY " + nameof(PatientId) + " ASC OFFSET @Offset ROWS FETCH NEXT @Fetch ROWS ONLY", conn))
             {
                 adapter.SelectCommand.Parameters.AddWithValue("@" + nameof(organizationId), organizationId);
-                adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize);
-                adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize);
+                adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize ?? 0);
+                adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize ?? int.MaxValue);
                 using (var ds = new DataSet())
                 {
                     adapter.Fill(ds);

@@ -263,7 +263,7 @@ namespace GalneZo.Common.DataAccess
                     cmd.Parameters.AddWithValue("@IsHidden", isHidden);
 
                 conn.Open();
-                var totalTemplates = (int)cmd.ExecuteScalar();
+                var totalTemplates = Convert.ToInt32(cmd.ExecuteScalar());
                 conn.Close();
                 return totalTemplates;
             }
