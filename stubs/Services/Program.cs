@@ -2,7 +2,9 @@
 // with its own state in memory, every image generated when it is taken:
 //   4433  the DTX Studio Bridge, with a DEXIS sensor and a DEXIS camera. An acquire makes the device arm, get
 //         exposed and deliver a new image through the long poll. A device type (IOSENSOR or IOCAMERA) typed on the
-//         input takes an image outside any acquisition, which the bridge keeps pending for the next client.
+//         input takes an image outside any acquisition, which the bridge keeps pending for the next client, who
+//         reserves the device with it. FINISH and a device type: its next acquisition ends with acquireFinished
+//         carrying the image, in place of imageReady.
 //   4435  the DTX Studio "OPP" Web API: the patients sent to it, and a new image for the patient after an acquire.
 //   --shadewave-port (default 4436)  the Shadewave service: a session whose page, once opened, gets a shade photo.
 //   --update-port (default 4437)  the agent's update server: the files of the folder --update-folder (Version.txt,
@@ -57,6 +59,12 @@ _ = Task.Run(() =>
     string line;
     while ((line = Console.ReadLine()) != null)
     {
+        if (line.StartsWith("FINISH ", StringComparison.Ordinal))
+        {
+            bridge.FinishWithImages(line.Substring(7).Trim());
+            continue;
+        }
+
         bridge.TakePendingImage(line.Trim());
     }
 });
@@ -172,6 +180,13 @@ sealed class DtxBridge : DtxService
         Console.WriteLine($"DTX Studio Bridge: the {device.Model} took an image, kept pending");
     }
 
+    public void FinishWithImages(string deviceType)
+    {
+        var device = _devices.First(d => d.Type == deviceType);
+        device.FinishWithImages = true;
+        Console.WriteLine($"DTX Studio Bridge: the next acquisition of the {device.Model} ends with its images");
+    }
+
     protected override void MapMore(IEndpointRouteBuilder routes)
     {
         routes.MapGet("/devices/{id}/poll", async (HttpRequest request, string id, CancellationToken aborted) =>
@@ -221,6 +236,7 @@ sealed class DtxBridge : DtxService
 
                     if (device.Pending.Count > 0)
                     {
+                        device.ReservedBy = client;
                         return Answer(message, 3, "Pending images", poll);
                     }
 
@@ -262,6 +278,13 @@ sealed class DtxBridge : DtxService
             {
                 await Task.Delay(500, released);
                 var image = state == "imageReady" ? Image2D(device) : null;
+                if (image != null && device.FinishWithImages)
+                {
+                    device.FinishWithImages = false;
+                    notifications.TryWrite(new { header = new { version = 1 }, message = new { contract, operation = "acquireFinished.notification", returnCode = 0, images = new[] { image } } });
+                    break;
+                }
+
                 notifications.TryWrite(new { header = new { version = 1 }, message = new { contract, operation = state + ".notification", returnCode = 0, image } });
             }
         }
@@ -282,6 +305,7 @@ sealed class DtxBridge : DtxService
         public List<object> Pending { get; } = new List<object>();
         public Channel<object> Notifications { get; set; } = Channel.CreateUnbounded<object>();
         public CancellationTokenSource Acquisition { get; set; }
+        public bool FinishWithImages { get; set; }
     }
 }
 

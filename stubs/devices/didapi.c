@@ -1,7 +1,9 @@
 /* Stand-in for Planmeca's Didapi library (/usr/local/lib/Didapi): the entry points that DigitalPanCephBehavior
    and IntraoralSensorBehavior call, behaving like a connected ProMax (panoramic and cephalometric sensors) and a
    ProSensor intraoral sensor. Grabbing is armed at once and exposed 1 s later; save_image writes the grabbed
-   picture as an uncompressed 8-bit TIFF. GALNEZO_NO_DEVICE=1 in the environment: no device is connected. */
+   picture as an uncompressed 8-bit TIFF. GALNEZO_NO_DEVICE=1 in the environment: no device is connected.
+   GALNEZO_NO_EXPOSURE=1: the armed device is never exposed and reports a grab time-out after 1 s. A patient left
+   selected in a session that was not exited keeps the X-ray unit busy: initialize fails until exit. */
 #include <errno.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -12,12 +14,14 @@
 #define DIDAPI_OK 1
 #define DIDAPI_DEV_NOT_PRESENT 2
 #define DIDAPI_NOT_INITIALIZED 3
+#define DIDAPI_GRAB_TIMEOUT 5
 #define DIDAPI_GRAB_NOT_READY 7
 #define DIDAPI_GRAB_BUSY 8
 #define DIDAPI_BAD_PARAM_INDEX 10
 #define DIDAPI_BAD_PARAM_VALUE 100
 #define DIDAPI_FILE_NOT_OPENED 16
 #define DIDAPI_NO_IMAGE_DATA 24
+#define DIDAPI_XRAY_BUSY 29
 #define DIDAPI_TIFF 3
 #define DIDAPI_PTAG_BINNING 108
 
@@ -27,7 +31,7 @@ static const struct { short type; const char *name; short width, height, pixel_s
     { 3, "ProSensor", 1000, 750, 15 }
 };
 
-static int initialized, selected = -1, binning = 1, grabbing;
+static int initialized, selected = -1, binning = 1, grabbing, patient;
 static struct timespec armed_at;
 static unsigned char *image;
 static int image_width, image_height;
@@ -47,6 +51,7 @@ static int device_count(void)
 
 short DIDAPI_initialize(short *versnr)
 {
+    if (patient) return DIDAPI_XRAY_BUSY;
     initialized = 1;
     *versnr = 410;
     return DIDAPI_OK;
@@ -83,7 +88,9 @@ short DIDAPI_set_Dparam(int tag, double value)
 
 short DIDAPI_patient_selected(short flag)
 {
-    return selected < 0 ? DIDAPI_DEV_NOT_PRESENT : DIDAPI_OK;
+    if (selected < 0) return DIDAPI_DEV_NOT_PRESENT;
+    patient = flag;
+    return DIDAPI_OK;
 }
 
 /* The size of the image in the mode set; the pixel size is the sensor's own, whatever the binning. */
@@ -106,12 +113,14 @@ short DIDAPI_init_grabbing(short calibration)
     return DIDAPI_OK;
 }
 
-/* Armed and waiting for the exposure (GRAB_BUSY) for 1 s, then the image is ready to read (OK). */
+/* Armed and waiting for the exposure (GRAB_BUSY) for 1 s, then the image is ready to read (OK), or the grab timed out. */
 short DIDAPI_get_device_status(short *scan_len)
 {
+    const char *no_exposure = getenv("GALNEZO_NO_EXPOSURE");
     if (!grabbing) return DIDAPI_GRAB_NOT_READY;
     *scan_len = 0;
-    return seconds_since(armed_at) < 1 ? DIDAPI_GRAB_BUSY : DIDAPI_OK;
+    if (seconds_since(armed_at) < 1) return DIDAPI_GRAB_BUSY;
+    return no_exposure && strcmp(no_exposure, "1") == 0 ? DIDAPI_GRAB_TIMEOUT : DIDAPI_OK;
 }
 
 short DIDAPI_finish_grabbing(void)
@@ -168,7 +177,7 @@ void DIDAPI_exit(void)
 {
     free(image);
     image = NULL;
-    initialized = grabbing = 0;
+    initialized = grabbing = patient = 0;
     selected = -1;
     binning = 1;
 }
