@@ -117,12 +117,12 @@ namespace AcquisitionAgent.Tests
             services.Mark();
         }
 
-        private static string Patient(string name, string category = null, bool isImageAcquisition = true, string bridgeKey = null)
+        private static string Patient(string name, string category = null, bool isImageAcquisition = true, string bridgeKey = null, long? dateOfBirth = 327456000000L)
         {
             return JsonSerializer.Serialize(new
             {
                 Name = name, Category = category, BridgeKey = bridgeKey, PreferredPatientId = "P-" + name, FirstName = "Kari", LastName = "Nordmann",
-                DateOfBirth = 327456000000L, Gender = "F", IsSingleAcquisition = true, IsImageAcquisition = isImageAcquisition
+                DateOfBirth = dateOfBirth, Gender = "F", IsSingleAcquisition = true, IsImageAcquisition = isImageAcquisition
             });
         }
 
@@ -165,7 +165,7 @@ namespace AcquisitionAgent.Tests
         }
 
         [Fact]
-        public async Task DexisPlatinum_delivers_the_image_pending_in_DTX_Studio()
+        public async Task DexisPlatinum_delivers_the_image_pending_in_DTX_Studio_and_releases_the_sensor()
         {
             _services.Type("IOSENSOR");
             _services.WaitForOutput("took an image, kept pending");
@@ -175,6 +175,21 @@ namespace AcquisitionAgent.Tests
 
                 Assert.Equal(ImageStream.Skip(1), stream.Names);
                 _services.WaitForOutput("1 pending image(s) of the DEXIS Platinum collected");
+                _services.WaitForOutput("the DEXIS Platinum released");
+            }
+        }
+
+        [Fact]
+        public async Task DexisPlatinum_turns_the_image_of_a_finished_acquisition_upright()
+        {
+            _services.Type("FINISH IOSENSOR");
+            _services.WaitForOutput("ends with its images");
+            using (var agent = new AgentProcess())
+            {
+                var stream = await Acquire(agent, "/IntraoralSensor", Patient("DexisPlatinum", "DigitalSensor"));
+
+                Assert.Equal(ImageStream, stream.Names);
+                Assert.Equal((480, 640), (Image.Identify(stream.Frames[0]).Width, Image.Identify(stream.Frames[0]).Height));
             }
         }
 
@@ -234,6 +249,19 @@ namespace AcquisitionAgent.Tests
 
                 Assert.Equal("ImageOpened", (await Open(agent, Patient("RomexisSoftware", bridgeKey: "1001"))).GetProperty("Message").GetString());
                 agent.WaitForOutput("Romexis opened image 1001 of patient P-RomexisSoftware");
+            }
+        }
+
+        [Fact]
+        public async Task RomexisSoftware_imports_and_opens_an_image_of_a_patient_without_a_date_of_birth()
+        {
+            using (var agent = new AgentProcess())
+            {
+                var stream = await Acquire(agent, "/SoftwareBridge", Patient("RomexisSoftware", "DigitalSensor", dateOfBirth: null));
+
+                Assert.Equal(ImageStream, stream.Names);
+                agent.WaitForOutput("Romexis: patient P-RomexisSoftware Nordmann, Kari, born \n");
+                Assert.Equal("ImageOpened", (await Open(agent, Patient("RomexisSoftware", bridgeKey: "1001", dateOfBirth: null))).GetProperty("Message").GetString());
             }
         }
 

@@ -108,6 +108,23 @@ namespace AcquisitionAgent.Tests
         }
 
         [Fact]
+        public async Task A_Planmeca_acquisition_that_times_out_leaves_the_X_ray_unit_free()
+        {
+            using (var agent = new AgentProcess(null, new Dictionary<string, string> { ["GALNEZO_NO_EXPOSURE"] = "1" }))
+            {
+                foreach (var (endpoint, name, category) in new[] { ("/DigitalPanCeph", "PlanmecaProMax", "Panoramic"), ("/IntraoralSensor", "PlanmecaProSensor", "DigitalSensor"), ("/DigitalPanCeph", "PlanmecaProMax", "Cephalometric") })
+                {
+                    using (var connection = await agent.ConnectAsync(endpoint))
+                    {
+                        await connection.SendAsync("SetParameters", JsonSerializer.Serialize(new { Name = name, Category = category }));
+                        var stream = await connection.ReceiveUntilAsync("Errored");
+                        Assert.Equal("Acquisition time out.", stream.Messages.Last().GetProperty("ErrorMessage").GetString());
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public async Task Every_device_says_when_no_sensor_is_connected()
         {
             var ini = "[Digital Sensor]\nDexisForcePlatinumFallback = True\n";

@@ -79,6 +79,18 @@ namespace AcquisitionAgent.Tests
         }
 
         [Fact]
+        public async Task SoProPsPix_reads_the_pixel_spacing_under_a_comma_decimal_locale()
+        {
+            using (var agent = new AgentProcess(null, new Dictionary<string, string> { ["LANG"] = "de_DE.UTF-8" }))
+            {
+                var stream = await Acquire(agent, "/PhosphorPlate", "SoProPsPix", "PhosphorPlate");
+
+                var attributes = JsonDocument.Parse(stream.Messages[3].GetProperty("Data").GetString()).RootElement;
+                Assert.Equal(31.75, attributes.GetProperty("PixelSpacing").GetDouble());
+            }
+        }
+
+        [Fact]
         public async Task SoProActeon_sends_the_picture_AVAM_writes_to_the_shared_folder()
         {
             using (var agent = new AgentProcess())

@@ -104,6 +104,7 @@ namespace Acquisition_Agent.Behaviors
             // sensor not configured
             if(nDeviceIndex == -1)
             {
+                Didapi.DIDAPI_exit();
                 throw new Exception("No sensors are connected.");
             }
 
@@ -143,69 +144,85 @@ namespace Acquisition_Agent.Behaviors
 
             SendAgentMessage("Armed");
 
-            // wait loop, throw exception if cancelled
-            var nAcqStatus = new short();
-            do
+            string tempFile = null;
+            try
             {
-                if(cancellationToken.IsCancellationRequested)
+                // wait loop, throw exception if cancelled
+                var nAcqStatus = new short();
+                do
                 {
-                    nReturnCode = Didapi.DIDAPI_patient_selected(0);
-                    Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), nReturnCode);
-                    Didapi.DIDAPI_exit();
-                    cancellationToken.ThrowIfCancellationRequested();
-                }
+                    if(cancellationToken.IsCancellationRequested)
+                    {
+                        nReturnCode = Didapi.DIDAPI_patient_selected(0);
+                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), nReturnCode);
+                        Didapi.DIDAPI_exit();
+                        cancellationToken.ThrowIfCancellationRequested();
+                    }
                 
-                System.Threading.Thread.Sleep(100);
+                    System.Threading.Thread.Sleep(100);
 
-                // check status
-                nReturnCode = Didapi.DIDAPI_get_device_status(ref nAcqStatus);
-                switch(nReturnCode)
-                {
-                    case 1:
-                        // reading to start
-                        nReturnCode = Didapi.DIDAPI_finish_grabbing();
-                        if(nReturnCode == 21)
-                        {
-                            // input buffer full, restart grabbing
-                            nReturnCode = Didapi.DIDAPI_init_grabbing(1);
-                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), nReturnCode);
+                    // check status
+                    nReturnCode = Didapi.DIDAPI_get_device_status(ref nAcqStatus);
+                    switch(nReturnCode)
+                    {
+                        case 1:
+                            // reading to start
+                            nReturnCode = Didapi.DIDAPI_finish_grabbing();
+                            if(nReturnCode == 21)
+                            {
+                                // input buffer full, restart grabbing
+                                nReturnCode = Didapi.DIDAPI_init_grabbing(1);
+                                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), nReturnCode);
 
-                            nReturnCode = 8;
-                        }
-                        else
-                        {
-                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), nReturnCode);
-                        }
-                        break;
-                    case 5:
-                        throw new Exception("Acquisition time out.");
-                    case 7:
-                    case 8:
-                    case 9:
-                        break;
-                    default:
-                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), nReturnCode);
-                        break;
+                                nReturnCode = 8;
+                            }
+                            else
+                            {
+                                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), nReturnCode);
+                            }
+                            break;
+                        case 5:
+                            throw new Exception("Acquisition time out.");
+                        case 7:
+                        case 8:
+                        case 9:
+                            break;
+                        default:
+                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), nReturnCode);
+                            break;
+                    }
                 }
-            }
-            // while the acq in progress
-            while(nReturnCode != 1);
+                // while the acq in progress
+                while(nReturnCode != 1);
 
-            SendAgentMessage("Triggered");
+                SendAgentMessage("Triggered");
             
-            // Get image
-            string tempFile = Path.GetTempFileName();
-            var tempFileFormat = new short();
-            nReturnCode = Didapi.DIDAPI_save_image(tempFile, ref tempFileFormat, 3);
-            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), nReturnCode);
+                // Get image
+                tempFile = Path.GetTempFileName();
+                var tempFileFormat = new short();
+                nReturnCode = Didapi.DIDAPI_save_image(tempFile, ref tempFileFormat, 3);
+                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), nReturnCode);
 
-            // Deselect patient
-            nReturnCode = Didapi.DIDAPI_patient_selected(0);
-            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), nReturnCode);
+                // Deselect patient
+                nReturnCode = Didapi.DIDAPI_patient_selected(0);
+                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), nReturnCode);
+            }
+            catch(Exception ex) when (!(ex is OperationCanceledException))
+            {
+                // Release the sensor and throw.
+                Didapi.DIDAPI_patient_selected(0);
+                Didapi.DIDAPI_exit();
+                if(tempFile != null)
+                {
+                    File.Delete(tempFile);
+                }
+
+                throw;
+            }
 
             try
             {
-                Image image = Image.Load(tempFile);
+                using Image image = Image.Load(tempFile);
 
                 var attributes = new PlanmecaDeviceAttributes()
                 {

@@ -82,7 +82,7 @@ namespace Acquisition_Agent.Behaviors
 
             PmBridge.ImageCount imageCount = new PmBridge.ImageCount();
             byte[] cPatientID = Encoding.UTF8.GetBytes($"{parameters.PreferredPatientId}\0");
-            byte[] cDateOfBirthday = Encoding.UTF8.GetBytes($"{parameters.DateOfBirth.Value.ToDateTimeFromEpochMilliseconds().ToString("yyyyMMdd")}\0");
+            byte[] cDateOfBirthday = Encoding.UTF8.GetBytes($"{parameters.DateOfBirth?.ToDateTimeFromEpochMilliseconds().ToString("yyyyMMdd")}\0");
             byte[] cPatientLastName = Encoding.UTF8.GetBytes($"{parameters.LastName}\0");
             byte[] cPatientFirstName = Encoding.UTF8.GetBytes($"{parameters.FirstName}\0");
             byte[] cComment = Encoding.UTF8.GetBytes($"\0");
@@ -252,7 +252,7 @@ namespace Acquisition_Agent.Behaviors
 
             PmBridge.ImageCount imageCount = new PmBridge.ImageCount();
             byte[] cPatientID = Encoding.UTF8.GetBytes($"{openImage.PreferredPatientId}\0");
-            byte[] cDateOfBirthday = Encoding.UTF8.GetBytes($"{openImage.DateOfBirth.Value.ToDateTimeFromEpochMilliseconds().ToString("yyyyMMdd")}\0");
+            byte[] cDateOfBirthday = Encoding.UTF8.GetBytes($"{openImage.DateOfBirth?.ToDateTimeFromEpochMilliseconds().ToString("yyyyMMdd")}\0");
             byte[] cPatientLastName = Encoding.UTF8.GetBytes($"{openImage.LastName}\0");
             byte[] cPatientFirstName = Encoding.UTF8.GetBytes($"{openImage.FirstName}\0");
             byte[] cComment = Encoding.UTF8.GetBytes($"\0");
@@ -433,6 +433,8 @@ namespace Acquisition_Agent.Behaviors
                                 }
                             }
                         }
+
+                        if (parameters.IsSingleAcquisition && singleImageReceived) break;
 
                         imageResponseMessage = ioppWebApi.RequestImages(patientId, cancellationToken).Result;
 

@@ -93,6 +93,7 @@ namespace Acquisition_Agent.Behaviors
 
             if (deviceNo == -1)
             {
+                Didapi.DIDAPI_exit();
                 throw new Exception("No sensors are connected.");
             }
 
@@ -127,55 +128,71 @@ namespace Acquisition_Agent.Behaviors
             }
 
             SendAgentMessage("Armed");
-            do
+            string fileName = null;
+            try
             {
-                if (cancellationToken.IsCancellationRequested)
+                do
                 {
-                    // Release the sensor and throw.
-                    retCode = Didapi.DIDAPI_patient_selected(0);
-                    Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retCode);
-                    Didapi.DIDAPI_exit();
-                    cancellationToken.ThrowIfCancellationRequested();
-                }
-                Thread.Sleep(100);
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        // Release the sensor and throw.
+                        retCode = Didapi.DIDAPI_patient_selected(0);
+                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retCode);
+                        Didapi.DIDAPI_exit();
+                        cancellationToken.ThrowIfCancellationRequested();
+                    }
+                    Thread.Sleep(100);
 
-                short status2 = 0;
-                retCode = Didapi.DIDAPI_get_device_status(ref status2);
-                switch (retCode)
+                    short status2 = 0;
+                    retCode = Didapi.DIDAPI_get_device_status(ref status2);
+                    switch (retCode)
+                    {
+                        case (short)Edevice_status.WAITING_FOR_END_OF_EXPOSURE:
+                        case (short)Edevice_status.WAITING_FOR_IMAGE:
+                            retCode = Didapi.DIDAPI_finish_grabbing();
+                            if (retCode == (short)Ecode.gen_ImageNotReady)
+                            {
+                                // Do nothing.
+                            }
+                            else
+                            {
+                                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), retCode);
+                            }
+                            break;
+                        case (short)Edevice_status.TIME_OUT:
+                            throw new Exception("Acquisition time out.");
+                        case (short)Edevice_status.DEVICE_NOT_READY:
+                            break;
+                        case (short)Edevice_status.DEVICE_READY_FOR_PREEXPOSURE:
+                            break;
+                        default:
+                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), retCode);
+                            break;
+                    }
+                } while (retCode != (short)Ecode.no_error);
+
+                SendAgentMessage("Triggered");
+
+                fileName = Path.GetTempFileName();
+                short status3 = 0;
+                retCode = Didapi.DIDAPI_save_image(fileName, ref status3, (int)EimageFormat.TIFF);
+                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), retCode);
+
+                retCode = Didapi.DIDAPI_patient_selected(0);
+                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retCode);
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                // Release the sensor and throw.
+                Didapi.DIDAPI_patient_selected(0);
+                Didapi.DIDAPI_exit();
+                if (fileName != null)
                 {
-                    case (short)Edevice_status.WAITING_FOR_END_OF_EXPOSURE:
-                    case (short)Edevice_status.WAITING_FOR_IMAGE:
-                        retCode = Didapi.DIDAPI_finish_grabbing();
-                        if (retCode == (short)Ecode.gen_ImageNotReady)
-                        {
-                            // Do nothing.
-                        }
-                        else
-                        {
-                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), retCode);
-                        }
-                        break;
-                    case (short)Edevice_status.TIME_OUT:
-                        throw new Exception("Acquisition time out.");
-                    case (short)Edevice_status.DEVICE_NOT_READY:
-                        break;
-                    case (short)Edevice_status.DEVICE_READY_FOR_PREEXPOSURE:
-                        break;
-                    default:
-                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), retCode);
-                        break;
+                    File.Delete(fileName);
                 }
-            } while (retCode != (short)Ecode.no_error);
 
-            SendAgentMessage("Triggered");
-
-            string fileName = Path.GetTempFileName();
-            short status3 = 0;
-            retCode = Didapi.DIDAPI_save_image(fileName, ref status3, (int)EimageFormat.TIFF);
-            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), retCode);
-
-            retCode = Didapi.DIDAPI_patient_selected(0);
-            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retCode);
+                throw;
+            }
 
             try
             {
@@ -692,6 +709,7 @@ namespace Acquisition_Agent.Behaviors
                 e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_GetImageFile), device);
 
                 retCode = e2vWrapper.NativeMethods.XRay_CloseDevice(device);
+                device = IntPtr.Zero;
                 e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_CloseDevice), device);
 
                 using (var mask = e2vWrapper.CreateSensorMask(deviceInfo.eSensorType,

@@ -123,6 +123,7 @@ namespace Acquisition_Agent.Wrappers.DtxStudioBridge
 
                 if (reserveResponse.message.returnCode == 3)
                 {
+                    _isReserved = true;
                     responseContent = await Put(_messageEndPoint, GetPendingImagesRequest(device.id, device.deviceType));
                     var pendingResponse = MessageBroker.Deserialize<PendingImagesResponse>(responseContent);
                     if (pendingResponse.message.returnCode != 0)
@@ -249,6 +250,7 @@ namespace Acquisition_Agent.Wrappers.DtxStudioBridge
                         foreach (var image2d in response.message.images)
                         {
                             var image = await GetImage(image2d.URL);
+                            image.Mutate(x => x.Rotate(RotateMode.Rotate270));
                             onImageReceived(_device, image2d, image);
                             if (isSingleAcquisition)
                             {

@@ -198,7 +198,7 @@ namespace Acquisition_Agent.Wrappers.Planmeca {
         public const Int32 DIDAPI_GRAB_BUSY = 8;
         public const Int32 DIDAPI_GRAB_DONE = 9;
         public const Int32 DIDAPI_BAD_PARAM_INDEX = 10;
-        public const Int32 DIDAPI_BAD_PARAM_VALUE = 100;
+        public const Int32 DIDAPI_BAD_PARAM_VALUE = 11;
         public const Int32 DIDAPI_BAD_PARAM_OPERATION = 12;
         public const Int32 DIDAPI_ROI_OUT_OF_BOUNDS = 13;
         public const Int32 DIDAPI_DEV_NOT_CALIBRATED = 14;
@@ -633,7 +633,7 @@ namespace Acquisition_Agent.Wrappers.Planmeca {
 
                 switch (returnCode) {
                     case DIDAPI_OK:
-                        return Marshal.PtrToStringUni(buffer, 256);
+                        return Marshal.PtrToStringUni(buffer, 256).Split('\0')[0];
                     case DIDAPI_VALUE_NOT_USED:
                     case DIDAPI_VALUE_NOT_AVAILABLE:
                     case DIDAPI_INVALID_PARAMETER_VALUE:

@@ -10,7 +10,7 @@ namespace Acquisition_Agent.Behaviors
         #region public methods
         public static byte[][] SanitizeImage(byte[] imageBytes, string category, string deviceName)
         {
-            Image image = Image.Load(imageBytes);
+            using Image image = Image.Load(imageBytes);
             bool createGrayscale = AgentCategory.IsGrayscale(category);
 
             if (deviceName != DeviceNames.Recovery)

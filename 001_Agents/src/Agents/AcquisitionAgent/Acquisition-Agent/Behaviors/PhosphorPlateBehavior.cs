@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Agent.Common.Models;
@@ -89,7 +90,7 @@ namespace Acquisition_Agent.Behaviors
                         SerialNumber = data["SENSOR"]["Serial"],
                         Size = data["SENSOR"]["Size"],
                         Resolution = data["ACQUISITION"]["Resolution"],
-                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"])
+                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"], CultureInfo.InvariantCulture)
                     };
 
                     var bitmap = SixLabors.ImageSharp.Image.Load(data["ACQUISITION"]["File8"]);
