@@ -1,16 +1,21 @@
 // Stand-in for the fo-dicom 5 library (FellowOakDicom), which no package registry serves here. It keeps to what
 // ShareBehaviorBase calls: DicomFile.Open, Dataset.AddOrUpdate for the four patient tags, and DicomFile.Save.
-// Save hands the rewrite to dcmtk's dcmodify (Debian package dcmtk), which keeps every other element, pixel data included.
+// Save hands the rewrite to dcmtk's dcmodify (Debian package dcmtk), which keeps every other element, pixel data included,
+// unless the file was opened with FileReadOption.SkipLargeTags.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace FellowOakDicom
 {
-	/// <summary>How fo-dicom reads large elements. This stand-in always keeps the whole file, whatever is asked.</summary>
+	/// <summary>
+	/// How fo-dicom reads large elements. SkipLargeTags leaves out the elements over 64 KiB (fo-dicom's default large-object
+	/// size), such as the pixel data of most images, so that Save writes the file without them; the others keep the whole file.
+	/// </summary>
 	public enum FileReadOption
 	{
 		Default,
@@ -100,7 +105,10 @@ namespace FellowOakDicom
 
 	public class DicomFile
 	{
+		private const int LargeObjectSize = 64 * 1024;
+
 		private readonly byte[] content;
+		private readonly List<string> skippedTags = new List<string>();
 
 		private DicomFile(byte[] content)
 		{
@@ -110,13 +118,40 @@ namespace FellowOakDicom
 
 		public DicomDataset Dataset { get; }
 
-		/// <summary>Reads the whole file; nothing is dropped, so Save may write back over the same path.</summary>
+		/// <summary>Reads the whole file; only SkipLargeTags drops elements, so otherwise Save may write back over the same path.</summary>
 		public static DicomFile Open(string fileName, FileReadOption readOption = FileReadOption.Default)
 		{
 			if (fileName == null)
 				throw new ArgumentNullException(nameof(fileName));
 
-			return new DicomFile(File.ReadAllBytes(fileName));
+			var file = new DicomFile(File.ReadAllBytes(fileName));
+			if (readOption == FileReadOption.SkipLargeTags)
+				file.skippedTags.AddRange(LargeTags(fileName));
+
+			return file;
+		}
+
+		// The top-level elements longer than LargeObjectSize, as dcmdump lists them without loading long values.
+		private static IEnumerable<string> LargeTags(string fileName)
+		{
+			var startInfo = new ProcessStartInfo("dcmdump") { UseShellExecute = false, RedirectStandardOutput = true };
+			startInfo.ArgumentList.Add("-q");
+			startInfo.ArgumentList.Add("-M");
+			startInfo.ArgumentList.Add(fileName);
+
+			using (var process = Process.Start(startInfo))
+			{
+				var tags = new List<string>();
+				foreach (var line in process.StandardOutput.ReadToEnd().Split('\n'))
+				{
+					var match = Regex.Match(line, @"^(\([0-9a-fA-F]{4},[0-9a-fA-F]{4}\)) .*#\s*(\d+),");
+					if (match.Success && long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) > LargeObjectSize)
+						tags.Add(match.Groups[1].Value);
+				}
+
+				process.WaitForExit();
+				return tags;
+			}
 		}
 
 		/// <summary>
@@ -156,6 +191,14 @@ namespace FellowOakDicom
 
 			startInfo.ArgumentList.Add("-nb");
 			var anyChange = false;
+			foreach (var tag in skippedTags)
+			{
+				// -e erases the element that was not read.
+				startInfo.ArgumentList.Add("-e");
+				startInfo.ArgumentList.Add(tag);
+				anyChange = true;
+			}
+
 			foreach (var change in Dataset.Changes)
 			{
 				// -i inserts the element or overwrites it if present.

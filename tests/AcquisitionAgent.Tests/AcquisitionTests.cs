@@ -180,6 +180,44 @@ namespace AcquisitionAgent.Tests
         }
 
         [Fact]
+        public async Task FileImport_makes_the_thumbnail_of_a_ply_whose_lines_end_with_carriage_returns()
+        {
+            var ply = Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "arch.ply");
+            File.WriteAllText(ply, "ply\r\nformat ascii 1.0\r\nelement vertex 2\r\nproperty float x\r\nproperty float y\r\nproperty float z\r\nend_header\r\n0 0 0\r\n1 1 0\r\n");
+
+            using (var agent = new AgentProcess())
+            using (var connection = await agent.ConnectAsync("/FileImport"))
+            {
+                await connection.SendAsync("SetParameters", Parameters("FileImport", "ThreeDeeModel"));
+                agent.WaitForOutput("NSOpenPanel \"Import File\"");
+                agent.Type(ply);
+                var stream = await connection.ReceiveUntilAsync("AcquisitionComplete");
+
+                Assert.Equal(new[] { "Initialized", "Armed" }.Concat(ImageStream), stream.Names);
+                Assert.Equal((320, 240), (Image.Identify(stream.Frames[1]).Width, Image.Identify(stream.Frames[1]).Height));
+            }
+        }
+
+        [Fact]
+        public async Task Messages_whose_data_is_missing_or_not_json_are_logged_and_handled()
+        {
+            using (var agent = new AgentProcess())
+            {
+                using (var connection = await agent.ConnectAsync("/ImageRecovery"))
+                {
+                    await connection.SendAsync("SetParameters");
+                    Assert.Equal(new[] { "AcquisitionComplete" }, (await connection.ReceiveUntilAsync("AcquisitionComplete")).Names);
+                }
+
+                using (var connection = await agent.ConnectAsync("/SoftwareBridge"))
+                {
+                    await connection.SendAsync("OpenImage", "{not json");
+                    agent.WaitForOutput("SoftwareBridgeBehavior Messaged: {\"Message\":\"OpenImage\",\"Data\":\"null\"}");
+                }
+            }
+        }
+
+        [Fact]
         public async Task MultiFileImport_imports_every_chosen_image()
         {
             var folder = Directory.CreateTempSubdirectory("import").FullName;

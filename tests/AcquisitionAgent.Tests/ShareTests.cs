@@ -16,10 +16,10 @@ namespace AcquisitionAgent.Tests
     public class ShareTests
     {
         // A small DICOM image made with dcmtk's img2dcm.
-        private static byte[] MakeDicom(string folder, string name, byte gray = 80)
+        private static byte[] MakeDicom(string folder, string name, byte gray = 80, int size = 8)
         {
             var bmp = Path.Combine(folder, name + ".bmp");
-            using (var image = new Image<Rgb24>(8, 8, new Rgb24(gray, gray, gray)))
+            using (var image = new Image<Rgb24>(size, size, new Rgb24(gray, gray, gray)))
             {
                 image.SaveAsBmp(bmp);
             }
@@ -122,6 +122,21 @@ namespace AcquisitionAgent.Tests
                 Assert.Equal("An error occurred while retrieving the volume", (await share.ReceiveMessageAsync()).GetProperty("ErrorDetail").GetString());
                 await share.SendAsync("ShareImage", ShareImage("5/Images/broken.zip", baseUrl + "broken.zip"));
                 Assert.Equal("An error occurred while unzipping the volume", (await share.ReceiveMessageAsync()).GetProperty("ErrorDetail").GetString());
+            }
+        }
+
+        [Fact]
+        public async Task A_shared_dicom_keeps_pixel_data_larger_than_fo_dicoms_large_object_size()
+        {
+            var folder = Directory.CreateTempSubdirectory("volume").FullName;
+            using (Serve(out var baseUrl, ("large.dcm", MakeDicom(folder, "large", 80, 200))))
+            using (var agent = new AgentProcess())
+            using (var share = await agent.ConnectAsync("/Share"))
+            {
+                await share.SendAsync("ShareImage", ShareImage("5/Images/large.dcm", baseUrl + "large.dcm"));
+                Assert.Equal("ImageShared", (await share.ReceiveMessageAsync()).GetProperty("Message").GetString());
+                agent.WaitForOutput("[Nordmann^Kari]");
+                agent.WaitForOutput("# 120000, 1 PixelData");
             }
         }
 

@@ -71,7 +71,7 @@ namespace Agent.Common
 
         private static void ReadPly(byte[] model, List<float[]> vertices)
         {
-            var headerEnd = Encoding.ASCII.GetString(model).IndexOf("end_header\n", StringComparison.Ordinal) + "end_header\n".Length;
+            var headerEnd = Encoding.ASCII.GetString(model).IndexOf('\n', Encoding.ASCII.GetString(model).IndexOf("end_header", StringComparison.Ordinal)) + 1;
             var header = Encoding.ASCII.GetString(model, 0, headerEnd).Split('\n').Select(l => l.Trim().Split(' ')).ToArray();
             var vertexCount = int.Parse(header.First(h => h[0] == "element" && h[1] == "vertex")[2], CultureInfo.InvariantCulture);
             var vertexProperties = header.SkipWhile(h => !(h[0] == "element" && h[1] == "vertex")).Skip(1).TakeWhile(h => h[0] == "property").ToArray();
@@ -86,7 +86,7 @@ namespace Agent.Common
             var vertexSize = sizes.Sum();
             for (var index = 0; index < vertexCount && headerEnd + (index + 1) * vertexSize <= model.Length; index++)
             {
-                vertices.Add(ReadFloats(model, headerEnd + index * vertexSize, 3));
+                vertices.Add(sizes[0] == 8 ? ReadDoubles(model, headerEnd + index * vertexSize, 3) : ReadFloats(model, headerEnd + index * vertexSize, 3));
             }
         }
 
@@ -104,6 +104,11 @@ namespace Agent.Common
         private static float[] ReadFloats(byte[] data, int offset, int count)
         {
             return Enumerable.Range(0, count).Select(i => BitConverter.ToSingle(data, offset + i * 4)).ToArray();
+        }
+
+        private static float[] ReadDoubles(byte[] data, int offset, int count)
+        {
+            return Enumerable.Range(0, count).Select(i => (float)BitConverter.ToDouble(data, offset + i * 8)).ToArray();
         }
 
         private static float[] ParseFloats(string line)

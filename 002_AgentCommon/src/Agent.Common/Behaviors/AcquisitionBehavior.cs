@@ -81,6 +81,18 @@ namespace Agent.Common.Behaviors
                 {
                     Error(ex.Message, ex);
                 }
+                finally
+                {
+                    lock (_taskLocker)
+                    {
+                        if (_cancellationTokenSource == cancellationTokenSource)
+                        {
+                            _cancellationTokenSource = null;
+                        }
+                    }
+
+                    cancellationTokenSource.Dispose();
+                }
             });
         }
 

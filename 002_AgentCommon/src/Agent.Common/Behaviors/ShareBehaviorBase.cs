@@ -52,7 +52,7 @@ namespace Agent.Common.Behaviors
 
                 // Remove the volume.
                 if (Directory.Exists(shareImage.VolumeDirectory))
-                    Directory.Delete(shareImage.VolumeDirectory);
+                    Directory.Delete(shareImage.VolumeDirectory, true);
             }
         }
 
@@ -70,7 +70,7 @@ namespace Agent.Common.Behaviors
                 var fileEntry = Path.Combine(CacheBehavior.CachePath, fileName);
                 if (File.Exists(fileEntry))
                 {
-                    File.Copy(fileEntry, fileTarget);
+                    File.Copy(fileEntry, fileTarget, true);
                 }
                 else
                 {
@@ -121,7 +121,7 @@ namespace Agent.Common.Behaviors
             {
                 foreach (var volumePath in shareImage.VolumePaths)
                 {
-                    var dicom = DicomFile.Open(volumePath, FileReadOption.SkipLargeTags);
+                    var dicom = DicomFile.Open(volumePath, FileReadOption.ReadAll);
 
                     dicom.Dataset.AddOrUpdate(DicomTag.PatientID,shareImage.PreferredPatientId);
                     dicom.Dataset.AddOrUpdate(DicomTag.PatientName,$"{shareImage.LastName}^{shareImage.FirstName}");

@@ -44,10 +44,10 @@ namespace Agent.Common
             if (message.Message == "SetParameters")
             {
                 var parameters = Deserialize<AcquisitionParameters>(message.Data);
-                parameters.FirstName = "REDACTED";
-                parameters.LastName = "REDACTED";
-                parameters.DateOfBirth = 0;
-                parameters.Gender = "REDACTED";
+                parameters?.FirstName = "REDACTED";
+                parameters?.LastName = "REDACTED";
+                parameters?.DateOfBirth = 0;
+                parameters?.Gender = "REDACTED";
 
                 string msg = Serialize(new AgentMessage { Message = message.Message, Data = Serialize(parameters) });
                 Logger.LogInfo($"{behaviorName} Messaged: {msg}");
@@ -55,10 +55,10 @@ namespace Agent.Common
             else if (message.Message == "OpenImage")
             {
                 var msg = Deserialize<OpenImage>(message.Data);
-                msg.FirstName = "REDACTED";
-                msg.LastName = "REDACTED";
-                msg.DateOfBirth = 0;
-                msg.Gender = "REDACTED";
+                msg?.FirstName = "REDACTED";
+                msg?.LastName = "REDACTED";
+                msg?.DateOfBirth = 0;
+                msg?.Gender = "REDACTED";
 
                 string m = Serialize(new AgentMessage { Message = message.Message, Data = Serialize(msg) });
                 Logger.LogInfo($"{behaviorName} Messaged: {m}");
