@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using GalneZo.Common.DataAccess;
 using GalneZo.Common.Models;
 using Xunit;
@@ -18,6 +20,42 @@ namespace GalneZo.Common.Tests
 
             Assert.Equal(new[] { mouthImageId }, ExamImage.GetDashboardMouthRelatedImagesForPatient(seed.PatientId));
             Assert.Equal(new[] { teethImageId }, ExamImage.GetDashboardTeethRelatedImagesForPatient(seed.PatientId, new[] { 12 }));
+        }
+
+        // GetDashboardTeethRelatedImagesForPatient without teeth, which the web job does not pass on.
+        [Fact]
+        public void Dashboard_selects_no_teeth_related_image_when_no_tooth_is_asked_for()
+        {
+            var seed = Seed.Office();
+            seed.AddImage(seed.ExamId, new[] { 12 });
+
+            Assert.Empty(ExamImage.GetDashboardTeethRelatedImagesForPatient(seed.PatientId, new int[0]));
+        }
+
+        // GetExamDataByPatientId without a page number and size.
+        [Fact]
+        public void The_exams_of_a_patient_are_all_listed_when_no_page_is_asked_for()
+        {
+            var seed = Seed.Office();
+            var secondExamId = seed.AddExam(ExamCategory.IntraoralXray, Template.None, null);
+
+            var examIds = Exam.GetExamDataByPatientId(seed.PatientId, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, null);
+            Assert.Equal(new[] { seed.ExamId, secondExamId }, examIds.OrderBy(id => id));
+        }
+
+        // The image reports filtered by a part of the justification.
+        [Fact]
+        public void Image_reports_select_the_images_whose_justification_holds_the_text_asked_for()
+        {
+            var seed = Seed.Office();
+            var imageId = seed.AddImage(seed.ExamId, new[] { 36 });
+            ExamImageJustification.AddExamImageJustification(seed.OrganizationId, seed.LocationId, imageId, "deep caries");
+            var (from, to) = (DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
+
+            Assert.Equal(new[] { imageId }, ExamImage.GetImageIdsByLocationId(seed.OrganizationId, null, null, null, null, "caries", from, to));
+            Assert.Equal(new[] { imageId }, ExamImage.GetImagesByLocationId(seed.OrganizationId, null, null, null, null, null, "caries", from, to, 1, 10).Select(row => (long)row["ExamImageID"]));
+            Assert.Equal(new[] { imageId }, ExamImage.GetImagesByLocationIdWithoutGrade(seed.OrganizationId, null, null, null, null, "caries", from, to, 1, 10).Select(row => (long)row["ExamImageID"]));
+            Assert.Empty(ExamImage.GetImageIdsByLocationId(seed.OrganizationId, null, null, null, null, "fracture", from, to));
         }
 
         // GetAllExamsForView of an exam taken with a custom template.

@@ -130,14 +130,14 @@ namespace GalneZo.Common.Tests
             Assert.Equal(0, Audit.GetAuditsByPatientIdCount(70000, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, null, null));
         }
 
-        // GETDATE() is local time while acquisition dates are stored in UTC, so "today" is the local day only where it is also the UTC day.
+        // Acquisition dates are stored in UTC and compared with the UTC date, whatever the machine's time zone.
         [Fact]
-        public void The_dashboard_today_query_compares_utc_acquisition_dates_with_the_local_date()
+        public void The_dashboard_today_query_compares_utc_acquisition_dates_with_the_utc_date()
         {
             Office();
             var imageId = AddImage(AddExam());
 
-            Assert.Equal(DateTime.Now.Date == DateTime.UtcNow.Date ? new[] { imageId } : new long[0], ExamImage.GetDashboardTodayImagesForPatient(70000));
+            Assert.Equal(new[] { imageId }, ExamImage.GetDashboardTodayImagesForPatient(70000));
         }
     }
 }

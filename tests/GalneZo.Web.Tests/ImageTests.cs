@@ -83,6 +83,20 @@ namespace GalneZo.Web.Tests
         }
 
         [Fact]
+        public async Task PeekAndDashboardMatchWholeToothNumbersAndPeekWithoutTeethShowsTheMouthImages()
+        {
+            var client = await Login(fixture.Internal, "1110", "5110");
+            var exam = await AddExam(client, "1110", "5110", "Teeth", Y2020);
+            var canine = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5110", Y2020, teeth: new[] { 13 }))).GetInt64();
+            var molar = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5110", Y2020 + 1, teeth: new[] { 1, 2 }))).GetInt64();
+            var mouth = (await client.Json("AddSingleImageToDatabase", Image(Guid.NewGuid().ToString(), exam, "5110", Y2020 + 2, category: "Panoramic", teeth: new int[0]))).GetInt64();
+            Assert.Equal(new[] { mouth, molar }, ImageIds(await client.Json("GetAllImagesForPeek", new object[] { new[] { 1 }, "5110" })));
+            Assert.Equal(new[] { mouth }, ImageIds(await client.Json("GetAllImagesForPeek", new object[] { new int[0], "5110" })));
+            Assert.Equal(new[] { molar }, ImageIds(await client.Json("GetImagesForDashboard", new object[] { "5110", false, true, new[] { 1 } })));
+            Assert.Equal(new[] { canine }, ImageIds(await client.Json("GetImagesForDashboard", new object[] { "5110", false, true, new[] { 13 } })));
+        }
+
+        [Fact]
         public async Task ImageEditsAreStored()
         {
             var client = await Login(fixture.Internal, "1104", "5104");
@@ -238,9 +252,9 @@ namespace GalneZo.Web.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await client.Post("SetImageIsDeleted", new object[] { image, true, "5108" })).StatusCode);
         }
 
-        private static object[] Image(string guid, long exam, string patient, long? date = null, bool? hidden = null, bool? deleted = null) => new object[]
+        private static object[] Image(string guid, long exam, string patient, long? date = null, bool? hidden = null, bool? deleted = null, string category = "DigitalSensor", int[] teeth = null) => new object[]
         {
-            guid, "image/png", "image/png", exam, "DigitalSensor", "Simulation", "None", "None", date ?? Y2020, new[] { 3 }, "", 8, 8, "h", 4, 4, true, patient,
+            guid, "image/png", "image/png", exam, category, "Simulation", "None", "None", date ?? Y2020, teeth ?? new[] { 3 }, "", 8, 8, "h", 4, 4, true, patient,
             null, null, null, null, null, null, null, null, null, null, null, hidden, deleted,
         };
 

@@ -164,8 +164,8 @@ namespace GalneZo.Common.DataAccess
                     adapter.SelectCommand.Parameters.AddWithValue("@PatientId", patientId);
                     adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
                     adapter.SelectCommand.Parameters.AddWithValue("@MaximumDate", maximumDate);
-                    adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize);
-                    adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize ?? 0);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize ?? int.MaxValue);
 
                     using (var dataSet = new DataSet())
                     {

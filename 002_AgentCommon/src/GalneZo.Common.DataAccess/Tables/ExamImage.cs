@@ -231,7 +231,7 @@ namespace GalneZo.Common.DataAccess
             foreach (var toothNumber in toothNumbers)
             {
                 if (!String.IsNullOrEmpty(toothNumberParameters)) toothNumberParameters += " OR ";
-                toothNumberParameters += "ToothNumbers LIKE '%" + toothNumber + "%'";
+                toothNumberParameters += "(ToothNumbers = '" + toothNumber + "' OR ToothNumbers LIKE '" + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + "')";
             }
 
             using (var connection = GetConnection())
@@ -241,7 +241,7 @@ namespace GalneZo.Common.DataAccess
                                                 "ON ExamImage.ExamID = Exam.ExamID " +
                                                 "WHERE ExamImage.PatientID = @PatientID " +
                                                 "AND ExamImage.IsDeleted = 'false' " +
-                                                "AND ((ImageCategoryID IN (3,4,5,6,8) AND ToothNumbers = '') OR " + toothNumberParameters + ") " +
+                                                "AND ((ImageCategoryID IN (3,4,5,6,8) AND ToothNumbers = '')" + (toothNumbers.Length > 0 ? " OR " + toothNumberParameters : "") + ") " +
                                                 "AND Exam.IsDeleted = 'false' " +
                                                 "ORDER BY AcquisitionDate DESC", connection))
             {
@@ -373,9 +373,9 @@ namespace GalneZo.Common.DataAccess
                                 "ON ExamImage.ExamID = Exam.ExamID " +
                                 "WHERE ExamImage.PatientID = @PatientID " +
                                 "AND ExamImage.IsDeleted = 'false' " +
-                                "AND YEAR(AcquisitionDate) = YEAR(GETDATE()) " +
-                                "AND MONTH(AcquisitionDate) = MONTH(GETDATE()) " +
-                                "AND DAY(AcquisitionDate) = DAY(GETDATE()) " +
+                                "AND YEAR(AcquisitionDate) = YEAR(GETUTCDATE()) " +
+                                "AND MONTH(AcquisitionDate) = MONTH(GETUTCDATE()) " +
+                                "AND DAY(AcquisitionDate) = DAY(GETUTCDATE()) " +
                                 "AND Exam.IsDeleted = 'false' " +
                                 "ORDER BY AcquisitionDate DESC";
                     }
@@ -454,8 +454,11 @@ namespace GalneZo.Common.DataAccess
             foreach (var toothNumber in toothNumbers)
             {
                 if (!String.IsNullOrEmpty(toothNumberParameters)) toothNumberParameters += " OR ";
-                toothNumberParameters += "ToothNumbers LIKE '%" + toothNumber + "%'";
+                toothNumberParameters += "(ToothNumbers = '" + toothNumber + "' OR ToothNumbers LIKE '" + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + "')";
             }
+
+            if (toothNumbers.Length == 0)
+                return new long[0];
 
             using (var connection = GetConnection())
             using (var adapter = GetDataAdapter("SELECT ExamImageID " +
@@ -528,7 +531,7 @@ namespace GalneZo.Common.DataAccess
 
             if (justification != null)
             {
-                examImageIdByLocationIdQuery += " AND Justification LIKE '%' + @Justification + '%'";
+                examImageIdByLocationIdQuery += " AND Justification LIKE @Justification";
             }
 
             examImageIdByLocationIdQuery += " AND AcquisitionDate >= @MinimumDate AND AcquisitionDate <= @MaximumDate";
@@ -560,7 +563,7 @@ namespace GalneZo.Common.DataAccess
 
                 if (justification != null)
                 {
-                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", justification);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", "%" + justification + "%");
                 }
 
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
@@ -636,7 +639,7 @@ namespace GalneZo.Common.DataAccess
 
             if (justification != null)
             {
-                examImagesByLocationIdQuery += " AND Justification LIKE '%' + @Justification + '%'";
+                examImagesByLocationIdQuery += " AND Justification LIKE @Justification";
             }
 
             examImagesByLocationIdQuery += " AND AcquisitionDate >= @MinimumDate AND AcquisitionDate <= @MaximumDate " +
@@ -676,7 +679,7 @@ namespace GalneZo.Common.DataAccess
 
                 if (justification != null)
                 {
-                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", justification);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", "%" + justification + "%");
                 }
 
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
@@ -758,7 +761,7 @@ namespace GalneZo.Common.DataAccess
 
             if (justification != null)
             {
-                examImagesByLocationIdQuery += " AND Justification LIKE '%' + @Justification + '%'";
+                examImagesByLocationIdQuery += " AND Justification LIKE @Justification";
             }
 
             examImagesByLocationIdQuery += " AND AcquisitionDate >= @MinimumDate AND AcquisitionDate <= @MaximumDate " +
@@ -798,7 +801,7 @@ namespace GalneZo.Common.DataAccess
 
                 if (justification != null)
                 {
-                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", justification);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", "%" + justification + "%");
                 }
 
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
@@ -859,7 +862,7 @@ namespace GalneZo.Common.DataAccess
 
             if (justification != null)
             {
-                examImagesByLocationIdQuery += " AND Justification LIKE '%' + @Justification + '%'";
+                examImagesByLocationIdQuery += " AND Justification LIKE @Justification";
             }
 
             examImagesByLocationIdQuery += " AND NOT EXISTS (SELECT NULL FROM ExamImageGrade WHERE ExamImageGrade.ExamImageID = ExamImage.ExamImageID) AND AcquisitionDate >= @MinimumDate AND AcquisitionDate <= @MaximumDate " +
@@ -894,7 +897,7 @@ namespace GalneZo.Common.DataAccess
 
                 if (justification != null)
                 {
-                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", justification);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", "%" + justification + "%");
                 }
 
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
@@ -963,7 +966,7 @@ namespace GalneZo.Common.DataAccess
 
             if (justification != null)
             {
-                examImagesByLocationIdQuery += " AND Justification LIKE '%' + @Justification + '%'";
+                examImagesByLocationIdQuery += " AND Justification LIKE @Justification";
             }
 
             examImagesByLocationIdQuery += " AND NOT EXISTS (SELECT NULL FROM ExamImageGrade WHERE ExamImageGrade.ExamImageID = ExamImage.ExamImageID) AND AcquisitionDate >= @MinimumDate AND AcquisitionDate <= @MaximumDate " +
@@ -998,7 +1001,7 @@ namespace GalneZo.Common.DataAccess
 
                 if (justification != null)
                 {
-                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", justification);
+                    adapter.SelectCommand.Parameters.AddWithValue("@Justification", "%" + justification + "%");
                 }
 
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
@@ -1384,8 +1387,8 @@ namespace GalneZo.Common.DataAccess
                     adapter.SelectCommand.Parameters.AddWithValue("@ExamId", examId.Value);
                 adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
                 adapter.SelectCommand.Parameters.AddWithValue("@MaximumDate", maximumDate);
-                adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize);
-                adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize);
+                adapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize ?? 0);
+                adapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize ?? int.MaxValue);
 
                 using (var dataset = new DataSet())
                 {
