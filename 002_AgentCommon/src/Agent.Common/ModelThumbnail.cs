@@ -71,7 +71,7 @@ namespace Agent.Common
 
         private static void ReadPly(byte[] model, List<float[]> vertices)
         {
-            var headerEnd = Encoding.ASCII.GetString(model).IndexOf('\n', Encoding.ASCII.GetString(model).IndexOf("end_header", StringComparison.Ordinal)) + 1;
+            var headerEnd = Array.IndexOf(model, (byte)'\n', Encoding.ASCII.GetString(model).IndexOf("end_header", StringComparison.Ordinal)) + 1;
             var header = Encoding.ASCII.GetString(model, 0, headerEnd).Split('\n').Select(l => l.Trim().Split(' ')).ToArray();
             var vertexCount = int.Parse(header.First(h => h[0] == "element" && h[1] == "vertex")[2], CultureInfo.InvariantCulture);
             var vertexProperties = header.SkipWhile(h => !(h[0] == "element" && h[1] == "vertex")).Skip(1).TakeWhile(h => h[0] == "property").ToArray();
