@@ -56,14 +56,14 @@ namespace ImageUtility
                 //We'll read the first 132 bytes into a buffer to perform much more efficient checking
                 //of multiple bytes in the header
                 byte[] buffer = new byte[HeaderLength];
-                int readerCount;
+                int bytesRead;
                 using (FileStream reader = File.OpenRead(path))
                 {
-                    readerCount = reader.Read(buffer, 0, buffer.Length);
+                    bytesRead = reader.Read(buffer, 0, buffer.Length);
                 }
                 
                 //Make sure we actually got the filetype and the file is long enough for us to do our check after
-                if (readerCount >= HeaderLength)
+                if (bytesRead >= HeaderLength)
                 {
                     //The first 128 bytes of DICOM files are a "preamble" and will not include the magic four,
                     //so we'll skip those bytes as mentioned on https://www.dicomstandard.org/news-dir/current/docs/sitecore/PS3-10/ps3-10_2016_04_14.pdf#page=9
@@ -210,22 +210,22 @@ namespace ImageUtility
         /// <param name="image">the image to process</param>
         public static byte[][] SanitizeRecoveryBitmap(Image image, bool createGrayscale, bool isJpeg)
         {
-            var aretVal = new byte[2][];
+            var result = new byte[2][];
 
             //Convert to 8 bit and full RGB or grayscale image, x2
             // and process as jpeg or png
             using (var bitmap = createGrayscale ? ((Image)image.CloneAs<L8>()) : (Image)image.CloneAs<Rgb24>())
             {
                 ClearImageMetadata(bitmap);
-                aretVal[0] = isJpeg ? SaveImageAsJpeg(bitmap, createGrayscale, DefaultJpegGrayQuality) : SaveImageAsPng(bitmap, createGrayscale);
+                result[0] = isJpeg ? SaveImageAsJpeg(bitmap, createGrayscale, DefaultJpegGrayQuality) : SaveImageAsPng(bitmap, createGrayscale);
 
                 //Make a thumbnail version of the image for the gallery
                 bitmap.Mutate(x => x.Resize(CalculateThumbnailSize(image.Size(), IdealThumbnailSize)));
 
-                aretVal[1] = isJpeg ? SaveImageAsJpeg(bitmap, createGrayscale, DefaultJpegGrayQuality) : SaveImageAsPng(bitmap, createGrayscale);
+                result[1] = isJpeg ? SaveImageAsJpeg(bitmap, createGrayscale, DefaultJpegGrayQuality) : SaveImageAsPng(bitmap, createGrayscale);
             }
 
-            return aretVal;
+            return result;
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace ImageUtility
         /// <param name="image">the image to process</param>
         public static byte[][] SanitizeBitmap(Image image, SanitizeSettings settings)
         {
-            var aretVal = new byte[2][];
+            var result = new byte[2][];
 
             //Convert to 8 bit and full RGB or grayscale image, x2
             // and process as jpeg or png
@@ -256,19 +256,19 @@ namespace ImageUtility
                         Imaging.Median((Image<L8>)bitmap, settings.PostMedianRadius);
                 }
                 
-                aretVal[0] = !settings.CreateGrayscale || settings.ForceJpeg
+                result[0] = !settings.CreateGrayscale || settings.ForceJpeg
                     ? SaveImageAsJpeg(bitmap, settings.CreateGrayscale, settings.GrayscaleJpegQuality)
                     : SaveImageAsPng(bitmap, settings.CreateGrayscale);
 
                 //Make a thumbnail version of the image for the gallery
                 bitmap.Mutate(x => x.Resize(CalculateThumbnailSize(image.Size(), IdealThumbnailSize)));
 
-                aretVal[1] = !settings.CreateGrayscale || settings.ForceJpeg
+                result[1] = !settings.CreateGrayscale || settings.ForceJpeg
                     ? SaveImageAsJpeg(bitmap, settings.CreateGrayscale, settings.GrayscaleJpegQuality)
                     : SaveImageAsPng(bitmap, settings.CreateGrayscale);
             }
 
-            return aretVal;
+            return result;
         }
 
         private static readonly Size IdealThumbnailSize = new Size(320, 240);
@@ -335,8 +335,8 @@ namespace ImageUtility
             image.Metadata.IptcProfile = null;
             image.Metadata.XmpProfile = null;
             // Default to 96 resolution and DPI units.
-            image.Metadata.HorizontalResolution = (double)96.0;
-            image.Metadata.VerticalResolution = (double)96.0;
+            image.Metadata.HorizontalResolution = 96.0;
+            image.Metadata.VerticalResolution = 96.0;
             image.Metadata.ResolutionUnits = PixelResolutionUnit.PixelsPerInch;
         }
     }

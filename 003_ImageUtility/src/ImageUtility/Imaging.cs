@@ -361,7 +361,7 @@ namespace ImageUtility
 
                                 // If the divisor is non zero work out the amount to alter the pixel by. The divisor is a measure
                                 // of how many of the surrounding pixels in the original matrix are entirely black or white.
-                                float result = (pixelToUpdate.PackedValue - pixelAveraged.PackedValue) * ((float)divisor / sideSquared);
+                                float result = (pixelToUpdate.PackedValue - pixelAveraged.PackedValue) * (divisor / sideSquared);
 
                                 // Let's tame that a bit based on set the amount
                                 result *= amount / 10f;
