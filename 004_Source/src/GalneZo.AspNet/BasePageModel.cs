@@ -641,7 +641,7 @@ namespace GalneZo.AspNet
         {
             Logger.LogDebug("GetDatabaseRevision called.");
 
-            return new JsonResult(25);
+            return new JsonResult(DataStore.DatabaseRevision);
         }
 
         protected IActionResult OnPostGetExamImageCustomFilterLevel(long examImageId)
@@ -1848,7 +1848,7 @@ namespace GalneZo.AspNet
             }
 
             Version version = Assembly.GetExecutingAssembly().GetName().Version!;
-            DateTime buildDateTime = new DateTime(2000, 1, 1).Add(new TimeSpan(864000000000 * version.Build + 20000000L * version.Revision));
+            DateTime buildDateTime = new DateTime(2000, 1, 1).Add(new TimeSpan(TimeSpan.TicksPerDay * version.Build + 20000000L * version.Revision));
             string countryCode = Configuration.GetValue<string>("CountryCode", "US")!;
             string toothNotation = Configuration.GetValue<string>("ToothNotation", "UNI")!;
 
