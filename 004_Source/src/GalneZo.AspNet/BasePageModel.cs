@@ -481,7 +481,7 @@ namespace GalneZo.AspNet
 
             long[] examIds = Exam.GetExamsByPatientId(GetInternalPatientId(patientId));
 
-            var examDatas = examIds.Select(id => new ViewExamData(id, IsUsingExternalIDs())).ToArray().ToArray();
+            var examDatas = examIds.Select(id => new ViewExamData(id, IsUsingExternalIDs())).ToArray();
 
             return new JsonResult(examDatas);
         }
