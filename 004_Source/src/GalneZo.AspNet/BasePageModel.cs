@@ -1480,12 +1480,12 @@ namespace GalneZo.AspNet
                 Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, oldPatientId, AuditAction.EXAM_IMAGE_REASSIGNED, SessionVariables.Timezone, $"ExamImage re-assigned. ExamImageID: {imageId} from PatientID: {oldPatientId} to PatientID: {patientId}");
             }
 
-            foreach (var associatedExamIdId in associatedExamIds)
+            foreach (var associatedExamId in associatedExamIds)
             {
-                oldPatientId = Exam.GetPatientIdForExam(associatedExamIdId);
-                Exam.SetPatientIdForExam(associatedExamIdId, patientId);
-                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, oldPatientId, AuditAction.EXAM_REASSIGNED, SessionVariables.Timezone, $"Exam re-assigned. ExamID: {associatedExamIdId} from PatientID: {oldPatientId} to  PatientID: {patientId}");
-                imageIds = ExamImage.GetExamImagesByExamId(associatedExamIdId);
+                oldPatientId = Exam.GetPatientIdForExam(associatedExamId);
+                Exam.SetPatientIdForExam(associatedExamId, patientId);
+                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, oldPatientId, AuditAction.EXAM_REASSIGNED, SessionVariables.Timezone, $"Exam re-assigned. ExamID: {associatedExamId} from PatientID: {oldPatientId} to  PatientID: {patientId}");
+                imageIds = ExamImage.GetExamImagesByExamId(associatedExamId);
 
                 foreach (var imageId in imageIds)
                 {
@@ -2084,14 +2084,14 @@ namespace GalneZo.AspNet
             if (SessionVariables.OrganizationId == null || SessionVariables.OnlineUserId == null)
                 throw new NullReferenceException();
 
-            bool hasFavoriteProceduresPermission = CustomTemplateOrder.GetOrganizationIdForCustomTemplateOrder(customTemplateOrderId) == SessionVariables.OrganizationId;
+            bool hasCustomTemplateOrderPermission = CustomTemplateOrder.GetOrganizationIdForCustomTemplateOrder(customTemplateOrderId) == SessionVariables.OrganizationId;
 
-            if (hasFavoriteProceduresPermission)
+            if (hasCustomTemplateOrderPermission)
                 Logger.LogDebug("View custom template order permission is valid.");
             else
                 Logger.LogWarning($"Session does not have permission to view custom template order. OnlineUserId: {SessionVariables.OnlineUserId} favoriteProcedureId: {customTemplateOrderId}");
 
-            return hasFavoriteProceduresPermission;
+            return hasCustomTemplateOrderPermission;
         }
 
         private bool CheckWorkupPermission(long workupId)
