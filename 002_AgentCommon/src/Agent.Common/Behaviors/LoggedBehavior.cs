@@ -10,7 +10,7 @@ namespace Agent.Common.Behaviors
 {
     public abstract class LoggedBehavior : WebSocketBehavior
     {
-        private const int TransferBlockSize = (int)(50.0 * 1024 * 1024);
+        private const int TransferBlockSize = 50 * 1024 * 1024;
 
         public string BehaviorName { get; set; }
 
