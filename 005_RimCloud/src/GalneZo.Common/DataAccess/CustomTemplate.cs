@@ -130,12 +130,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
+                    for (int i = 0; i < customTemplateIds.Length; i++)
+                        customTemplateIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
 
-                    return ds;
+                    return customTemplateIds;
                 }
             }
         }
@@ -150,12 +150,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
+                    for (int i = 0; i < customTemplateIds.Length; i++)
+                        customTemplateIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
 
-                    return ds;
+                    return customTemplateIds;
                 }
             }
         }
@@ -170,12 +170,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
+                    for (int i = 0; i < customTemplateIds.Length; i++)
+                        customTemplateIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
 
-                    return ds;
+                    return customTemplateIds;
                 }
             }
         }
@@ -221,12 +221,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
+                    for (int i = 0; i < customTemplateIds.Length; i++)
+                        customTemplateIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateID"];
 
-                    return ds;
+                    return customTemplateIds;
                 }
             }
         }

@@ -40,12 +40,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateOrderIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
+                    for (int i = 0; i < customTemplateOrderIds.Length; i++)
+                        customTemplateOrderIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
 
-                    return ds;
+                    return customTemplateOrderIds;
                 }
             }
         }
@@ -63,12 +63,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateOrderIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
+                    for (int i = 0; i < customTemplateOrderIds.Length; i++)
+                        customTemplateOrderIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
 
-                    return ds;
+                    return customTemplateOrderIds;
                 }
             }
         }
@@ -84,12 +84,12 @@ namespace GalneZo.Common.DataAccess
                 using (var dataSet = new DataSet())
                 {
                     adapter.Fill(dataSet);
-                    var ds = new long[dataSet.Tables[0].Rows.Count];
+                    var customTemplateOrderIds = new long[dataSet.Tables[0].Rows.Count];
 
-                    for (int i = 0; i < ds.Length; i++)
-                        ds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
+                    for (int i = 0; i < customTemplateOrderIds.Length; i++)
+                        customTemplateOrderIds[i] = (long)dataSet.Tables[0].Rows[i]["CustomTemplateOrderID"];
 
-                    return ds;
+                    return customTemplateOrderIds;
                 }
             }
         }
