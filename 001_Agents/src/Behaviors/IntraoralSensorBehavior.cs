@@ -52,10 +52,10 @@ namespace Acquisition_Agent.Behaviors
             short retCode = Didapi.DIDAPI_initialize(ref version);
             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_initialize), retCode);
 
-            retCode = (short)Ecode.no_error;
+            retCode = Didapi.DIDAPI_OK;
             short deviceNo = -1;
             int i = 0;
-            while (retCode == (short)Ecode.no_error && deviceNo == -1)
+            while (retCode == Didapi.DIDAPI_OK && deviceNo == -1)
             {
                 var ptr = Marshal.AllocHGlobal(62);
                 try
@@ -74,7 +74,7 @@ namespace Acquisition_Agent.Behaviors
                         ref grabbingFrameType,
                         ref connectionStatus);
 
-                    if (receptId == (short)EsensorName.SENSORDEXIS)
+                    if (receptId == Didapi.DIDAPI_XRAY_INTRA)
                     {
                         deviceNo = (short)i;
                     }
@@ -86,7 +86,7 @@ namespace Acquisition_Agent.Behaviors
                 i++;
             }
 
-            if (retCode != (short)Ecode.gen_NoOfDevices)
+            if (retCode != Didapi.DIDAPI_DEV_NOT_PRESENT)
             {
                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_inquire_devices), retCode);
             }
@@ -103,7 +103,7 @@ namespace Acquisition_Agent.Behaviors
             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_select_device), retCode);
 
             var binning = AgentSettings.PlanmecaUseBinnedCapture ? 2 : 1;
-            retCode = Didapi.DIDAPI_set_Dparam((int)EparamName.IMAGEMODE, binning);
+            retCode = Didapi.DIDAPI_set_Dparam(Didapi.DIDAPI_PTAG_BINNING, binning);
             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_set_Dparam), retCode);
 
             retCode = Didapi.DIDAPI_patient_selected(1);
@@ -122,7 +122,7 @@ namespace Acquisition_Agent.Behaviors
 
             // Wait for sensor status to switch to pre-exposure.
             short status = 0;
-            while (Didapi.DIDAPI_get_device_status(ref status) == (short)Edevice_status.DEVICE_NOT_READY)
+            while (Didapi.DIDAPI_get_device_status(ref status) == Didapi.DIDAPI_GRAB_NOT_READY)
             {
                 Thread.Sleep(250);
             }
@@ -147,10 +147,10 @@ namespace Acquisition_Agent.Behaviors
                     retCode = Didapi.DIDAPI_get_device_status(ref status2);
                     switch (retCode)
                     {
-                        case (short)Edevice_status.WAITING_FOR_END_OF_EXPOSURE:
-                        case (short)Edevice_status.WAITING_FOR_IMAGE:
+                        case Didapi.DIDAPI_GRAB_DONE:
+                        case Didapi.DIDAPI_OK:
                             retCode = Didapi.DIDAPI_finish_grabbing();
-                            if (retCode == (short)Ecode.gen_ImageNotReady)
+                            if (retCode == Didapi.DIDAPI_NO_IMAGE_DATA)
                             {
                                 // Do nothing.
                             }
@@ -159,23 +159,23 @@ namespace Acquisition_Agent.Behaviors
                                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), retCode);
                             }
                             break;
-                        case (short)Edevice_status.TIME_OUT:
+                        case Didapi.DIDAPI_GRAB_TIMEOUT:
                             throw new Exception("Acquisition time out.");
-                        case (short)Edevice_status.DEVICE_NOT_READY:
+                        case Didapi.DIDAPI_GRAB_NOT_READY:
                             break;
-                        case (short)Edevice_status.DEVICE_READY_FOR_PREEXPOSURE:
+                        case Didapi.DIDAPI_GRAB_BUSY:
                             break;
                         default:
                             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), retCode);
                             break;
                     }
-                } while (retCode != (short)Ecode.no_error);
+                } while (retCode != Didapi.DIDAPI_OK);
 
                 SendAgentMessage("Triggered");
 
                 fileName = Path.GetTempFileName();
                 short status3 = 0;
-                retCode = Didapi.DIDAPI_save_image(fileName, ref status3, (int)EimageFormat.TIFF);
+                retCode = Didapi.DIDAPI_save_image(fileName, ref status3, Didapi.DIDAPI_TIFF);
                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), retCode);
 
                 retCode = Didapi.DIDAPI_patient_selected(0);
