@@ -37,18 +37,17 @@ namespace Acquisition_Agent.Behaviors
             cancellationToken.ThrowIfCancellationRequested();
 
             // Get sensor
-            nReturnCode = 1;
+            nReturnCode = Didapi.DIDAPI_OK;
             short nSensor;
-            string nCategory = parameters.Category;
-            switch(nCategory)
+            switch(parameters.Category)
             {
                 case "Panoramic":
                     // digital panoramic sensor
-                    nSensor = 1;
+                    nSensor = Didapi.DIDAPI_XRAY_PAN;
                     break;
                 case "Cephalometric":
                     // digital cephalometric sensor
-                    nSensor = 2;
+                    nSensor = Didapi.DIDAPI_XRAY_CEPH;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(parameters.Category);
@@ -59,7 +58,7 @@ namespace Acquisition_Agent.Behaviors
             short i = 0;
 
             // loop while inquiring sensor until found
-            while(nReturnCode == 1 &&
+            while(nReturnCode == Didapi.DIDAPI_OK &&
                 nDeviceIndex == -1)
             {
                 var pDeviceData = System.Runtime.InteropServices.Marshal.AllocHGlobal(62);
@@ -96,7 +95,7 @@ namespace Acquisition_Agent.Behaviors
             }
 
             // device not ready
-            if(nReturnCode != 2)
+            if(nReturnCode != Didapi.DIDAPI_DEV_NOT_PRESENT)
             {
                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_inquire_devices), nReturnCode);
             }
@@ -165,27 +164,27 @@ namespace Acquisition_Agent.Behaviors
                     nReturnCode = Didapi.DIDAPI_get_device_status(ref nAcqStatus);
                     switch(nReturnCode)
                     {
-                        case 1:
+                        case Didapi.DIDAPI_OK:
                             // reading to start
                             nReturnCode = Didapi.DIDAPI_finish_grabbing();
-                            if(nReturnCode == 21)
+                            if(nReturnCode == Didapi.DIDAPI_IMAGE_UNFINISHED)
                             {
                                 // input buffer full, restart grabbing
                                 nReturnCode = Didapi.DIDAPI_init_grabbing(1);
                                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), nReturnCode);
 
-                                nReturnCode = 8;
+                                nReturnCode = Didapi.DIDAPI_GRAB_BUSY;
                             }
                             else
                             {
                                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), nReturnCode);
                             }
                             break;
-                        case 5:
+                        case Didapi.DIDAPI_GRAB_TIMEOUT:
                             throw new Exception("Acquisition time out.");
-                        case 7:
-                        case 8:
-                        case 9:
+                        case Didapi.DIDAPI_GRAB_NOT_READY:
+                        case Didapi.DIDAPI_GRAB_BUSY:
+                        case Didapi.DIDAPI_GRAB_DONE:
                             break;
                         default:
                             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), nReturnCode);
@@ -193,14 +192,14 @@ namespace Acquisition_Agent.Behaviors
                     }
                 }
                 // while the acq in progress
-                while(nReturnCode != 1);
+                while(nReturnCode != Didapi.DIDAPI_OK);
 
                 SendAgentMessage("Triggered");
             
                 // Get image
                 tempFile = Path.GetTempFileName();
                 var tempFileFormat = new short();
-                nReturnCode = Didapi.DIDAPI_save_image(tempFile, ref tempFileFormat, 3);
+                nReturnCode = Didapi.DIDAPI_save_image(tempFile, ref tempFileFormat, Didapi.DIDAPI_TIFF);
                 Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_save_image), nReturnCode);
 
                 // Deselect patient
