@@ -89,18 +89,18 @@ namespace Acquisition_Agent.Behaviors
             byte[] cSSN = Encoding.UTF8.GetBytes($"\0");
 
             // Select specified patient or create a new patient
-            short returnAddress = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
-            if (returnAddress == 3)
+            short returnCode = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
+            if (returnCode == 3)
             {
-                returnAddress = PmBridge.DxInsertPatient(cPatientID, cPatientLastName, cPatientFirstName, cDateOfBirthday, cComment);
-                PmBridge.CheckPmBridgeReturn("DxInsertPatient", returnAddress);
+                returnCode = PmBridge.DxInsertPatient(cPatientID, cPatientLastName, cPatientFirstName, cDateOfBirthday, cComment);
+                PmBridge.CheckPmBridgeReturn("DxInsertPatient", returnCode);
             }
             else
             {
-                PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnAddress);
+                PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnCode);
 
-                returnAddress = PmBridge.DxUpdatePatient_Ex(cPatientID, cPatientLastName, cPatientFirstName, cDateOfBirthday, cComment, cSSN);
-                PmBridge.CheckPmBridgeReturn("DxUpdatePatient_Ex", returnAddress);
+                returnCode = PmBridge.DxUpdatePatient_Ex(cPatientID, cPatientLastName, cPatientFirstName, cDateOfBirthday, cComment, cSSN);
+                PmBridge.CheckPmBridgeReturn("DxUpdatePatient_Ex", returnCode);
             }
 
             List<int> knownImageIds = new List<int>();
@@ -108,14 +108,14 @@ namespace Acquisition_Agent.Behaviors
             {
                 long[] lImagePara = new long[20];
                 short[] sTeethPara = new short[33];
-                returnAddress = PmBridge.DxInquireImage(index, ref lImagePara[0], ref sTeethPara[0]);
-                PmBridge.CheckPmBridgeReturn("DxInquireImage", returnAddress);
+                returnCode = PmBridge.DxInquireImage(index, ref lImagePara[0], ref sTeethPara[0]);
+                PmBridge.CheckPmBridgeReturn("DxInquireImage", returnCode);
 
                 knownImageIds.Add((int)lImagePara[(int)PmBridge.DxInfo.lPara_imageID]);
             }
 
-            returnAddress = PmBridge.DxSetWindowPlacement(1u);
-            PmBridge.CheckPmBridgeReturn("DxSetWindowPlacement", returnAddress);
+            returnCode = PmBridge.DxSetWindowPlacement(1u);
+            PmBridge.CheckPmBridgeReturn("DxSetWindowPlacement", returnCode);
             short rmxModule = 1;
             switch (parameters.Category)
             {
@@ -132,8 +132,8 @@ namespace Acquisition_Agent.Behaviors
                     rmxModule = 5;
                     break;
             }
-            returnAddress = PmBridge.DxSelectRmxModule(rmxModule);
-            PmBridge.CheckPmBridgeReturn("DxSelectRmxModule", returnAddress);
+            returnCode = PmBridge.DxSelectRmxModule(rmxModule);
+            PmBridge.CheckPmBridgeReturn("DxSelectRmxModule", returnCode);
 
             SendAgentMessage(MessageBroker.Initialized);
             SendAgentMessage(MessageBroker.Armed);
@@ -142,14 +142,14 @@ namespace Acquisition_Agent.Behaviors
             while (!cancellationToken.IsCancellationRequested)
             {
                 Thread.Sleep(100);
-                returnAddress = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
-                if (returnAddress == 1)
+                returnCode = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
+                if (returnCode == 1)
                 {
                     CancelAcquisitionTask();
                     break;
                 }
-                if (returnAddress == 9) continue;
-                PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnAddress);
+                if (returnCode == 9) continue;
+                PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnCode);
                 if (knownImageIds.Count == imageCount.nImageCount) continue;
 
                 for (short index = 0; index < imageCount.nImageCount; index++)
@@ -157,8 +157,8 @@ namespace Acquisition_Agent.Behaviors
                     if (cancellationToken.IsCancellationRequested) break;
                     long[] lImagePara = new long[20];
                     short[] sTeethPara = new short[33];
-                    returnAddress = PmBridge.DxInquireImage(index, ref lImagePara[0], ref sTeethPara[0]);
-                    PmBridge.CheckPmBridgeReturn("DxInquireImage", returnAddress);
+                    returnCode = PmBridge.DxInquireImage(index, ref lImagePara[0], ref sTeethPara[0]);
+                    PmBridge.CheckPmBridgeReturn("DxInquireImage", returnCode);
 
                     int imageID = (int)lImagePara[(int)PmBridge.DxInfo.lPara_imageID];
                     if (knownImageIds.Contains(imageID)) continue;
@@ -183,23 +183,23 @@ namespace Acquisition_Agent.Behaviors
                         || lImagePara[(int)PmBridge.DxInfo.lPara_iExposureType] == 11
                         || lImagePara[(int)PmBridge.DxInfo.lPara_iExposureType] == 8 && !getModelVolume)
                     {
-                        returnAddress = 14;
-                        while (returnAddress == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
+                        returnCode = 14;
+                        while (returnCode == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
                         {
                             Thread.Sleep(250);
-                            returnAddress = PmBridge.DxGetOverviewImageByID(imageID, 2, bmpFilePathBytes);
+                            returnCode = PmBridge.DxGetOverviewImageByID(imageID, 2, bmpFilePathBytes);
                         }
-                        PmBridge.CheckPmBridgeReturn("DxGetOverviewImageByID", returnAddress);
+                        PmBridge.CheckPmBridgeReturn("DxGetOverviewImageByID", returnCode);
                     }
                     else
                     {
-                        returnAddress = 14;
-                        while (returnAddress == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
+                        returnCode = 14;
+                        while (returnCode == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
                         {
                             Thread.Sleep(250);
-                            returnAddress = PmBridge.DxGetImageByID(imageID, 1, 1, 2, bmpFilePathBytes);
+                            returnCode = PmBridge.DxGetImageByID(imageID, 1, 1, 2, bmpFilePathBytes);
                         }
-                        PmBridge.CheckPmBridgeReturn("DxGetImageByID", returnAddress);
+                        PmBridge.CheckPmBridgeReturn("DxGetImageByID", returnCode);
                     }
                     try
                     {
@@ -259,14 +259,14 @@ namespace Acquisition_Agent.Behaviors
             byte[] cSSN = Encoding.UTF8.GetBytes($"\0");
 
             // Select specified patient
-            short returnAddress = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
-            PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnAddress);
+            short returnCode = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
+            PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnCode);
 
-            returnAddress = PmBridge.DxSetWindowPlacement(1u);
-            PmBridge.CheckPmBridgeReturn("DxSetWindowPlacement", returnAddress);
+            returnCode = PmBridge.DxSetWindowPlacement(1u);
+            PmBridge.CheckPmBridgeReturn("DxSetWindowPlacement", returnCode);
 
-            returnAddress = PmBridge.DxOpenImage(-1, int.Parse(openImage.BridgeKey));
-            PmBridge.CheckPmBridgeReturn("DxOpenImage", returnAddress);
+            returnCode = PmBridge.DxOpenImage(-1, int.Parse(openImage.BridgeKey));
+            PmBridge.CheckPmBridgeReturn("DxOpenImage", returnCode);
 
             SendAgentMessage(MessageBroker.ImageOpened);
         }
