@@ -90,7 +90,7 @@ namespace Acquisition_Agent.Behaviors
 
             // Select specified patient or create a new patient
             short returnCode = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
-            if (returnCode == 3)
+            if (returnCode == PmBridge.PMB_PATIENT_NOT_FOUND)
             {
                 returnCode = PmBridge.DxInsertPatient(cPatientID, cPatientLastName, cPatientFirstName, cDateOfBirthday, cComment);
                 PmBridge.CheckPmBridgeReturn("DxInsertPatient", returnCode);
@@ -143,12 +143,12 @@ namespace Acquisition_Agent.Behaviors
             {
                 Thread.Sleep(100);
                 returnCode = PmBridge.DxSelectPatient(cPatientID, ref imageCount);
-                if (returnCode == 1)
+                if (returnCode == PmBridge.PMB_DX_NOT_RUNNING)
                 {
                     CancelAcquisitionTask();
                     break;
                 }
-                if (returnCode == 9) continue;
+                if (returnCode == PmBridge.PMB_DX_BUSY) continue;
                 PmBridge.CheckPmBridgeReturn("DxSelectPatient", returnCode);
                 if (knownImageIds.Count == imageCount.nImageCount) continue;
 
@@ -183,8 +183,8 @@ namespace Acquisition_Agent.Behaviors
                         || lImagePara[(int)PmBridge.DxInfo.lPara_iExposureType] == 11
                         || lImagePara[(int)PmBridge.DxInfo.lPara_iExposureType] == 8 && !getModelVolume)
                     {
-                        returnCode = 14;
-                        while (returnCode == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
+                        returnCode = PmBridge.PMB_WRITE_IMAGE_FAILED;
+                        while (returnCode == PmBridge.PMB_WRITE_IMAGE_FAILED && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
                         {
                             Thread.Sleep(250);
                             returnCode = PmBridge.DxGetOverviewImageByID(imageID, 2, bmpFilePathBytes);
@@ -193,8 +193,8 @@ namespace Acquisition_Agent.Behaviors
                     }
                     else
                     {
-                        returnCode = 14;
-                        while (returnCode == 14 && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
+                        returnCode = PmBridge.PMB_WRITE_IMAGE_FAILED;
+                        while (returnCode == PmBridge.PMB_WRITE_IMAGE_FAILED && DateTime.Now - startTimeMoment < TimeSpan.FromSeconds(5))
                         {
                             Thread.Sleep(250);
                             returnCode = PmBridge.DxGetImageByID(imageID, 1, 1, 2, bmpFilePathBytes);
