@@ -99,7 +99,7 @@ namespace Acquisition_Agent.Behaviors
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            retCode = Didapi.DIDAPI_select_device((short)deviceNo);
+            retCode = Didapi.DIDAPI_select_device(deviceNo);
             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_select_device), retCode);
 
             var binning = AgentSettings.PlanmecaUseBinnedCapture ? 2 : 1;
@@ -479,7 +479,7 @@ namespace Acquisition_Agent.Behaviors
             if (!e2vWrapper.IsInitialized)
             {
                 var retCode = e2vWrapper.NativeMethods.XRay_InitLib();
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_InitLib), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_InitLib), device);
                 e2vWrapper.IsInitialized = true;
             }
 
@@ -499,7 +499,7 @@ namespace Acquisition_Agent.Behaviors
                     }
                 }
 
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_SearchDevices), IntPtr.Zero);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_SearchDevices), IntPtr.Zero);
 
                 if (deviceCount == 0)
                 {
@@ -508,10 +508,10 @@ namespace Acquisition_Agent.Behaviors
 
                 var deviceSerialNumber = Marshal.PtrToStringAnsi(serialNumbers);
                 retCode = e2vWrapper.NativeMethods.XRay_OpenDevice(deviceSerialNumber, ref device);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_OpenDevice), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_OpenDevice), device);
 
                 retCode = e2vWrapper.NativeMethods.XRay_GetDeviceInfo(deviceSerialNumber, ref deviceInfo);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_GetDeviceInfo), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_GetDeviceInfo), device);
             }
             catch
             {
@@ -572,7 +572,7 @@ namespace Acquisition_Agent.Behaviors
                 }
 
                 var retCode = e2vWrapper.NativeMethods.XRay_SetParameters(device, parametersPointer, deviceInfo.eSensorType);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_SetParameters), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_SetParameters), device);
             }
             catch
             {
@@ -594,7 +594,7 @@ namespace Acquisition_Agent.Behaviors
             try
             {
                 var retCode = e2vWrapper.NativeMethods.XRay_GetSensorInfo(device, ref sensorInfo);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_GetSensorInfo), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_GetSensorInfo), device);
 
                 serialNumber = e2vWrapper.GetE2VSerial(sensorInfo.pcSerialNumber);
 
@@ -610,7 +610,7 @@ namespace Acquisition_Agent.Behaviors
 
                     // Calibrate the sensor.
                     retCode = e2vWrapper.NativeMethods.XRay_LoadCorrectionImageFile(device, offsetFilePath);
-                    e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_LoadCorrectionImageFile), device);
+                    e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_LoadCorrectionImageFile), device);
                 }
             }
             catch
@@ -630,7 +630,7 @@ namespace Acquisition_Agent.Behaviors
                 try
                 {
                     var retCode = e2vWrapper.NativeMethods.XRay_ArmDevice(device, (int)e2vWrapper.tExposureMode.eSoft_trigger);
-                    e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_ArmDevice), device);
+                    e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_ArmDevice), device);
                 }
                 catch
                 {
@@ -655,7 +655,7 @@ namespace Acquisition_Agent.Behaviors
                         retCode = e2vWrapper.NativeMethods.XRay_WaitForImage(device, 200);
                         if (retCode == (int)e2vWrapper.tRetCode.eBad && e2vWrapper.NativeMethods.XRay_GetLastError() != (int)e2vWrapper.tErrorCode.eTimeout)
                         {
-                            e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_WaitForImage), device);
+                            e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_WaitForImage), device);
                         }
                     } while (retCode == (int)e2vWrapper.tRetCode.eBad && !cancellationToken.IsCancellationRequested);
                 }
@@ -673,11 +673,11 @@ namespace Acquisition_Agent.Behaviors
                 if (cancellationToken.IsCancellationRequested)
                 {
                     var retCode = e2vWrapper.NativeMethods.XRay_DisarmDevice(device);
-                    e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_DisarmDevice), device);
+                    e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_DisarmDevice), device);
 
                     // Force the sensor to release.
                     retCode = e2vWrapper.NativeMethods.XRay_CloseDevice(device);
-                    e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_CloseDevice), device);
+                    e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_CloseDevice), device);
 
                     cancellationToken.ThrowIfCancellationRequested();
                 }
@@ -689,7 +689,7 @@ namespace Acquisition_Agent.Behaviors
             try
             {
                 var retCode = e2vWrapper.NativeMethods.XRay_GetImageFileSize(device, ref fileSize);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_GetImageFileSize), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_GetImageFileSize), device);
             }
             catch
             {
@@ -706,17 +706,17 @@ namespace Acquisition_Agent.Behaviors
             try
             {
                 var retCode = e2vWrapper.NativeMethods.XRay_GetImageFile(device, pPixelBuffer, fileSize, IntPtr.Zero, 0);
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_GetImageFile), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_GetImageFile), device);
 
                 retCode = e2vWrapper.NativeMethods.XRay_CloseDevice(device);
                 device = IntPtr.Zero;
-                e2vWrapper.ThrowSensorExceptionForRetCode((int)retCode, nameof(e2vWrapper.NativeMethods.XRay_CloseDevice), device);
+                e2vWrapper.ThrowSensorExceptionForRetCode(retCode, nameof(e2vWrapper.NativeMethods.XRay_CloseDevice), device);
 
                 using (var mask = e2vWrapper.CreateSensorMask(deviceInfo.eSensorType,
                     sensorInfo.usWidth, sensorInfo.usHeight,
                     binning))
                 {
-                    AutoExposure.Apply(pPixelBuffer, mask, (int)sensorInfo.usWidth, (int)sensorInfo.usHeight, true);
+                    AutoExposure.Apply(pPixelBuffer, mask, sensorInfo.usWidth, sensorInfo.usHeight, true);
                 }
 
                 Marshal.Copy(pPixelBuffer, pixelBuffer, 0, pixelBuffer.Length);
@@ -742,7 +742,7 @@ namespace Acquisition_Agent.Behaviors
                 pixels[i] = (byte)(255 - pixels[i]);
             }
 
-            var image = Image.LoadPixelData<L8>(pixels, (int)sensorInfo.usWidth, (int)sensorInfo.usHeight);
+            var image = Image.LoadPixelData<L8>(pixels, sensorInfo.usWidth, sensorInfo.usHeight);
 
             if(deviceInfo.eSensorType == e2vWrapper.tSensorType.eDemoniac900 && AgentSettings.e2vSizeTwoRotate180)
             {
