@@ -43,9 +43,9 @@ namespace Acquisition_Agent
             try
             {
                 var logfiles = Directory.GetFiles(AppDataPath, "Acquisition Agent_*.txt");
-                var adayago = logfiles.Where(logfilePath => (DateTime.Now - File.GetCreationTime(logfilePath)).TotalDays >= 30.0);
+                var oldLogfiles = logfiles.Where(logfilePath => (DateTime.Now - File.GetCreationTime(logfilePath)).TotalDays >= 30.0);
 
-                foreach (var logfilePath in adayago)
+                foreach (var logfilePath in oldLogfiles)
                 {
                     File.Delete(logfilePath);
                 }
